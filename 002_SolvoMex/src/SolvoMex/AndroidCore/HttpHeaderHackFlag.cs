@@ -6,9 +6,10 @@ namespace SolvoMex.AndroidCore
 	internal enum HttpHeaderHackFlag
 	{
 		/// <summary>
-		/// Each flag is one bit, from 0x1 through 0x800, so one value can carry several flags at
-		/// once.
+		/// Each flag is one bit, from 0x1 through 0x2000, so one value can carry several flags at
+		/// once; the proxy's names below the bits stand for the same bits.
 		/// </summary>
+		None = 0,
 		DestroyHost = 1 << 0,
 		PostfixHost = 1 << 1,
 		NeedMovedUrl = 1 << 2,
@@ -20,6 +21,16 @@ namespace SolvoMex.AndroidCore
 		NeedHttpHeadHack = 1 << 8,
 		NeedMobileBigDataProxy = 1 << 9,
 		NeedLongConnectionSocketProxy = 1 << 10,
-		NeedHttpCdnProxy = 1 << 11
+		NeedHttpCdnProxy = 1 << 11,
+		NeedClientSocketProxy = 1 << 12,
+		MustClientSocketProxy = 1 << 13,
+
+		IsAbort = IsBlackHost,
+		NeedRedirect = NeedMovedUrl,
+		NeedReplaceHostToBaidu = DestroyHost,
+		NeedPlusHostPort = PostfixHost,
+		NeedMediaSocketProxy = NeedMediaSocketJpProxy,
+		NeedMobileSocketProxy = NeedMobileBigDataProxy,
+		NeedLongConnectProxy = NeedLongConnectionSocketProxy
 	}
 }

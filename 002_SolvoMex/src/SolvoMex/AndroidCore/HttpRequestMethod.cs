@@ -10,6 +10,7 @@ namespace SolvoMex.AndroidCore
 		GET,
 		POST,
 		OPTIONS,
-		DELETE
+		DELETE,
+		CUSTOM
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using SolvoMex.Config;
 namespace SolvoMex.AndroidCore
 {
     class ProxyServerInfo
@@ -14,12 +13,12 @@ namespace SolvoMex.AndroidCore
         {
             get
             {
-                if (SystemConfig.ProxyUseSsl && ServerSslPort > 0)
+                if (Config.SystemConfig.ProxyUseSsl && ServerSslPort > 0)
                 {
                     // Default ports are left out of the URL: 443 for https, 80 for http.
                     return "https://" + ServerHost + (ServerSslPort != 443 ? ":" + Convert.ToString(ServerSslPort) : "");
                 }
-                else if (!SystemConfig.ProxyUseSsl && ServerPort > 0)
+                else if (!Config.SystemConfig.ProxyUseSsl && ServerPort > 0)
                 {
                     return "http://" + ServerHost + (ServerPort != 80 ? ":" + Convert.ToString(ServerPort) : "");
                 }

@@ -6,8 +6,6 @@ using System;
 using System.Net;
 using HtmlAgilityPack;
 using System.Net.Security;
-using Com.Umeng.Commonsdk;
-using Com.Umeng.Analytics;
 using Java.Lang;
 using SolvoMex.AndroidCore.Modules;
 using System.Threading;

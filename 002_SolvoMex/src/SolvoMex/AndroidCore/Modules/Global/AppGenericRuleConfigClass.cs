@@ -1,4 +1,3 @@
-using SolvoMex.AndroidCore.Gravity.UMAdapter;
 using SolvoMex.AndroidCore.Modules.Global;
 using System.Collections.Generic;
 

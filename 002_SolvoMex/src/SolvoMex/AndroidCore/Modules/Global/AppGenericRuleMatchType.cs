@@ -6,8 +6,10 @@ namespace SolvoMex.AndroidCore.Modules.Global
 	internal enum AppGenericRuleMatchType
 	{
 		/// <summary>
-		/// There is one bit per field of AppGenericRuleMatch, from 1 up to 512 for UrlRegex.
+		/// There is one bit per field of AppGenericRuleMatch, from 1 up to 512 for UrlRegex;
+		/// Undefined is none of them.
 		/// </summary>
+		Undefined = 0,
 		Method = 1 << 0,
 		Host = 1 << 1,
 		HostEnd = 1 << 2,

@@ -1,8 +1,7 @@
 using LitJson;
-using ServerApi;
+using static SolvoMex.AndroidCore.ServerApi;
 using System;
 using SolvoMex.AndroidCore.Services;
-using SolvoMex.AndroidCore.Gravity.UMAdapter;
 using System.Reflection;
 using Android.Content;
 using System.Collections.Generic;

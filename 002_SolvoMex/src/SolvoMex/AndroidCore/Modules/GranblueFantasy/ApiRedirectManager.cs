@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 
 using LitJson;
 
-using SolvoMex.AndroidCore.Utils;
 
 namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 {

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using LitJson;
 using HtmlAgilityPack;
-using SolvoMex.AndroidCore.ServerApi;
+using static SolvoMex.AndroidCore.ServerApi;
 
 namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 {

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Android.Content.PM;
-using SolvoMex.AndroidCore.Common.Http;
 
 namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 {

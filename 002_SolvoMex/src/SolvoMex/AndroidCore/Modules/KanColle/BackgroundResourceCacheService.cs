@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Threading;
-using SolvoMex.AndroidCore.Config;
 using Xamarin.Android.Net;
 using Java.Net;
 
@@ -23,7 +22,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
         /// <summary>
         /// 最大下载并发数
         /// </summary>
-        static int MaxDownloadThreadCount = SystemConfig.DownloadCacheMaxThreadCount;
+        static int MaxDownloadThreadCount = Config.SystemConfig.DownloadCacheMaxThreadCount;
 
         /// <summary>
         /// 后台下载器退出事件

@@ -7,7 +7,6 @@ using Java.Net;
 using LitJson;
 using SolvoMex.AndroidCore.Modules;
 using SolvoMex.AndroidCore.Modules.KanColle;
-using SolvoMex.AndroidCoreBase;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Threading;
 
 using LitJson;
 
-using SolvoMex.AndroidCore.Utils;
 
 namespace SolvoMex.AndroidCore.Modules.KanColle
 {

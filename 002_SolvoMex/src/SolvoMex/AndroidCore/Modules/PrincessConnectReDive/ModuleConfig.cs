@@ -1,6 +1,5 @@
 using System.Reflection;
 
-using SolvoMex.AndroidCore.Utils;
 
 namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
 {

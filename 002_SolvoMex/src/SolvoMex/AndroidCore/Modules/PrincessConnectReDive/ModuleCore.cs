@@ -13,7 +13,6 @@ using Android.Content.PM;
 
 using LitJson;
 
-using SolvoMex.AndroidCore.Utils;
 
 namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
 {

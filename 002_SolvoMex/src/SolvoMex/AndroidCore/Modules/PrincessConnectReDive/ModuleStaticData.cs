@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 
-using SolvoMex.AndroidCore.Utils;
 
 namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
 {
