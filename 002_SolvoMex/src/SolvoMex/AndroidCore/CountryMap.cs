@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Util;
 using HtmlAgilityPack;
 using System.Net.Sockets;
 

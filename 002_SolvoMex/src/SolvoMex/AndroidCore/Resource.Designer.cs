@@ -109,6 +109,10 @@ namespace SolvoMex.AndroidCore {
             
             // aapt resource value: 0x7f04000d
             public const int LANG_Message_VpnServiceNotActivated = 2130968589;
+            // aapt resource value: 0x7f04000e
+            public const int Line_utd_Predefine_Cs_30 = 2130968590;
+            // aapt resource value: 0x7f04000f
+            public const int Line_utd_Predefine_Cs_35 = 2130968591;
             
             static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();

@@ -11,7 +11,6 @@ using Android.Widget;
 using Android.Content.PM;
 using Java.Net;
 using LitJson;
-using Android.Provider;
 
 namespace SolvoMex.AndroidCore.Modules.Global
 {

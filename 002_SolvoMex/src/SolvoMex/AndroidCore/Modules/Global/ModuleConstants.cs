@@ -5,7 +5,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Webkit;
 using Android.Content.PM;
-using Android.Provider;
 using SolvoMex.AndroidCore.Modules;
 using System.Reflection;
 

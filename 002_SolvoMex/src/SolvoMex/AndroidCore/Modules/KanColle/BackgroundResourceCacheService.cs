@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Threading;
-using Xamarin.Android.Net;
 using Java.Net;
 
 namespace SolvoMex.AndroidCore.Modules.KanColle

@@ -1,0 +1,173 @@
+// Plays Android's part for the app (a stand-in, with the Android platform stand-in in
+// stubs/Mono.Android): it loads the app, starts its launcher activity on the UI thread, serves the
+// services the app starts or binds, and reads the page's calls to the JavaScript bridge, one a
+// line, from standard input.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Android.App;
+using Android.Webkit;
+using LitJson;
+
+namespace AndroidHost
+{
+    public static class Program
+    {
+        const string Usage = @"usage: AndroidHost.exe [--app SolvoMex.dll] [--data DIR] [--apps apps.json]
+       [--host NAME=PORT]... [--wifi-dns ADDRESS]
+Then type the page's calls, e.g. Core.GetVersionString() or Core.UserLogin(""a@b.c"", ""pw""),
+and quit to end.";
+
+        public static int Main(string[] args)
+        {
+            var app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolvoMex.dll");
+            for (int i = 0; i < args.Length; i++)
+            {
+                var value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (args[i])
+                {
+                    case "--app": app = value; i++; break;
+                    case "--data": HostPlatform.DataDirectory = Path.GetFullPath(value); i++; break;
+                    case "--apps": LoadInstalledApps(value); i++; break;
+                    case "--wifi-dns": HostPlatform.WifiDnsServer = value; i++; break;
+                    case "--host":
+                        var pair = value.Split('=');
+                        HostPlatform.HostMap[pair[0]] = int.Parse(pair[1]);
+                        i++;
+                        break;
+                    default:
+                        Console.Error.WriteLine(Usage);
+                        return 2;
+                }
+            }
+
+            Directory.CreateDirectory(HostPlatform.DataDirectory);
+            HostPlatform.AppAssembly = Assembly.LoadFrom(app);
+            var activity = HostPlatform.LaunchActivity(HostPlatform.FindLauncherActivity());
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line == "quit")
+                {
+                    break;
+                }
+                if (line.Length > 0)
+                {
+                    HostPlatform.Print(Bridge.Call(line));
+                }
+            }
+
+            HostPlatform.DestroyActivity(activity);
+            HostPlatform.StopAllServices();
+            Environment.Exit(0);
+            return 0;
+        }
+
+        /// <summary>
+        /// The apps installed on the device: [{"package": "...", "label": "...", "icon": "x.png"}],
+        /// the icon a PNG file, relative to the list.
+        /// </summary>
+        public static void LoadInstalledApps(string path)
+        {
+            var dir = Path.GetDirectoryName(Path.GetFullPath(path));
+            foreach (JsonData item in JsonMapper.ToObject(File.ReadAllText(path)))
+            {
+                HostPlatform.InstalledApps.Add(new InstalledApp
+                {
+                    PackageName = (string)item["package"],
+                    Label = item.ContainsKey("label") ? (string)item["label"] : null,
+                    IconPath = item.ContainsKey("icon") ? Path.Combine(dir, (string)item["icon"]) : null,
+                });
+            }
+        }
+    }
+
+    /// <summary>
+    /// The page's side of the JavaScript bridge: a call such as Core.SetSystemConfig("{...}") is
+    /// made on the object the app added under that name, on the bridge's own thread, as a page's
+    /// call is on Android.
+    /// </summary>
+    public static class Bridge
+    {
+        static readonly Regex CallForm = new Regex(@"^(\w+)\.(\w+)\((.*)\)\s*;?$", RegexOptions.Singleline);
+
+        public static string Call(string line)
+        {
+            var match = CallForm.Match(line);
+            if (!match.Success)
+            {
+                return "error: not a call of the form Name.Method(arg, ...)";
+            }
+            var target = WebView.FindJavascriptInterface(match.Groups[1].Value);
+            if (target == null)
+            {
+                return "error: " + match.Groups[1].Value + " is not defined";
+            }
+
+            JsonData args;
+            try
+            {
+                args = JsonMapper.ToObject("[" + match.Groups[3].Value + "]");
+            }
+            catch (Exception ex)
+            {
+                return "error: the arguments are not JSON literals: " + ex.Message;
+            }
+
+            var method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == match.Groups[2].Value
+                && m.GetCustomAttribute<JavascriptInterfaceAttribute>() != null
+                && m.GetParameters().Length == args.Count);
+            if (method == null)
+            {
+                return "error: " + match.Groups[1].Value + "." + match.Groups[2].Value + " with " + args.Count + " arguments is not a function";
+            }
+
+            var parameters = method.GetParameters();
+            var values = new object[args.Count];
+            for (int i = 0; i < values.Length; i++)
+            {
+                values[i] = Convert(args[i], parameters[i].ParameterType);
+            }
+
+            object result;
+            try
+            {
+                result = method.Invoke(target, values);
+            }
+            catch (TargetInvocationException ex)
+            {
+                return "error: " + ex.InnerException;
+            }
+            if (method.ReturnType == typeof(void))
+            {
+                return "undefined";
+            }
+            return result == null ? "null" : result is bool ? result.ToString().ToLowerInvariant() : result.ToString();
+        }
+
+        static object Convert(JsonData arg, Type type)
+        {
+            if (arg == null)
+            {
+                return null;
+            }
+            if (type == typeof(string))
+            {
+                return arg.IsString ? (string)arg : arg.ToJson();
+            }
+            if (type == typeof(bool))
+            {
+                return (bool)arg;
+            }
+            if (type == typeof(double))
+            {
+                return arg.IsDouble ? (double)arg : (double)(long)arg;
+            }
+            return System.Convert.ChangeType(arg.IsLong ? (long)arg : (int)arg, type);
+        }
+    }
+}
