@@ -44,6 +44,8 @@ and quit to end.";
             }
 
             Directory.CreateDirectory(HostPlatform.DataDirectory);
+            // The analytics SDK's Java side, as its jar would be in the app's package.
+            Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = Assembly.LoadFrom(app);
             var activity = HostPlatform.LaunchActivity(HostPlatform.FindLauncherActivity());
 

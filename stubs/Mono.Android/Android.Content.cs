@@ -262,6 +262,14 @@ namespace Android.Content
 
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
+        protected BroadcastReceiver()
+        {
+        }
+
+        protected BroadcastReceiver(IntPtr javaReference, Runtime.JniHandleOwnership transfer) : base(javaReference, transfer)
+        {
+        }
+
         public abstract void OnReceive(Context context, Intent intent);
     }
 }

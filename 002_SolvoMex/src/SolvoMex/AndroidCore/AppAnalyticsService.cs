@@ -17,7 +17,7 @@ namespace SolvoMex.AndroidCore
         public static void onLogin(string UserName)
         {
             // The user name serves as both account id and display name.
-            TCAgent.OnLogin(UserName, TDAccount.AccountType.Registered, UserName);
+            TCAgent.OnLogin(UserName, TalkingDataProfileType.Registered, UserName);
             TCAgent.SetGlobalKV("USER_NAME", UserName);
         }
         public class Events
