@@ -3,6 +3,7 @@
 // services the app starts or binds, and reads the page's calls to the JavaScript bridge, one a
 // line, from standard input.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -43,7 +44,23 @@ and quit to end.";
                 }
             }
 
-            Directory.CreateDirectory(HostPlatform.DataDirectory);
+            // The app's private files folder is its home, where Environment.SpecialFolder.Personal
+            // points; Mono reads HOME once, at start, so the host starts itself again with it set.
+            var home = Path.Combine(HostPlatform.DataDirectory, "files");
+            if (Environment.GetEnvironmentVariable("HOME") != home)
+            {
+                Directory.CreateDirectory(home);
+                var self = new ProcessStartInfo("mono", string.Join(" ", new[] { typeof(Program).Assembly.Location }.Concat(args).Concat(new[] { "--data", HostPlatform.DataDirectory }).Select(a => "\"" + a + "\"")))
+                {
+                    UseShellExecute = false,
+                };
+                self.EnvironmentVariables["HOME"] = home;
+                using (var process = Process.Start(self))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            }
             // The analytics SDK's Java side, as its jar would be in the app's package.
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = Assembly.LoadFrom(app);

@@ -49,6 +49,14 @@ namespace Android.Content
         }
 
         /// <summary>
+        /// The app's own package; its native programs lie in the lib folder beside its assembly.
+        /// </summary>
+        public ApplicationInfo ApplicationInfo
+        {
+            get { return new ApplicationInfo { PackageName = PackageName, NativeLibraryDir = HostPlatform.AppPath("lib") }; }
+        }
+
+        /// <summary>
         /// The app's external files folder (or its sub-folder of that type), made when missing.
         /// </summary>
         public Java.IO.File GetExternalFilesDir(string type)
@@ -353,6 +361,7 @@ namespace Android.Content.PM
     public class ApplicationInfo : Java.Lang.Object
     {
         public string PackageName;
+        public string NativeLibraryDir;
         internal InstalledApp App;
     }
 

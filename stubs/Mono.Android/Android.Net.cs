@@ -163,19 +163,34 @@ namespace Android.Net
 
 namespace Android.Net.Wifi
 {
+    /// <summary>
+    /// IPv4 addresses in the byte order of the device (little-endian).
+    /// </summary>
     public class DhcpInfo : Java.Lang.Object
     {
-        /// <summary>
-        /// The IPv4 address in the byte order of the device (little-endian).
-        /// </summary>
+        public int IpAddress;
+        public int Netmask;
         public int Dns1;
     }
 
     public class WifiManager : Java.Lang.Object
     {
+        static int Address(string address)
+        {
+            return BitConverter.ToInt32(IPAddress.Parse(address).GetAddressBytes(), 0);
+        }
+
         public DhcpInfo DhcpInfo
         {
-            get { return new DhcpInfo { Dns1 = BitConverter.ToInt32(IPAddress.Parse(HostPlatform.WifiDnsServer).GetAddressBytes(), 0) }; }
+            get
+            {
+                return new DhcpInfo
+                {
+                    IpAddress = Address(HostPlatform.WifiAddress),
+                    Netmask = Address(HostPlatform.WifiNetmask),
+                    Dns1 = Address(HostPlatform.WifiDnsServer),
+                };
+            }
         }
     }
 }

@@ -48,8 +48,11 @@ namespace Android.App
         public static readonly ConcurrentDictionary<string, int> HostMap = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// The DNS server that the Wi-Fi network's DHCP hands out.
+        /// The device's address on the Wi-Fi network, its netmask, and the DNS server that the
+        /// network's DHCP hands out. By default the network is this machine alone.
         /// </summary>
+        public static string WifiAddress = "127.0.0.1";
+        public static string WifiNetmask = "255.255.255.255";
         public static string WifiDnsServer = "127.0.0.1";
 
         public static TextWriter Output = Console.Out;
@@ -70,7 +73,8 @@ namespace Android.App
 
         internal static string AppPath(params string[] parts)
         {
-            var dir = AppDirectory ?? Path.GetDirectoryName(AppAssembly.Location);
+            // CodeBase, not Location: a test runner may load a shadow copy of the assembly.
+            var dir = AppDirectory ?? Path.GetDirectoryName(new Uri(AppAssembly.CodeBase).LocalPath);
             return Path.Combine(new[] { dir }.Concat(parts).ToArray());
         }
 

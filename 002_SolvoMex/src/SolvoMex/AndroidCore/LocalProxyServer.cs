@@ -50,7 +50,7 @@ namespace SolvoMex.AndroidCore
 
                     var ProxyInfo = ProxysInfo.GetNextSocketHost();
                     var proxy_addr = ProxyInfo.ServerHost;
-                    var proxy_port = ProxysInfo.SslSocketPort;
+                    int proxy_port = ProxysInfo.SslSocketPort;
                     var need_ssl = true;
                     // The plain socket port is used when SSL is turned off in config, when the
                     // line has no SSL port (0), or when the caller disables it.
@@ -367,7 +367,7 @@ namespace SolvoMex.AndroidCore
             // the relay itself stops.
             while (true)
             {
-                if (!p.client.Client.SocktIsConnected() || !proxy_socket.SocktIsConnected())
+                if (!SocketHelper.SocktIsConnected(p.client.Client) || !SocketHelper.SocktIsConnected(proxy_socket))
                 {
                     break;
                 }
@@ -699,7 +699,7 @@ namespace SolvoMex.AndroidCore
                             // Relay senders mark IsPing, so the body's first bytes are decoded
                             // below, unless the relay replies with the static-redirect header.
                             proxyServer = HttpHackConfig.GetProxyLineInfo(ProxyServerType.NormalHttpProxy).GetNextHost();
-                            conn = HttpHelper.HttpSendByUnlockACGWeb(proxyServer, method, sendUrl, header_copy, p.inputStream, 0, null);
+                            conn = HttpHelper.HttpSendByRalvaRoWeb(proxyServer, method, sendUrl, header_copy, p.inputStream, 0, null);
                             IsPing = true;
                         }
                         else if ((hack_flags & HttpHeaderHackFlag.NeedHttpCdnProxy) > 0)
@@ -714,7 +714,7 @@ namespace SolvoMex.AndroidCore
                                 proxyServer.Method = "http";
                             }
                             header_copy.Set("SolvoMex-Static-Url", "1");
-                            conn = HttpHelper.HttpSendByUnlockACGWeb(proxyServer, method, sendUrl, header_copy, p.inputStream, 0, null);
+                            conn = HttpHelper.HttpSendByRalvaRoWeb(proxyServer, method, sendUrl, header_copy, p.inputStream, 0, null);
                             IsPing = true;
                         }
                         else

@@ -13,6 +13,7 @@ namespace SolvoMex.AndroidCore
     {
         private bool runing = false;
         private Thread RunThread;
+        private Process proc;
 
         private string _filename = "";
         private string _args = "";
@@ -67,6 +68,13 @@ namespace SolvoMex.AndroidCore
                 }
                 RunThread = null;
             }
+            try
+            {
+                proc?.Kill();
+            }
+            catch
+            {
+            }
         }
 
 
@@ -99,7 +107,6 @@ namespace SolvoMex.AndroidCore
         /// </summary>
         private void LoopWork()
         {
-            Process proc = null;
             while (runing)
             {
                 if (proc == null)

@@ -273,7 +273,7 @@ namespace SolvoMex.AndroidCore.Modules
                     // the file's finer write time; for example 0.6 s apart still gives 304.
                     if (TimeDiff > -2 && TimeDiff < 2)
                     {
-                        p.writeClientReturn(System.Net.HttpStatusCode.NotModified, null, null);
+                        p.writeClientReturn(System.Net.HttpStatusCode.NotModified, (Dictionary<string, string>)null, null);
                         return true;
                     }
                 }
