@@ -25,6 +25,39 @@ namespace SolvoMex.Tests
             Activity = HostPlatform.LaunchActivity(HostPlatform.FindLauncherActivity());
         }
 
+        public const string PaidToken = "paid-test-token";
+
+        /// <summary>
+        /// Starts the VPN service as the page's switch does, and waits for the local proxy.
+        /// </summary>
+        public void StartSystemProxy()
+        {
+            if (StaticData.LocalProxyServer == null)
+            {
+                Call("Core.ActivateSystemProxy()");
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => StaticData.LocalProxyServer != null, 10000));
+            }
+        }
+
+        /// <summary>
+        /// The subscription is billing: only a test's own call makes the account paid.
+        /// </summary>
+        public void SetPaid(bool paid)
+        {
+            StaticData.ApiServerToken = paid ? PaidToken : "";
+            StaticData.UserExpires = paid ? DateTime.UtcNow.AddDays(1) : new DateTime();
+            StaticData.HttpHackFlagHostMap.Clear();
+        }
+
+        /// <summary>
+        /// A normal proxy line whose hosts are the proxy-line stand-in at that port.
+        /// </summary>
+        public void AddProxyLine(int port)
+        {
+            HttpHackConfig.AddWebProxyServer(ProxyServerType.NormalHttpProxy,
+                new ProxyLineInfo("127.0.0.1", (ushort)port, 0, new[] { "" }, "127.0.0.1", new[] { "" }, new[] { (ushort)port }, 0) { Key = "test", Name = "Test line" });
+        }
+
         public string Call(string line)
         {
             return AndroidHost.Bridge.Call(line);

@@ -136,6 +136,13 @@ namespace SolvoMex.AndroidCore
                 }
             }
             this.outputStream = new StreamWriter(new BufferedStream(this.client.GetStream()));
+            // Only plain HTTP to a routed host waits for the request; any other tunnel connects at
+            // once, so protocols whose server speaks first work too.
+            if (this.server.ProxyType == ProxyServerWorkType.Socks5 && !this.IsSocksHttpTarget)
+            {
+                this.PipeConnectionFirstReceiveCallback(null);
+                return;
+            }
             byte[] Buffer = new byte[10];
             try
             {
@@ -147,14 +154,24 @@ namespace SolvoMex.AndroidCore
             }
         }
 
+        private bool IsSocksHttpTarget
+        {
+            get
+            {
+                return this.Socks5Info.ConnectPort == 80 && !VpnRouteManager.HostIsNotHttp(this.remote_host)
+                    && VpnRouteManager.HostIsNeedRoute(this.remote_host);
+            }
+        }
+
         private void PipeConnectionFirstReceiveCallback(IAsyncResult ar)
         {
             try
             {
-                int ReveiledCount = this.client.Client.EndReceive(ar);
-                if (ReveiledCount > 0)
+                // Without ar, the tunnel opens before the client has sent anything.
+                int ReveiledCount = ar == null ? 0 : this.client.Client.EndReceive(ar);
+                if (ReveiledCount > 0 || ar == null)
                 {
-                    byte[] Buffer = ar.AsyncState as byte[];
+                    byte[] Buffer = ar == null ? new byte[0] : ar.AsyncState as byte[];
                     if (ReveiledCount != Buffer.Length)
                     {
                         byte[] RealBuffer = new byte[ReveiledCount];
@@ -171,8 +188,7 @@ namespace SolvoMex.AndroidCore
                             this.readHeaders();
                             IsParsedHttp = true;
                         }
-                        else if (this.Socks5Info.ConnectPort == 80 && !VpnRouteManager.HostIsNotHttp(this.remote_host) 
-                            && VpnRouteManager.HostIsNeedRoute(this.remote_host))
+                        else if (this.IsSocksHttpTarget)
                         {
                             if (this.parseRequestBySocks(Buffer))
                             {

@@ -405,12 +405,8 @@ namespace SolvoMex.AndroidCore
 
                 if (url.AbsolutePath == "/SolvoMexLogoImage")
                 {
-                    using (var ms = new MemoryStream())
-                    {
-                        string resource_name = System.IO.Path.Combine("SolvoMex", "Resources", "app.ico").Replace('\\', '.').Replace('/', '.');
-                        p.writeClientReturn(HttpStatusCode.OK, new Dictionary<string, string>() { { "Content-Type", "image/png" } }, ms.ToArray());
-                        return;
-                    }
+                    p.writeClientReturn(HttpStatusCode.OK, new Dictionary<string, string>() { { "Content-Type", "image/png" } }, ResourceHelper.GetResourceBytes("app.ico"));
+                    return;
                 }
                 else if (url.AbsolutePath == "/WebAppManifest")
                 {
@@ -781,12 +777,13 @@ namespace SolvoMex.AndroidCore
                     else
                     {
                         // A passed-through gzip body is re-chunked, so the origin's Content-Length
-                        // is dropped to avoid sending two conflicting framings.
-                        if (remote_header.Get("Content-Encoding") == "gzip")
+                        // and Transfer-Encoding are dropped to avoid sending two framings.
+                        if (remote_header.Get("Content-Encoding") == "gzip" || remote_header.Get("Content-Encoding") == "x-gzip")
                         {
                             IgnoreKeys.UnionWith(new HashSet<string>()
                             {
-                                "content-length"
+                                "content-length",
+                                "transfer-encoding"
                             });
                         }
                     }
@@ -865,9 +862,10 @@ namespace SolvoMex.AndroidCore
                     p.flashClientStream();
 
                     Stream responseStream = null;
-                    // Only 200 and 206 read the normal stream. Other statuses read the error
+                    // Only 200 and 206 read the normal stream. Error statuses read the error
                     // stream, and so does a 200/206 whose input stream throws, so the status line
-                    // already written is followed by whatever body the server produced.
+                    // already written is followed by whatever body the server produced; other
+                    // statuses have no error stream and read the normal one.
                     if ((int)conn.ResponseCode == 200 || (int)conn.ResponseCode == 206)
                     {
                         try
@@ -881,7 +879,7 @@ namespace SolvoMex.AndroidCore
                     }
                     else
                     {
-                        responseStream = conn.ErrorStream;
+                        responseStream = (int)conn.ResponseCode >= 400 ? conn.ErrorStream : conn.InputStream;
                     }
 
                     long content_length = conn.ContentLength;
@@ -933,11 +931,19 @@ namespace SolvoMex.AndroidCore
                         byte[] buffer = new byte[20480];
                         int nRead = 0;
                         nRead = responseStream.Read(buffer, 0, buffer.Length);
+                        while (IsPing && nRead > 0 && nRead < 4)
+                        {
+                            int more = responseStream.Read(buffer, nRead, buffer.Length - nRead);
+                            if (more <= 0)
+                            {
+                                break;
+                            }
+                            nRead += more;
+                        }
 
-                        // For relayed responses (IsPing), the first four bytes of the first read
-                        // are XORed with a fixed key before anything is forwarded. This runs only
-                        // on the first buffer and only when more than three bytes arrived, so a
-                        // short first read is passed through unchanged.
+                        // For relayed responses (IsPing), the first four bytes of the body are
+                        // XORed with a fixed key before anything is forwarded; the first buffer is
+                        // filled to four bytes first. A body shorter than that is passed through.
                         if (nRead > 3 && IsPing)
                         {
                             buffer[0] = (byte)(buffer[0] ^ 0x53);
@@ -1078,7 +1084,7 @@ namespace SolvoMex.AndroidCore
         {
             // A path-style S3 URL is rewritten to virtual-hosted style. For example, "/bucket/a/b"
             // on the regional host becomes "bucket.s3.amazonaws.com/a/b". A path with a single
-            // segment is left unchanged. The query string is dropped.
+            // segment is left unchanged. The query string is kept.
             if (StaticData.CheckNoExpires && Url.Host == "s3-ap-northeast-1.amazonaws.com")
             {
                 var Paths = Url.AbsolutePath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -1088,7 +1094,7 @@ namespace SolvoMex.AndroidCore
                     var tmpHost = NewPaths[0] + ".s3.amazonaws.com";
                     NewPaths.RemoveAt(0);
                     var tmpPath = "/" + string.Join("/", NewPaths.ToArray());
-                    Url = new Uri(Url.Scheme + "://" + tmpHost + tmpPath);
+                    Url = new Uri(Url.Scheme + "://" + tmpHost + tmpPath + Url.Query);
                     p.httpHeaders.Set("Host", tmpHost);
                 }
             }

@@ -1,0 +1,1 @@
+window.SolvoMex=window.SolvoMex||{};window.SolvoMex.Accelerated=true;

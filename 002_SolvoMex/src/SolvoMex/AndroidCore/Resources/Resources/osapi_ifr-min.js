@@ -1,0 +1,1 @@
+window.osapi=window.osapi||{};

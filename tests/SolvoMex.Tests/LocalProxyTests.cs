@@ -1,0 +1,348 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SolvoMex.AndroidCore;
+using StandIns;
+using Xunit;
+
+namespace SolvoMex.Tests
+{
+    /// <summary>
+    /// The local proxy as the VPN service runs it, driven by a SOCKS5 client on loopback.
+    /// </summary>
+    [Collection("app")]
+    public class LocalProxyTests : IDisposable
+    {
+        readonly AppHostFixture app;
+        readonly TcpListener echo = new TcpListener(IPAddress.Loopback, 0);
+
+        public LocalProxyTests(AppHostFixture app)
+        {
+            this.app = app;
+            app.StartSystemProxy();
+            echo.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = echo.AcceptTcpClient();
+                        new Thread(() =>
+                        {
+                            using (client)
+                            {
+                                var stream = client.GetStream();
+                                var hello = Encoding.ASCII.GetBytes("hello ");
+                                stream.Write(hello, 0, hello.Length);
+                                var buffer = new byte[1024];
+                                int n;
+                                while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
+                                {
+                                    stream.Write(buffer, 0, n);
+                                }
+                            }
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        int EchoPort
+        {
+            get { return ((IPEndPoint)echo.LocalEndpoint).Port; }
+        }
+
+        public void Dispose()
+        {
+            echo.Stop();
+            app.SetPaid(false);
+        }
+
+        /// <summary>
+        /// A SOCKS5 CONNECT to a name (ATYP 3) or an IPv4 address (ATYP 1).
+        /// </summary>
+        NetworkStream Socks(string host, int port)
+        {
+            var client = new TcpClient("127.0.0.1", StaticData.LocalSocksPort);
+            client.ReceiveTimeout = 5000;
+            var stream = client.GetStream();
+            stream.Write(new byte[] { 5, 1, 0 }, 0, 3);
+            Assert.Equal(new byte[] { 5, 0 }, Read(stream, 2));
+            IPAddress address;
+            var request = new MemoryStream();
+            request.Write(new byte[] { 5, 1, 0 }, 0, 3);
+            if (IPAddress.TryParse(host, out address))
+            {
+                request.WriteByte(1);
+                request.Write(address.GetAddressBytes(), 0, 4);
+            }
+            else
+            {
+                request.WriteByte(3);
+                request.WriteByte((byte)host.Length);
+                request.Write(Encoding.ASCII.GetBytes(host), 0, host.Length);
+            }
+            request.WriteByte((byte)(port >> 8));
+            request.WriteByte((byte)port);
+            stream.Write(request.ToArray(), 0, (int)request.Length);
+            Assert.Equal(new byte[] { 5, 0, 0 }, Read(stream, 3));
+            Read(stream, (int)request.Length - 3);
+            return stream;
+        }
+
+        static byte[] Read(Stream stream, int count)
+        {
+            var data = new byte[count];
+            for (int read = 0, n; read < count; read += n)
+            {
+                if ((n = stream.Read(data, read, count - read)) <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
+            return data;
+        }
+
+        static void AssertEchoes(NetworkStream stream)
+        {
+            Assert.Equal("hello ", Encoding.ASCII.GetString(Read(stream, 6)));
+            var ping = Encoding.ASCII.GetBytes("ping");
+            stream.Write(ping, 0, ping.Length);
+            Assert.Equal("ping", Encoding.ASCII.GetString(Read(stream, 4)));
+        }
+
+        [Fact]
+        public void TunnelReachesTheTargetByNameAndByAddress()
+        {
+            using (var stream = Socks("localhost", EchoPort))
+            {
+                AssertEchoes(stream);
+            }
+            using (var stream = Socks("127.0.0.1", EchoPort))
+            {
+                AssertEchoes(stream);
+            }
+        }
+
+        [Fact]
+        public void PaidTunnelGoesThroughTheProxyLineAndUnpaidDirect()
+        {
+            using (var line = new ProxyLineServer())
+            {
+                line.Tokens.Add(AppHostFixture.PaidToken);
+                app.AddProxyLine(line.Port);
+                HostConstants.Hosts_NeedJP.Add("localhost");
+                try
+                {
+                    using (var stream = Socks("localhost", EchoPort))
+                    {
+                        AssertEchoes(stream);
+                    }
+                    Assert.Empty(line.Carried);
+
+                    app.SetPaid(true);
+                    using (var stream = Socks("localhost", EchoPort))
+                    {
+                        AssertEchoes(stream);
+                    }
+                    Assert.Equal(new[] { "CONNECT localhost:" + EchoPort }, line.Carried);
+
+                    // An address alone is named from the DNS answers the app has seen.
+                    DnsCacheMap.Ip2HostMap[BitConverter.ToUInt32(IPAddress.Loopback.GetAddressBytes(), 0)] = "localhost";
+                    using (var stream = Socks("127.0.0.1", EchoPort))
+                    {
+                        AssertEchoes(stream);
+                    }
+                    Assert.Equal("CONNECT localhost:" + EchoPort, line.Carried.Last());
+                }
+                finally
+                {
+                    HostConstants.Hosts_NeedJP.Remove("localhost");
+                    DnsCacheMap.Ip2HostMap.Clear();
+                    HttpHackConfig.ClearWebProxyServerList(ProxyServerType.NormalHttpProxy);
+                }
+            }
+        }
+
+        static string HttpGet(NetworkStream stream, string path, string host)
+        {
+            var request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + host + "\r\n\r\n");
+            stream.Write(request, 0, request.Length);
+            return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+        }
+
+        [Fact]
+        public void PortEightyRequestToARoutedHostIsForwardedAndTheLocalEndpointsAnswer()
+        {
+            using (var origin = new HttpOrigin())
+            {
+                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
+                HostConstants.OtherPacHosts.Add("game.example");
+                VpnRouteManager.Init();
+                try
+                {
+                    var reply = HttpGet(Socks("game.example", 80), "/page?x=1", "game.example");
+                    Assert.StartsWith("HTTP/1.1 200 OK", reply);
+                    Assert.EndsWith("origin saw GET /page?x=1 for game.example", reply);
+
+                    reply = HttpGet(Socks("game.example", 80), "/solvomex-pre-jquery.min.js", "game.example");
+                    Assert.Contains("Content-Type: text/javascript; charset=UTF-8", reply);
+                    Assert.Contains("window.SolvoMex", reply);
+
+                    reply = HttpGet(Socks("game.example", 80), "/SolvoMexLogoImage", "game.example");
+                    Assert.Contains("Content-Type: image/png", reply);
+                    Assert.Contains("PNG", reply);
+
+                    reply = HttpGet(Socks("game.example", 80), "/crossdomain.xml", "game.example");
+                    Assert.Contains("<allow-access-from domain=\"*\"", reply);
+                }
+                finally
+                {
+                    HostConstants.OtherPacHosts.Remove("game.example");
+                    VpnRouteManager.Init();
+                }
+            }
+        }
+
+        [Fact]
+        public void GzipReplyIsPassedOnChunkedWithOneFraming()
+        {
+            using (var origin = new HttpOrigin())
+            {
+                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
+                HostConstants.OtherPacHosts.Add("game.example");
+                VpnRouteManager.Init();
+                try
+                {
+                    var reply = HttpGet(Socks("game.example", 80), "/gzip", "game.example");
+                    var head = reply.Substring(0, reply.IndexOf("\r\n\r\n"));
+                    Assert.Single(head.Split('\n'), l => l.StartsWith("Transfer-Encoding: chunked"));
+                    Assert.Single(head.Split('\n'), l => l.StartsWith("Content-Encoding: gzip"));
+                    Assert.DoesNotContain("Content-Length", head);
+                }
+                finally
+                {
+                    HostConstants.OtherPacHosts.Remove("game.example");
+                    VpnRouteManager.Init();
+                }
+            }
+        }
+
+        [Fact]
+        public void PaidRequestsGoThroughTheLineOrItsRelayAndComeBackRebuilt()
+        {
+            using (var origin = new HttpOrigin())
+            using (var line = new ProxyLineServer())
+            {
+                line.Tokens.Add(AppHostFixture.PaidToken);
+                line.HostMap["game.example"] = origin.Port;
+                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
+                app.AddProxyLine(line.Port);
+                HostConstants.OtherPacHosts.Add("game.example");
+                HostConstants.Hosts_NeedJP.Add("game.example");
+                VpnRouteManager.Init();
+                app.SetPaid(true);
+                try
+                {
+                    // The host rule asks for the line's HTTP proxy form; the page gets the footer
+                    // script.
+                    var reply = HttpGet(Socks("game.example", 80), "/page.html", "game.example");
+                    Assert.Equal("PROXY http://game.example:80/page.html", line.Carried.Last());
+                    Assert.Contains("<body>page</body><script type=\"text/javascript\">", reply);
+                    Assert.Contains("window.SolvoMex.Accelerated=true;", reply);
+                    Assert.EndsWith("</script></html>", reply);
+
+                    // A module's marker asks for the relay: its cookies come back one by one and
+                    // the body as the origin sent it.
+                    HostConstants.Hosts_NeedJP.Remove("game.example");
+                    StaticData.HttpHackFlagHostMap.Clear();
+                    var stream = Socks("game.example", 80);
+                    var request = Encoding.ASCII.GetBytes("GET /page.html HTTP/1.1\r\nHost: game.example\r\nSolvoMex-Need-Socket-Proxy: 1\r\n\r\n");
+                    stream.Write(request, 0, request.Length);
+                    reply = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+                    Assert.Equal("WEB http://game.example/page.html", line.Carried.Last());
+                    Assert.Contains("Set-Cookie: a=1; path=/\r\nSet-Cookie: b=2; path=/\r\n", reply);
+                    Assert.Contains("<html><body>page</body>", reply);
+                }
+                finally
+                {
+                    HostConstants.OtherPacHosts.Remove("game.example");
+                    HostConstants.Hosts_NeedJP.Remove("game.example");
+                    VpnRouteManager.Init();
+                    HttpHackConfig.ClearWebProxyServerList(ProxyServerType.NormalHttpProxy);
+                }
+            }
+        }
+
+        [Fact]
+        public void UdpRelayCarriesADatagramAndItsAnswer()
+        {
+            using (var target = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var port = ((IPEndPoint)target.Client.LocalEndPoint).Port;
+                var header = new byte[] { 1, 127, 0, 0, 1, (byte)(port >> 8), (byte)port };
+                var datagram = header.Concat(Encoding.ASCII.GetBytes("ping")).ToArray();
+                client.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, StaticData.LocalSocksPort));
+
+                target.Client.ReceiveTimeout = 5000;
+                IPEndPoint from = null;
+                Assert.Equal("ping", Encoding.ASCII.GetString(target.Receive(ref from)));
+                target.Send(Encoding.ASCII.GetBytes("pong"), 4, from);
+
+                client.Client.ReceiveTimeout = 5000;
+                var answer = client.Receive(ref from);
+                Assert.Equal(header.Concat(Encoding.ASCII.GetBytes("pong")).ToArray(), answer);
+            }
+        }
+    }
+
+    /// <summary>
+    /// An HTTP origin on loopback that says what it was asked.
+    /// </summary>
+    sealed class HttpOrigin : LoopbackServer
+    {
+        public HttpOrigin() : base(0)
+        {
+        }
+
+        static System.Collections.Generic.KeyValuePair<string, string> H(string name, string value)
+        {
+            return new System.Collections.Generic.KeyValuePair<string, string>(name, value);
+        }
+
+        protected override void Handle(NetworkStream stream)
+        {
+            var request = ReadLine(stream).Split(' ');
+            var headers = ReadHeaders(stream);
+            ReadBody(stream, headers);
+            switch (request[1])
+            {
+                case "/page.html":
+                    WriteResponse(stream, 200, "OK", new[] { H("Content-Type", "text/html"), H("Set-Cookie", "a=1; path=/"), H("Set-Cookie", "b=2; path=/") },
+                        Encoding.UTF8.GetBytes("<html><body>page</body></html>"));
+                    break;
+                case "/gzip":
+                    var zipped = new MemoryStream();
+                    using (var gzip = new System.IO.Compression.GZipStream(zipped, System.IO.Compression.CompressionMode.Compress))
+                    {
+                        gzip.Write(Encoding.UTF8.GetBytes("zipped text"), 0, 11);
+                    }
+                    WriteResponse(stream, 200, "OK", new[] { H("Content-Type", "text/plain"), H("Content-Encoding", "gzip") }, zipped.ToArray());
+                    break;
+                default:
+                    WriteResponse(stream, 200, "OK", new[] { H("Content-Type", "text/plain") },
+                        Encoding.UTF8.GetBytes("origin saw " + request[0] + " " + request[1] + " for " + Header(headers, "Host")));
+                    break;
+            }
+        }
+    }
+}
