@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Android.App;
 using Android.Content;
@@ -46,16 +45,8 @@ namespace SolvoMex.Tests
 
             HostPlatform.SendBroadcast(intent);
 
-            Assert.True(SpinWait.Until(() => TalkingDataSdk.Recorded.Calls.Contains("referral utm_source=test")));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => TalkingDataSdk.Recorded.Calls.Contains("referral utm_source=test"), 5000));
             HostPlatform.ApplicationContext.UnregisterReceiver(receiver);
-        }
-    }
-
-    static class SpinWait
-    {
-        public static bool Until(Func<bool> condition, int timeoutMs = 5000)
-        {
-            return System.Threading.SpinWait.SpinUntil(condition, timeoutMs);
         }
     }
 }

@@ -20,12 +20,14 @@ namespace SolvoMex.Tests
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = typeof(MainActivity).Assembly;
             HostPlatform.DataDirectory = DataDirectory;
+            HostPlatform.WifiDnsServer = WifiDns;
             Directory.CreateDirectory(Path.Combine(DataDirectory, "files"));
             Predefine.ServerLoginTokenFilePath = Path.Combine(DataDirectory, "files", "session");
             Activity = HostPlatform.LaunchActivity(HostPlatform.FindLauncherActivity());
         }
 
         public const string PaidToken = "paid-test-token";
+        public const string WifiDns = "127.0.0.2";
 
         /// <summary>
         /// Starts the VPN service as the page's switch does, and waits for the local proxy.
