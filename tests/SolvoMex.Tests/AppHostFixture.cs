@@ -36,7 +36,7 @@ namespace SolvoMex.Tests
         {
             if (StaticData.LocalProxyServer == null)
             {
-                Call("Core.ActivateSystemProxy()");
+                Assert.Equal("undefined", Call("Core.ActivateSystemProxy()"));
                 Assert.True(System.Threading.SpinWait.SpinUntil(() => StaticData.LocalProxyServer != null, 10000));
             }
         }
