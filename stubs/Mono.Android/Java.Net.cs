@@ -1,6 +1,7 @@
 // Stands in for the Android platform (Java.Net of Mono.Android): HTTP through HttpURLConnection,
 // done by the BCL's HttpWebRequest as Android does it: no automatic redirects, no automatic
-// decompression, repeated headers kept. Host names in HostPlatform.HostMap lead to 127.0.0.1.
+// decompression, repeated headers kept. Host names in HostPlatform.HostMap lead to a plain HTTP
+// server on 127.0.0.1, whatever the scheme.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -139,7 +140,8 @@ namespace Java.Net
             int localPort;
             if (proxy == null && HostPlatform.HostMap.TryGetValue(url.Host, out localPort))
             {
-                target = new UriBuilder(url) { Host = "127.0.0.1", Port = localPort }.Uri;
+                // The stand-in servers speak plain HTTP: they have no certificate the app would trust.
+                target = new UriBuilder(url) { Scheme = "http", Host = "127.0.0.1", Port = localPort }.Uri;
             }
             var request = (HttpWebRequest)WebRequest.Create(target);
             if (target != url)

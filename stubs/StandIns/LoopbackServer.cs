@@ -56,11 +56,12 @@ namespace StandIns
                         {
                             Handle(client.GetStream());
                         }
-                        catch (IOException)
+                        catch (Exception ex)
                         {
-                        }
-                        catch (SocketException)
-                        {
+                            if (!(ex is IOException || ex is SocketException))
+                            {
+                                Console.Error.WriteLine(GetType().Name + ": " + ex);
+                            }
                         }
                     }
                 }) { IsBackground = true }.Start();
@@ -83,12 +84,20 @@ namespace StandIns
             listener.Stop();
         }
 
+        /// <summary>
+        /// A line of the request; null at its end, or for a TLS handshake, which these plain
+        /// servers refuse by closing.
+        /// </summary>
         public static string ReadLine(Stream stream)
         {
             var line = new StringBuilder();
             int c;
             while ((c = stream.ReadByte()) >= 0 && c != '\n')
             {
+                if (line.Length == 0 && c == 0x16)
+                {
+                    return null;
+                }
                 if (c != '\r')
                 {
                     line.Append((char)c);

@@ -60,7 +60,12 @@ namespace StandIns
 
         protected override void Handle(NetworkStream stream)
         {
-            var request = ReadLine(stream).Split(' ');
+            var line = ReadLine(stream);
+            if (line == null)
+            {
+                return;
+            }
+            var request = line.Split(' ');
             var headers = ReadHeaders(stream);
             if (request[0] == "CONNECT")
             {

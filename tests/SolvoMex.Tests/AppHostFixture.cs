@@ -15,8 +15,28 @@ namespace SolvoMex.Tests
         public readonly string DataDirectory = Path.Combine(Path.GetTempPath(), "solvomex-tests-" + Guid.NewGuid().ToString("N"));
         public readonly Activity Activity;
 
+        /// <summary>
+        /// The app maker's server, as the app reaches it by name.
+        /// </summary>
+        public readonly StandIns.ApiServer Server = new StandIns.ApiServer(StandInData);
+
+        /// <summary>
+        /// What the host printed: the web view's loads and calls, notifications, toasts.
+        /// </summary>
+        readonly StringWriter printed = new StringWriter();
+
+        public static string StandInData
+        {
+            get { return Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandIns.ApiServer).Assembly.CodeBase).LocalPath), "data"); }
+        }
+
+        public const string ServerHost = "line1.relay-service.example";
+
         public AppHostFixture()
         {
+            HostPlatform.Output = TextWriter.Synchronized(printed);
+            HostPlatform.HostMap[ServerHost] = Server.Port;
+            HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "com.example.game", Label = "Example Game" });
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = typeof(MainActivity).Assembly;
             HostPlatform.DataDirectory = DataDirectory;
@@ -52,12 +72,64 @@ namespace SolvoMex.Tests
         }
 
         /// <summary>
-        /// A normal proxy line whose hosts are the proxy-line stand-in at that port.
+        /// Makes a normal proxy line whose hosts are the proxy-line stand-in at that port the chosen
+        /// line, until disposed; then the lines and the choice are as before.
         /// </summary>
-        public void AddProxyLine(int port)
+        public IDisposable UseProxyLine(int port)
         {
+            var lines = HttpHackConfig.GetAllNormalProxyLine();
+            var chosen = Config.SystemConfig.NetworkLine;
             HttpHackConfig.AddWebProxyServer(ProxyServerType.NormalHttpProxy,
                 new ProxyLineInfo("127.0.0.1", (ushort)port, 0, new[] { "" }, "127.0.0.1", new[] { "" }, new[] { (ushort)port }, 0) { Key = "test", Name = "Test line" });
+            Config.SystemConfig.NetworkLine = "test";
+            return new Restore(() =>
+            {
+                HttpHackConfig.ClearWebProxyServerList(ProxyServerType.NormalHttpProxy);
+                foreach (var line in lines)
+                {
+                    HttpHackConfig.AddWebProxyServer(ProxyServerType.NormalHttpProxy, line);
+                }
+                Config.SystemConfig.NetworkLine = chosen;
+            });
+        }
+
+        sealed class Restore : IDisposable
+        {
+            readonly Action undo;
+
+            public Restore(Action undo)
+            {
+                this.undo = undo;
+            }
+
+            public void Dispose()
+            {
+                undo();
+            }
+        }
+
+        public string Printed
+        {
+            get { return printed.ToString(); }
+        }
+
+        /// <summary>
+        /// Waits until the host has printed the line.
+        /// </summary>
+        public void WaitPrinted(string line)
+        {
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => Printed.Contains(line), 20000), "not printed: " + line + "\n" + Printed);
+        }
+
+        /// <summary>
+        /// Waits for the initialisation that the app runs at start or on ReInitialize.
+        /// </summary>
+        public void WaitInitialized(DateTime after)
+        {
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => StaticData.LastInitializeTime > after, 30000), "not initialised\n" + Printed);
+            // The routes are made after the time is set; the initialisation's thread ends with them.
+            var thread = (System.Threading.Thread)typeof(ServiceInitManager).GetField("InitializeThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.True(thread.Join(30000));
         }
 
         public string Call(string line)
@@ -69,6 +141,7 @@ namespace SolvoMex.Tests
         {
             HostPlatform.DestroyActivity(Activity);
             HostPlatform.StopAllServices();
+            Server.Dispose();
         }
     }
 

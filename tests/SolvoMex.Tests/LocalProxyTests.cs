@@ -136,9 +136,9 @@ namespace SolvoMex.Tests
         public void PaidTunnelGoesThroughTheProxyLineAndUnpaidDirect()
         {
             using (var line = new ProxyLineServer())
+            using (app.UseProxyLine(line.Port))
             {
                 line.Tokens.Add(AppHostFixture.PaidToken);
-                app.AddProxyLine(line.Port);
                 HostConstants.Hosts_NeedJP.Add("localhost");
                 try
                 {
@@ -167,7 +167,6 @@ namespace SolvoMex.Tests
                 {
                     HostConstants.Hosts_NeedJP.Remove("localhost");
                     DnsCacheMap.Ip2HostMap.Clear();
-                    HttpHackConfig.ClearWebProxyServerList(ProxyServerType.NormalHttpProxy);
                 }
             }
         }
@@ -203,6 +202,11 @@ namespace SolvoMex.Tests
 
                     reply = HttpGet(Socks("game.example", 80), "/crossdomain.xml", "game.example");
                     Assert.Contains("<allow-access-from domain=\"*\"", reply);
+
+                    app.WaitInitialized(DateTime.MinValue);
+                    reply = HttpGet(Socks("game.example", 80), "/WebAppManifest?" + Uri.EscapeDataString("{\"module\":\"Global\"}"), "game.example");
+                    Assert.Contains("Access-Control-Allow-Origin: *", reply);
+                    Assert.EndsWith("\r\n\r\n{}", reply);
                 }
                 finally
                 {
@@ -241,43 +245,52 @@ namespace SolvoMex.Tests
         {
             using (var origin = new HttpOrigin())
             using (var line = new ProxyLineServer())
+            using (app.UseProxyLine(line.Port))
             {
                 line.Tokens.Add(AppHostFixture.PaidToken);
-                line.HostMap["game.example"] = origin.Port;
-                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
-                app.AddProxyLine(line.Port);
-                HostConstants.OtherPacHosts.Add("game.example");
-                HostConstants.Hosts_NeedJP.Add("game.example");
+                line.HostMap["paid.example"] = origin.Port;
+                Android.App.HostPlatform.HostMap["paid.example"] = origin.Port;
+                HostConstants.OtherPacHosts.Add("paid.example");
+                HostConstants.Hosts_NeedJP.Add("paid.example");
                 VpnRouteManager.Init();
                 app.SetPaid(true);
                 try
                 {
                     // The host rule asks for the line's HTTP proxy form; the page gets the footer
                     // script.
-                    var reply = HttpGet(Socks("game.example", 80), "/page.html", "game.example");
-                    Assert.Equal("PROXY http://game.example:80/page.html", line.Carried.Last());
+                    var reply = HttpGet(Socks("paid.example", 80), "/page.html", "paid.example");
+                    Assert.Equal("PROXY http://paid.example:80/page.html", line.Carried.Last());
                     Assert.Contains("<body>page</body><script type=\"text/javascript\">", reply);
                     Assert.Contains("window.SolvoMex.Accelerated=true;", reply);
                     Assert.EndsWith("</script></html>", reply);
 
                     // A module's marker asks for the relay: its cookies come back one by one and
                     // the body as the origin sent it.
-                    HostConstants.Hosts_NeedJP.Remove("game.example");
+                    HostConstants.Hosts_NeedJP.Remove("paid.example");
                     StaticData.HttpHackFlagHostMap.Clear();
-                    var stream = Socks("game.example", 80);
-                    var request = Encoding.ASCII.GetBytes("GET /page.html HTTP/1.1\r\nHost: game.example\r\nSolvoMex-Need-Socket-Proxy: 1\r\n\r\n");
+                    var stream = Socks("paid.example", 80);
+                    var request = Encoding.ASCII.GetBytes("GET /page.html HTTP/1.1\r\nHost: paid.example\r\nSolvoMex-Need-Socket-Proxy: 1\r\n\r\n");
                     stream.Write(request, 0, request.Length);
                     reply = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-                    Assert.Equal("WEB http://game.example/page.html", line.Carried.Last());
+                    Assert.Equal("WEB http://paid.example/page.html", line.Carried.Last());
                     Assert.Contains("Set-Cookie: a=1; path=/\r\nSet-Cookie: b=2; path=/\r\n", reply);
                     Assert.Contains("<html><body>page</body>", reply);
+
+                    // The Global module's rule for an installed app, offered the request, asks
+                    // for the line.
+                    app.WaitInitialized(DateTime.MinValue);
+                    Android.App.HostPlatform.HostMap["api.game.example"] = origin.Port;
+                    line.HostMap["api.game.example"] = origin.Port;
+                    reply = HttpGet(Socks("api.game.example", 80), "/status", "api.game.example");
+                    Assert.Equal("PROXY http://api.game.example:80/status", line.Carried.Last());
+                    Assert.EndsWith("origin saw GET /status for api.game.example", reply);
+                    Assert.Contains("event ModuleGlobalExampleGame MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);
                 }
                 finally
                 {
-                    HostConstants.OtherPacHosts.Remove("game.example");
-                    HostConstants.Hosts_NeedJP.Remove("game.example");
+                    HostConstants.OtherPacHosts.Remove("paid.example");
+                    HostConstants.Hosts_NeedJP.Remove("paid.example");
                     VpnRouteManager.Init();
-                    HttpHackConfig.ClearWebProxyServerList(ProxyServerType.NormalHttpProxy);
                 }
             }
         }

@@ -33,10 +33,23 @@ namespace SolvoMex.Tests
             get { return Path.Combine(NativeManager.NativeInfoSaveDirectory, "tun2socks.pid"); }
         }
 
-        static int HelperPid()
+        /// <summary>
+        /// The pid in the helper's pid file once it is there, and other than that one.
+        /// </summary>
+        static int HelperPid(int other = 0)
         {
             int pid = 0;
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(PidFile) && int.TryParse(File.ReadAllText(PidFile).Trim(), out pid), 10000));
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    return int.TryParse(File.ReadAllText(PidFile).Trim(), out pid) && pid != other;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }, 10000));
             return pid;
         }
 
@@ -71,9 +84,7 @@ namespace SolvoMex.Tests
             var pid = HelperPid();
             Assert.True(Alive(pid));
             Process.GetProcessById(pid).Kill();
-            int restarted = 0;
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(PidFile) && int.TryParse(File.ReadAllText(PidFile).Trim(), out restarted) && restarted != pid, 10000));
-            Assert.True(Alive(restarted));
+            Assert.True(Alive(HelperPid(pid)));
         }
 
         [Fact]

@@ -5,8 +5,8 @@ namespace SolvoMex.AndroidCore
     internal static class JsonDataExtensions
     {
         /// <summary>
-        /// True when each key exists in turn along the path through nested objects; false as soon
-        /// as a step is missing or is not an object.
+        /// True when each key exists in turn along the path through nested objects and the last
+        /// holds a value; false as soon as a step is missing or is not an object, or for a null.
         /// </summary>
         public static bool ContainsKeyPath(this JsonData data, params string[] path)
         {
@@ -20,7 +20,7 @@ namespace SolvoMex.AndroidCore
                 data = data[key];
             }
 
-            return true;
+            return data != null;
         }
     }
 }

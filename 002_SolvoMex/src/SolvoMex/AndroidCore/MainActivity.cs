@@ -683,7 +683,7 @@ namespace SolvoMex.AndroidCore
             {
                 MainActivity.Self.RunOnUiThread(() =>
                 {
-                    MainActivity.Self.MainWebWindow.LoadUrl("javascript:ShowLoginError(" + JsonMapper.ToJson(ex.Message ?? "") + ");");
+                    MainActivity.Self.MainWebWindow.LoadUrl("javascript:ShowLoginError(" + System.Web.HttpUtility.JavaScriptStringEncode(ex.Message ?? "", true) + ");");
                     Toast.MakeText(MainActivity.Self, ex.Message, ToastLength.Short).Show();
                 });
             }

@@ -152,16 +152,18 @@ namespace SolvoMex.AndroidCore
                 }
             }
 
+            var token = StaticData.ApiServerToken;
             var reply = Request(HttpRequestMethod.POST, "/api/init", body);
 
             StaticData.Country = reply["country"].ToString();
             StaticData.IsChinaMobile = (bool)reply["is_china_mobile"];
-            if (reply.ContainsKeyPath("user") && reply["user"] != null)
+            if (reply.ContainsKeyPath("user"))
             {
                 SetAccount(reply["user"]);
             }
-            else if (StaticData.IsLogined)
+            else if (!string.IsNullOrEmpty(token) && StaticData.ApiServerToken == token)
             {
+                // The server no longer knows the token it was sent: the login has lapsed.
                 StaticData.ApiServerToken = "";
             }
 

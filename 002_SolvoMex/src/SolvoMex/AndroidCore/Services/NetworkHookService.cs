@@ -143,9 +143,18 @@ namespace SolvoMex.AndroidCore.Services
             return new NetworkHookServiceBinder(this);
         }
 
+        /// <summary>
+        /// The activity found the service: the service side starts what the activity starts itself
+        /// when it misses the service (MainActivity.WaitVpnServiceConnect).
+        /// </summary>
         public void MainActivityConnected(MainActivity activity)
         {
             mainActivity = activity;
+            BackgroundNewVersionChecker.Start();
+            if ((DateTime.UtcNow - StaticData.LastInitializeTime).TotalHours > 2)
+            {
+                ServiceInitManager.ReInitialize(false);
+            }
         }
 
         public void MainActivityDisconnected(MainActivity activity)

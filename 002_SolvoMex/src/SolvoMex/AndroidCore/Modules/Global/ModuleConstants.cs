@@ -22,7 +22,7 @@ namespace SolvoMex.AndroidCore.Modules.Global
         /// <summary>
         /// Computed once, when the type is first used, from the base directory at that moment.
         /// </summary>
-        public static string ModuleDataPath = System.IO.Path.Combine(Predefine.DocumentBaseDirectory, "data", ModuleConstants.ModuleKey);
+        public static string ModuleDataPath = System.IO.Path.Combine(Predefine.DocumentBaseDirectory, "data", ModuleCoreBase.ModuleDataVersionString, ModuleConstants.ModuleKey);
 
         // 服务器列表文件名
         public const string SERVER_LIST_FILE_NAME = "servers.json";

@@ -158,7 +158,7 @@ namespace SolvoMex.AndroidCore.Modules.Global
                 if (NativeSocketConfigInfo.IsObject)
                 {
                     //读取method
-                    if (NativeSocketConfigInfo["method"] != null && NativeSocketConfigInfo["method"].IsString)
+                    if (NativeSocketConfigInfo.ContainsKeyPath("method") && NativeSocketConfigInfo["method"].IsString)
                     {
                         string NativeSocketMethod = NativeSocketConfigInfo["method"].ToString();
                         if (NativeSocketMethod != NativeSocketConfig.Method)
@@ -169,7 +169,7 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         }
                     }
                     //读取password
-                    if (NativeSocketConfigInfo["password"] != null && NativeSocketConfigInfo["password"].IsString)
+                    if (NativeSocketConfigInfo.ContainsKeyPath("password") && NativeSocketConfigInfo["password"].IsString)
                     {
                         string NativeSocketPassword = NativeSocketConfigInfo["password"].ToString();
                         if (NativeSocketPassword != NativeSocketConfig.Password)
@@ -180,7 +180,7 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         }
                     }
                     //读取排除的Host
-                    if (NativeSocketConfigInfo["excluded_hosts"] != null && NativeSocketConfigInfo["excluded_hosts"].IsArray)
+                    if (NativeSocketConfigInfo.ContainsKeyPath("excluded_hosts") && NativeSocketConfigInfo["excluded_hosts"].IsArray)
                     {
                         // The lock is held while the set is cleared and refilled, so readers
                         // holding the same lock never see a half-built list. Entries that are not
@@ -198,7 +198,7 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         }
                     }
                     //读取排除的Host后缀
-                    if (NativeSocketConfigInfo["excluded_host_postfixs"] != null && NativeSocketConfigInfo["excluded_host_postfixs"].IsArray)
+                    if (NativeSocketConfigInfo.ContainsKeyPath("excluded_host_postfixs") && NativeSocketConfigInfo["excluded_host_postfixs"].IsArray)
                     {
                         lock (NativeSocketConfig.ThreadLocker_ExcludedHostPostfixs)
                         {
@@ -253,32 +253,32 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         List<string> _list = new List<string>();
                         List<ushort> socket_ports = new List<ushort>();
                         ushort ssl_socket_port = 0;
-                        if (ProxyServerInfo["list"] != null && ProxyServerInfo["list"].IsArray)
+                        if (ProxyServerInfo.ContainsKeyPath("list") && ProxyServerInfo["list"].IsArray)
                         {
                             foreach (JsonData server in ProxyServerInfo["list"])
                             {
                                 _list.Add(server.ToString());
                             }
                         }
-                        if (ProxyServerInfo["host_port"] != null && ProxyServerInfo["host_port"].IsInt)
+                        if (ProxyServerInfo.ContainsKeyPath("host_port") && ProxyServerInfo["host_port"].IsInt)
                         {
                             // Convert.ToUInt16 throws for values outside 0..65535, for example
                             // 70000, and that aborts the whole Initialize call. The same applies
                             // to every port below.
                             HostPort = Convert.ToUInt16((int)ProxyServerInfo["host_port"]);
                         }
-                        if (ProxyServerInfo["host_ssl_port"] != null && ProxyServerInfo["host_ssl_port"].IsInt)
+                        if (ProxyServerInfo.ContainsKeyPath("host_ssl_port") && ProxyServerInfo["host_ssl_port"].IsInt)
                         {
                             HostSslPort = Convert.ToUInt16((int)ProxyServerInfo["host_ssl_port"]);
                         }
-                        if (ProxyServerInfo["slist"] != null && ProxyServerInfo["slist"].IsArray)
+                        if (ProxyServerInfo.ContainsKeyPath("slist") && ProxyServerInfo["slist"].IsArray)
                         {
                             foreach (JsonData server in ProxyServerInfo["slist"])
                             {
                                 slist.Add(server.ToString());
                             }
                         }
-                        if (ProxyServerInfo["socket_ports"] != null && ProxyServerInfo["socket_ports"].IsArray)
+                        if (ProxyServerInfo.ContainsKeyPath("socket_ports") && ProxyServerInfo["socket_ports"].IsArray)
                         {
                             foreach (JsonData port in ProxyServerInfo["socket_ports"])
                             {
@@ -288,26 +288,26 @@ namespace SolvoMex.AndroidCore.Modules.Global
                                 }
                             }
                         }
-                        if (ProxyServerInfo["ssl_socket_port"] != null && ProxyServerInfo["ssl_socket_port"].IsInt)
+                        if (ProxyServerInfo.ContainsKeyPath("ssl_socket_port") && ProxyServerInfo["ssl_socket_port"].IsInt)
                         {
                             ssl_socket_port = Convert.ToUInt16((int)ProxyServerInfo["ssl_socket_port"]);
                         }
-                        if (ProxyServerInfo["host_mask"] != null && ProxyServerInfo["host_mask"].IsString)
+                        if (ProxyServerInfo.ContainsKeyPath("host_mask") && ProxyServerInfo["host_mask"].IsString)
                         {
                             host_mask = ProxyServerInfo["host_mask"].ToString();
                         }
-                        if (ProxyServerInfo["shost_mask"] != null && ProxyServerInfo["shost_mask"].IsString)
+                        if (ProxyServerInfo.ContainsKeyPath("shost_mask") && ProxyServerInfo["shost_mask"].IsString)
                         {
                             shost_mask = ProxyServerInfo["shost_mask"].ToString();
                         }
                         // Missing fields fall back to an empty string, port 0, or an empty array.
                         // A line is added even when all of its fields are empty.
                         ProxyLineInfo tmpProxyLineInfo = new ProxyLineInfo(host_mask, HostPort, HostSslPort, _list.ToArray(), shost_mask, slist.ToArray(), socket_ports.ToArray(), ssl_socket_port);
-                        if (ProxyServerInfo["key"] != null && ProxyServerInfo["key"].IsString)
+                        if (ProxyServerInfo.ContainsKeyPath("key") && ProxyServerInfo["key"].IsString)
                         {
                             tmpProxyLineInfo.Key = ProxyServerInfo["key"].ToString();
                         }
-                        if (ProxyServerInfo["name"] != null && ProxyServerInfo["name"].IsString)
+                        if (ProxyServerInfo.ContainsKeyPath("name") && ProxyServerInfo["name"].IsString)
                         {
                             tmpProxyLineInfo.Name = ProxyServerInfo["name"].ToString();
                         }
@@ -323,14 +323,14 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         List<string> lc_list = new List<string>();
                         List<ushort> lc_ports = new List<ushort>();
                         ushort lc_ssl_port = 0;
-                        if (ProxyServerInfo["lc_list"] != null && ProxyServerInfo["lc_list"].IsArray)
+                        if (ProxyServerInfo.ContainsKeyPath("lc_list") && ProxyServerInfo["lc_list"].IsArray)
                         {
                             foreach (JsonData server in ProxyServerInfo["lc_list"])
                             {
                                 lc_list.Add(server.ToString());
                             }
                         }
-                        if (ProxyServerInfo["lc_ports"] != null && ProxyServerInfo["lc_ports"].IsArray)
+                        if (ProxyServerInfo.ContainsKeyPath("lc_ports") && ProxyServerInfo["lc_ports"].IsArray)
                         {
                             foreach (JsonData port in ProxyServerInfo["lc_ports"])
                             {
@@ -340,11 +340,11 @@ namespace SolvoMex.AndroidCore.Modules.Global
                                 }
                             }
                         }
-                        if (ProxyServerInfo["lc_ssl_port"] != null && ProxyServerInfo["lc_ssl_port"].IsInt)
+                        if (ProxyServerInfo.ContainsKeyPath("lc_ssl_port") && ProxyServerInfo["lc_ssl_port"].IsInt)
                         {
                             lc_ssl_port = Convert.ToUInt16((int)ProxyServerInfo["lc_ssl_port"]);
                         }
-                        if (ProxyServerInfo["lc_host_mask"] != null && ProxyServerInfo["lc_host_mask"].IsString)
+                        if (ProxyServerInfo.ContainsKeyPath("lc_host_mask") && ProxyServerInfo["lc_host_mask"].IsString)
                         {
                             lc_host_mask = ProxyServerInfo["lc_host_mask"].ToString();
                         }
@@ -354,11 +354,11 @@ namespace SolvoMex.AndroidCore.Modules.Global
                         if (!string.IsNullOrEmpty(lc_host_mask) && lc_list.Count > 0 && lc_ports.Count > 0)
                         {
                             ProxyLineInfo tmpLongConnectProxy = new ProxyLineInfo("", 0, 0, null, lc_host_mask, lc_list.ToArray(), lc_ports.ToArray(), lc_ssl_port);
-                            if (ProxyServerInfo["key"] != null && ProxyServerInfo["key"].IsString)
+                            if (ProxyServerInfo.ContainsKeyPath("key") && ProxyServerInfo["key"].IsString)
                             {
                                 tmpLongConnectProxy.Key = ProxyServerInfo["key"].ToString();
                             }
-                            if (ProxyServerInfo["name"] != null && ProxyServerInfo["name"].IsString)
+                            if (ProxyServerInfo.ContainsKeyPath("name") && ProxyServerInfo["name"].IsString)
                             {
                                 tmpLongConnectProxy.Name = ProxyServerInfo["name"].ToString();
                             }
@@ -387,26 +387,26 @@ namespace SolvoMex.AndroidCore.Modules.Global
                 List<string> _list = new List<string>();
                 ushort ssl_socket_port = 0;
 
-                if (CdnInfo["host_port"] != null && CdnInfo["host_port"].IsInt)
+                if (CdnInfo.ContainsKeyPath("host_port") && CdnInfo["host_port"].IsInt)
                 {
                     HostPort = Convert.ToUInt16((int)CdnInfo["host_port"]);
                 }
-                if (CdnInfo["host_ssl_port"] != null && CdnInfo["host_ssl_port"].IsInt)
+                if (CdnInfo.ContainsKeyPath("host_ssl_port") && CdnInfo["host_ssl_port"].IsInt)
                 {
                     HostSslPort = Convert.ToUInt16((int)CdnInfo["host_ssl_port"]);
                 }
-                if (CdnInfo["list"] != null && CdnInfo["list"].IsArray)
+                if (CdnInfo.ContainsKeyPath("list") && CdnInfo["list"].IsArray)
                 {
                     foreach (JsonData server in CdnInfo["list"])
                     {
                         _list.Add(server.ToString());
                     }
                 }
-                if (CdnInfo["ssl_socket_port"] != null && CdnInfo["ssl_socket_port"].IsInt)
+                if (CdnInfo.ContainsKeyPath("ssl_socket_port") && CdnInfo["ssl_socket_port"].IsInt)
                 {
                     ssl_socket_port = Convert.ToUInt16((int)CdnInfo["ssl_socket_port"]);
                 }
-                if (CdnInfo["host_mask"] != null && CdnInfo["host_mask"].IsString)
+                if (CdnInfo.ContainsKeyPath("host_mask") && CdnInfo["host_mask"].IsString)
                 {
                     host_mask = CdnInfo["host_mask"].ToString();
                 }
@@ -441,29 +441,29 @@ namespace SolvoMex.AndroidCore.Modules.Global
                     List<ushort> socket_ports = new List<ushort>();
                     ushort ssl_socket_port = 0;
 
-                    if (MediaInfo["host_port"] != null && MediaInfo["host_port"].IsInt)
+                    if (MediaInfo.ContainsKeyPath("host_port") && MediaInfo["host_port"].IsInt)
                     {
                         HostPort = Convert.ToUInt16((int)MediaInfo["host_port"]);
                     }
-                    if (MediaInfo["host_ssl_port"] != null && MediaInfo["host_ssl_port"].IsInt)
+                    if (MediaInfo.ContainsKeyPath("host_ssl_port") && MediaInfo["host_ssl_port"].IsInt)
                     {
                         HostSslPort = Convert.ToUInt16((int)MediaInfo["host_ssl_port"]);
                     }
-                    if (MediaInfo["list"] != null && MediaInfo["list"].IsArray)
+                    if (MediaInfo.ContainsKeyPath("list") && MediaInfo["list"].IsArray)
                     {
                         foreach (JsonData server in MediaInfo["list"])
                         {
                             _list.Add(server.ToString());
                         }
                     }
-                    if (MediaInfo["slist"] != null && MediaInfo["slist"].IsArray)
+                    if (MediaInfo.ContainsKeyPath("slist") && MediaInfo["slist"].IsArray)
                     {
                         foreach (JsonData server in MediaInfo["slist"])
                         {
                             slist.Add(server.ToString());
                         }
                     }
-                    if (MediaInfo["socket_ports"] != null && MediaInfo["socket_ports"].IsArray)
+                    if (MediaInfo.ContainsKeyPath("socket_ports") && MediaInfo["socket_ports"].IsArray)
                     {
                         foreach (JsonData port in MediaInfo["socket_ports"])
                         {
@@ -473,15 +473,15 @@ namespace SolvoMex.AndroidCore.Modules.Global
                             }
                         }
                     }
-                    if (MediaInfo["ssl_socket_port"] != null && MediaInfo["ssl_socket_port"].IsInt)
+                    if (MediaInfo.ContainsKeyPath("ssl_socket_port") && MediaInfo["ssl_socket_port"].IsInt)
                     {
                         ssl_socket_port = Convert.ToUInt16((int)MediaInfo["ssl_socket_port"]);
                     }
-                    if (MediaInfo["host_mask"] != null && MediaInfo["host_mask"].IsString)
+                    if (MediaInfo.ContainsKeyPath("host_mask") && MediaInfo["host_mask"].IsString)
                     {
                         host_mask = MediaInfo["host_mask"].ToString();
                     }
-                    if (MediaInfo["shost_mask"] != null && MediaInfo["shost_mask"].IsString)
+                    if (MediaInfo.ContainsKeyPath("shost_mask") && MediaInfo["shost_mask"].IsString)
                     {
                         shost_mask = MediaInfo["shost_mask"].ToString();
                     }

@@ -1,0 +1,222 @@
+// Stands in for the app maker's server, which can't be had here: the routes ServerApi calls,
+// answered from the data files in data/. Sign-in is a plain stand-in: it accepts the accounts of
+// accounts.json and refuses others with the server's message. The subscription is billing: every
+// account answers unpaid (its expiry in the past) unless a test's own call to MarkPaid says
+// otherwise.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using LitJson;
+
+namespace StandIns
+{
+    public class ApiServer : LoopbackServer
+    {
+        /// <summary>
+        /// Sections sent as the app's server sends them: base64 of gzipped JSON.
+        /// </summary>
+        static readonly HashSet<string> EncodedSections = new HashSet<string> { "SERVER_LIST", "HOST_RULE" };
+
+        static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        readonly string dataDirectory;
+        readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        readonly Dictionary<string, DateTime> paid = new Dictionary<string, DateTime>();
+
+        /// <summary>
+        /// The last answer to an initialisation.
+        /// </summary>
+        public JsonData LastInit;
+
+        public ApiServer(string dataDirectory, int port = 0) : base(port)
+        {
+            this.dataDirectory = dataDirectory;
+        }
+
+        JsonData Data(string name)
+        {
+            return JsonMapper.ToObject(File.ReadAllText(Path.Combine(dataDirectory, name)));
+        }
+
+        /// <summary>
+        /// Makes the account paid for a day; only tests call this.
+        /// </summary>
+        public void MarkPaid(string email)
+        {
+            lock (paid)
+            {
+                paid[email] = DateTime.UtcNow.AddDays(1);
+            }
+        }
+
+        /// <summary>
+        /// Whether the token is a paid account's, for the proxy lines to check.
+        /// </summary>
+        public bool IsPaidToken(string token)
+        {
+            lock (tokens)
+            {
+                string email;
+                return token != null && tokens.TryGetValue(token, out email) && Expires(email) > DateTime.UtcNow;
+            }
+        }
+
+        DateTime Expires(string email)
+        {
+            lock (paid)
+            {
+                DateTime until;
+                if (paid.TryGetValue(email, out until))
+                {
+                    return until;
+                }
+            }
+            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().First(a => a["email"].ToString() == email);
+            return Epoch.AddSeconds((long)account["expires"]);
+        }
+
+        JsonData User(string email)
+        {
+            var user = new JsonData();
+            user["email"] = email;
+            user["expires"] = (long)(Expires(email) - Epoch).TotalSeconds;
+            return user;
+        }
+
+        public static string Encode(JsonData data)
+        {
+            var zipped = new MemoryStream();
+            using (var gzip = new GZipStream(zipped, CompressionMode.Compress))
+            {
+                var bytes = Encoding.UTF8.GetBytes(data.ToJson());
+                gzip.Write(bytes, 0, bytes.Length);
+            }
+            return Convert.ToBase64String(zipped.ToArray());
+        }
+
+        protected override void Handle(NetworkStream stream)
+        {
+            var line = ReadLine(stream);
+            if (line == null)
+            {
+                return;
+            }
+            var request = line.Split(' ');
+            var headers = ReadHeaders(stream);
+            var body = ReadBody(stream, headers);
+            var path = request[1];
+            var query = path.Contains('?') ? path.Substring(path.IndexOf('?') + 1) : "";
+            path = path.Split('?')[0];
+
+            JsonData reply;
+            try
+            {
+                reply = Route(request[0], path, query, headers, body.Length > 0 ? JsonMapper.ToObject(Encoding.UTF8.GetString(body)) : null);
+            }
+            catch (KeyNotFoundException)
+            {
+                WriteResponse(stream, 404, "Not Found", new KeyValuePair<string, string>[0], new byte[0]);
+                return;
+            }
+            if (reply != null)
+            {
+                WriteResponse(stream, 200, "OK", new[] { new KeyValuePair<string, string>("Content-Type", "application/json") }, Encoding.UTF8.GetBytes(reply.ToJson()));
+            }
+        }
+
+        protected virtual JsonData Route(string method, string path, string query, List<KeyValuePair<string, string>> headers, JsonData body)
+        {
+            switch (path)
+            {
+                case "/api/login":
+                    return Login(body);
+                case "/api/ip":
+                    var ip = new JsonData();
+                    ip["ip"] = "127.0.0.1";
+                    return ip;
+                case "/api/init":
+                    return Init(Header(headers, "Token"), body);
+                case "/api/version":
+                    return Data("version.json");
+                default:
+                    throw new KeyNotFoundException(path);
+            }
+        }
+
+        JsonData Login(JsonData body)
+        {
+            var email = body["email"].ToString();
+            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().FirstOrDefault(a => a["email"].ToString() == email);
+            if (account == null || account["passwd"].ToString() != body["passwd"].ToString())
+            {
+                var refused = new JsonData();
+                refused["error"] = "The email or the password is wrong.";
+                return refused;
+            }
+            var token = Guid.NewGuid().ToString("N");
+            lock (tokens)
+            {
+                tokens[token] = email;
+            }
+            var reply = User(email);
+            reply["token"] = token;
+            return reply;
+        }
+
+        /// <summary>
+        /// Each module's sections from data/init/&lt;module&gt;.json; a section whose tag the app
+        /// already holds is answered not_modified.
+        /// </summary>
+        JsonData Init(string token, JsonData body)
+        {
+            var settings = Data("server.json");
+            var reply = new JsonData();
+            reply["country"] = settings["country"];
+            reply["is_china_mobile"] = settings["is_china_mobile"];
+            string email = null;
+            lock (tokens)
+            {
+                if (token != null)
+                {
+                    tokens.TryGetValue(token, out email);
+                }
+            }
+            reply["user"] = email == null ? null : User(email);
+
+            reply["modules"] = new JsonData();
+            reply["modules"].SetJsonType(JsonType.Object);
+            foreach (var module in body["modules"].Keys)
+            {
+                var file = Path.Combine(dataDirectory, "init", module + ".json");
+                if (!File.Exists(file))
+                {
+                    continue;
+                }
+                var asked = body["modules"][module];
+                var sections = new JsonData();
+                sections.SetJsonType(JsonType.Object);
+                var data = JsonMapper.ToObject(File.ReadAllText(file));
+                foreach (var section in data.Keys)
+                {
+                    var held = asked.IsObject && asked.Keys.Contains(section) && asked[section].IsObject && asked[section].Keys.Contains("tag") ? asked[section]["tag"] : null;
+                    if (held != null && data[section].Keys.Contains("tag") && held.ToJson() == data[section]["tag"].ToJson())
+                    {
+                        sections[section] = new JsonData();
+                        sections[section]["not_modified"] = true;
+                    }
+                    else
+                    {
+                        sections[section] = EncodedSections.Contains(section) ? new JsonData(Encode(data[section])) : data[section];
+                    }
+                }
+                reply["modules"][module] = sections;
+            }
+            LastInit = reply;
+            return reply;
+        }
+    }
+}
