@@ -17,13 +17,14 @@ namespace AndroidHost
     public static class Program
     {
         const string Usage = @"usage: AndroidHost.exe [--app SolvoMex.dll] [--data DIR] [--apps apps.json]
-       [--host NAME=PORT]... [--wifi-dns ADDRESS]
+       [--host NAME=PORT]... [--wifi-dns ADDRESS] [--stand-ins]
 Then type the page's calls, e.g. Core.GetVersionString() or Core.UserLogin(""a@b.c"", ""pw""),
 and quit to end.";
 
         public static int Main(string[] args)
         {
             var app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolvoMex.dll");
+            var standIns = false;
             for (int i = 0; i < args.Length; i++)
             {
                 var value = i + 1 < args.Length ? args[i + 1] : null;
@@ -33,6 +34,7 @@ and quit to end.";
                     case "--data": HostPlatform.DataDirectory = Path.GetFullPath(value); i++; break;
                     case "--apps": LoadInstalledApps(value); i++; break;
                     case "--wifi-dns": HostPlatform.WifiDnsServer = value; i++; break;
+                    case "--stand-ins": standIns = true; break;
                     case "--host":
                         var pair = value.Split('=');
                         HostPlatform.HostMap[pair[0]] = int.Parse(pair[1]);
@@ -61,6 +63,10 @@ and quit to end.";
                     return process.ExitCode;
                 }
             }
+            if (standIns)
+            {
+                StartStandIns();
+            }
             // The analytics SDK's Java side, as its jar would be in the app's package.
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = Assembly.LoadFrom(app);
@@ -84,6 +90,47 @@ and quit to end.";
             HostPlatform.StopAllServices();
             Environment.Exit(0);
             return 0;
+        }
+
+        /// <summary>
+        /// Starts the stand-ins of stubs/StandIns as data/server.json sets them up, and points the
+        /// device at them: the server's host names, the Wi-Fi network's DNS server, an installed
+        /// game and the other instance of the app on the network.
+        /// </summary>
+        static void StartStandIns()
+        {
+            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+            var settings = JsonMapper.ToObject(File.ReadAllText(Path.Combine(data, "server.json")));
+            var server = new StandIns.ApiServer(data, (int)settings["port"]);
+            foreach (JsonData host in settings["hosts"])
+            {
+                HostPlatform.HostMap[host.ToString()] = server.Port;
+            }
+            HostPlatform.Print("stand-in: server on 127.0.0.1:" + server.Port + " for " + string.Join(", ", HostPlatform.HostMap.Keys));
+
+            var peer = new StandIns.PeerStandIn();
+            HostPlatform.Print("stand-in: another SolvoMex on 127.0.0.1:" + peer.Port);
+
+            var dns = settings["dns"];
+            try
+            {
+                var upstream = new StandIns.DnsStandIn(System.Net.IPAddress.Parse(dns["address"].ToString()));
+                foreach (var name in dns["records"].Keys)
+                {
+                    upstream.Records.AddIPAddressResourceRecord(name, dns["records"][name].ToString());
+                }
+                HostPlatform.WifiDnsServer = dns["address"].ToString();
+                HostPlatform.Print("stand-in: Wi-Fi DNS server on " + HostPlatform.WifiDnsServer + ":53");
+            }
+            catch (Exception ex)
+            {
+                HostPlatform.Print("stand-in: no Wi-Fi DNS server (" + ex.Message + ")");
+            }
+
+            if (!HostPlatform.InstalledApps.Any())
+            {
+                LoadInstalledApps(Path.Combine(data, "apps.json"));
+            }
         }
 
         /// <summary>

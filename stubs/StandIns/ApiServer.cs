@@ -1,5 +1,5 @@
 // Stands in for the app maker's server, which can't be had here: the routes ServerApi calls,
-// answered from the data files in data/. Sign-in is a plain stand-in: it accepts the accounts of
+// answered from the data files in data/, on a host that is also a proxy line for paid accounts. Sign-in is a plain stand-in: it accepts the accounts of
 // accounts.json and refuses others with the server's message. The subscription is billing: every
 // account answers unpaid (its expiry in the past) unless a test's own call to MarkPaid says
 // otherwise.
@@ -14,7 +14,7 @@ using LitJson;
 
 namespace StandIns
 {
-    public class ApiServer : LoopbackServer
+    public class ApiServer : ProxyLineServer
     {
         /// <summary>
         /// Sections sent as the app's server sends them: base64 of gzipped JSON.
@@ -54,9 +54,9 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Whether the token is a paid account's, for the proxy lines to check.
+        /// The proxy line carries paid accounts only.
         /// </summary>
-        public bool IsPaidToken(string token)
+        protected override bool Accepts(string token)
         {
             lock (tokens)
             {
@@ -98,24 +98,16 @@ namespace StandIns
             return Convert.ToBase64String(zipped.ToArray());
         }
 
-        protected override void Handle(NetworkStream stream)
+        protected override void HandleRequest(NetworkStream stream, string method, string target, List<KeyValuePair<string, string>> headers)
         {
-            var line = ReadLine(stream);
-            if (line == null)
-            {
-                return;
-            }
-            var request = line.Split(' ');
-            var headers = ReadHeaders(stream);
             var body = ReadBody(stream, headers);
-            var path = request[1];
-            var query = path.Contains('?') ? path.Substring(path.IndexOf('?') + 1) : "";
-            path = path.Split('?')[0];
+            var path = target.Split('?')[0];
+            var query = target.Contains('?') ? target.Substring(target.IndexOf('?') + 1) : "";
 
             JsonData reply;
             try
             {
-                reply = Route(request[0], path, query, headers, body.Length > 0 ? JsonMapper.ToObject(Encoding.UTF8.GetString(body)) : null);
+                reply = Route(method, path, query, headers, body.Length > 0 ? JsonMapper.ToObject(Encoding.UTF8.GetString(body)) : null);
             }
             catch (KeyNotFoundException)
             {

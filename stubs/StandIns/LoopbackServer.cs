@@ -79,7 +79,7 @@ namespace StandIns
             return HostMap.TryGetValue(host, out local) ? new TcpClient("127.0.0.1", local) : new TcpClient(host, port);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             listener.Stop();
         }

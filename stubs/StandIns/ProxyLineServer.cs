@@ -28,7 +28,7 @@ namespace StandIns
         {
         }
 
-        bool Accepts(string token)
+        protected virtual bool Accepts(string token)
         {
             lock (Tokens)
             {
@@ -75,10 +75,22 @@ namespace StandIns
             {
                 Web(stream, request[0], request[1], headers);
             }
+            else if (request[1].StartsWith("/"))
+            {
+                HandleRequest(stream, request[0], request[1], headers);
+            }
             else
             {
                 Forward(stream, request[0], new Uri(request[1]), headers);
             }
+        }
+
+        /// <summary>
+        /// A request to this server itself: the proxy line serves none.
+        /// </summary>
+        protected virtual void HandleRequest(NetworkStream stream, string method, string target, List<KeyValuePair<string, string>> headers)
+        {
+            WriteResponse(stream, 404, "Not Found", new KeyValuePair<string, string>[0], new byte[0]);
         }
 
         void Tunnel(NetworkStream stream, string target, List<KeyValuePair<string, string>> headers)

@@ -394,7 +394,7 @@ namespace SolvoMex.AndroidCore
             foreach (var PropertyInfo in PropertyInfos)
             {
                 if (PropertyInfo.PropertyType == typeof(int) || PropertyInfo.PropertyType == typeof(uint) || PropertyInfo.PropertyType.IsEnum)
-                    retJson[PropertyInfo.Name] = (int)PropertyInfo.GetValue(Config.SystemConfig);
+                    retJson[PropertyInfo.Name] = Convert.ToInt64(PropertyInfo.GetValue(Config.SystemConfig));
                 else if (PropertyInfo.PropertyType == typeof(bool))
                     retJson[PropertyInfo.Name] = (bool)PropertyInfo.GetValue(Config.SystemConfig);
                 else
@@ -483,6 +483,7 @@ namespace SolvoMex.AndroidCore
             var retJson = new JsonData();
             retJson["select"] = Config.SystemConfig.NetworkLine;
             retJson["list"] = new JsonData();
+            retJson["list"].SetJsonType(JsonType.Array);
             var ProxyLineInfoList = HttpHackConfig.GetAllNormalProxyLine();
             foreach (var _line in ProxyLineInfoList)
             {

@@ -30,7 +30,7 @@ namespace SolvoMex.AndroidCore.Lib {
             Uri uri = new Uri(url);
 
             // 若访问的是本地HTTP Server，则由WebView自己处理
-            if (uri.Host == "localhost") {
+            if (uri.Host == "localhost.com") {
                 return false;
             }
 
