@@ -108,6 +108,14 @@ and quit to end.";
             }
             HostPlatform.Print("stand-in: server on 127.0.0.1:" + server.Port + " for " + string.Join(", ", HostPlatform.HostMap.Keys));
 
+            foreach (var name in settings["game_servers"].Keys)
+            {
+                var game = new StandIns.KanColleGameServer(data);
+                HostPlatform.HostMap[name] = game.Port;
+                server.HostMap[name] = game.Port;
+                HostPlatform.Print("stand-in: game server " + name + " on 127.0.0.1:" + game.Port);
+            }
+
             var peer = new StandIns.PeerStandIn();
             HostPlatform.Print("stand-in: another SolvoMex on 127.0.0.1:" + peer.Port);
 

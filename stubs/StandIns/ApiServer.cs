@@ -43,13 +43,20 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Makes the account paid for a day; only tests call this.
+        /// Makes the account paid for a day, or unpaid again; only tests call this.
         /// </summary>
-        public void MarkPaid(string email)
+        public void MarkPaid(string email, bool isPaid = true)
         {
             lock (paid)
             {
-                paid[email] = DateTime.UtcNow.AddDays(1);
+                if (isPaid)
+                {
+                    paid[email] = DateTime.UtcNow.AddDays(1);
+                }
+                else
+                {
+                    paid.Remove(email);
+                }
             }
         }
 
@@ -107,7 +114,7 @@ namespace StandIns
             JsonData reply;
             try
             {
-                reply = Route(method, path, query, headers, body.Length > 0 ? JsonMapper.ToObject(Encoding.UTF8.GetString(body)) : null);
+                reply = Route(method, path, query, headers, body);
             }
             catch (KeyNotFoundException)
             {
@@ -120,23 +127,78 @@ namespace StandIns
             }
         }
 
-        protected virtual JsonData Route(string method, string path, string query, List<KeyValuePair<string, string>> headers, JsonData body)
+        static JsonData Json(byte[] body)
+        {
+            return JsonMapper.ToObject(Encoding.UTF8.GetString(body));
+        }
+
+        static string QueryValue(string query, string name)
+        {
+            foreach (var pair in query.Split('&'))
+            {
+                if (pair.StartsWith(name + "="))
+                {
+                    return Uri.UnescapeDataString(pair.Substring(name.Length + 1).Replace('+', ' '));
+                }
+            }
+            return null;
+        }
+
+        JsonData Route(string method, string path, string query, List<KeyValuePair<string, string>> headers, byte[] body)
         {
             switch (path)
             {
                 case "/api/login":
-                    return Login(body);
+                    return Login(Json(body));
                 case "/api/ip":
                     var ip = new JsonData();
                     ip["ip"] = "127.0.0.1";
                     return ip;
                 case "/api/init":
-                    return Init(Header(headers, "Token"), body);
+                    return Init(Header(headers, "Token"), Json(body));
                 case "/api/version":
                     return Data("version.json");
+                case "/KanColle/resourceList":
+                    return Data("kancolle_resources.json");
+                case "/KanColle/addResourceFile":
+                    return new JsonData(Json(body).ToJson());
+                case "/KanColle/proxyKanColleApi":
+                    return KanColleRelay(method, QueryValue(query, "h"), QueryValue(query, "p"), headers, body);
                 default:
                     throw new KeyNotFoundException(path);
             }
+        }
+
+        /// <summary>
+        /// The KanColle relay: forwards the game's call to its server and wraps the answer with the
+        /// game token and the post id it was sent with.
+        /// </summary>
+        JsonData KanColleRelay(string method, string host, string path, List<KeyValuePair<string, string>> headers, byte[] body)
+        {
+            var envelope = new JsonData();
+            if (!Accepts(Header(headers, "Token")))
+            {
+                envelope["error"] = "The token is refused.";
+                return envelope;
+            }
+            byte[] reply;
+            using (var game = Connect(host, 80))
+            {
+                var stream = game.GetStream();
+                var head = string.Format("{0} {1} HTTP/1.1\r\nHost: {2}\r\nConnection: close\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: {3}\r\n\r\n", method, path, host, body.Length);
+                var bytes = Encoding.ASCII.GetBytes(head);
+                stream.Write(bytes, 0, bytes.Length);
+                stream.Write(body, 0, body.Length);
+                ReadLine(stream);
+                reply = ReadBody(stream, ReadHeaders(stream));
+            }
+            Record("KANCOLLE " + host + path);
+            envelope["game_token"] = (QueryValue(Encoding.ASCII.GetString(body), "api_token") ?? "").ToLower();
+            envelope["solvomex_api_post_id"] = Header(headers, "API_POST_ID") ?? "";
+            envelope["content"] = Encoding.UTF8.GetString(reply);
+            envelope["next_list"] = new JsonData();
+            envelope["next_list"].SetJsonType(JsonType.Object);
+            return envelope;
         }
 
         JsonData Login(JsonData body)

@@ -20,7 +20,8 @@ namespace StandIns
         public readonly HashSet<string> Tokens = new HashSet<string>();
 
         /// <summary>
-        /// Each tunnel or request carried, as "CONNECT host:port", "PROXY url" or "WEB url".
+        /// Each tunnel or request carried, as "CONNECT host:port", "PROXY url", "WEB url" or, by a
+        /// server's relay, "KANCOLLE host/path".
         /// </summary>
         public readonly List<string> Carried = new List<string>();
 
@@ -50,7 +51,7 @@ namespace StandIns
             return pair.Substring(0, pair.LastIndexOf(':'));
         }
 
-        void Record(string what)
+        protected void Record(string what)
         {
             lock (Carried)
             {

@@ -20,6 +20,9 @@ namespace SolvoMex.Tests
         /// </summary>
         public readonly StandIns.ApiServer Server = new StandIns.ApiServer(StandInData);
 
+        public readonly StandIns.KanColleGameServer KanColleGame = new StandIns.KanColleGameServer(StandInData);
+        public const string KanColleGameHost = "kc-game.example";
+
         /// <summary>
         /// What the host printed: the web view's loads and calls, notifications, toasts.
         /// </summary>
@@ -37,6 +40,9 @@ namespace SolvoMex.Tests
             HostPlatform.Output = TextWriter.Synchronized(printed);
             HostPlatform.HostMap[ServerHost] = Server.Port;
             HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "com.example.game", Label = "Example Game" });
+            HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "com.dmm.dmmlabo.kancolle", Label = "KanColle" });
+            HostPlatform.HostMap[KanColleGameHost] = KanColleGame.Port;
+            Server.HostMap[KanColleGameHost] = KanColleGame.Port;
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = typeof(MainActivity).Assembly;
             HostPlatform.DataDirectory = DataDirectory;
@@ -142,6 +148,7 @@ namespace SolvoMex.Tests
             HostPlatform.DestroyActivity(Activity);
             HostPlatform.StopAllServices();
             Server.Dispose();
+            KanColleGame.Dispose();
         }
     }
 

@@ -66,67 +66,22 @@ namespace SolvoMex.Tests
             app.SetPaid(false);
         }
 
-        /// <summary>
-        /// A SOCKS5 CONNECT to a name (ATYP 3) or an IPv4 address (ATYP 1).
-        /// </summary>
-        NetworkStream Socks(string host, int port)
-        {
-            var client = new TcpClient("127.0.0.1", StaticData.LocalSocksPort);
-            client.ReceiveTimeout = 5000;
-            var stream = client.GetStream();
-            stream.Write(new byte[] { 5, 1, 0 }, 0, 3);
-            Assert.Equal(new byte[] { 5, 0 }, Read(stream, 2));
-            IPAddress address;
-            var request = new MemoryStream();
-            request.Write(new byte[] { 5, 1, 0 }, 0, 3);
-            if (IPAddress.TryParse(host, out address))
-            {
-                request.WriteByte(1);
-                request.Write(address.GetAddressBytes(), 0, 4);
-            }
-            else
-            {
-                request.WriteByte(3);
-                request.WriteByte((byte)host.Length);
-                request.Write(Encoding.ASCII.GetBytes(host), 0, host.Length);
-            }
-            request.WriteByte((byte)(port >> 8));
-            request.WriteByte((byte)port);
-            stream.Write(request.ToArray(), 0, (int)request.Length);
-            Assert.Equal(new byte[] { 5, 0, 0 }, Read(stream, 3));
-            Read(stream, (int)request.Length - 3);
-            return stream;
-        }
-
-        static byte[] Read(Stream stream, int count)
-        {
-            var data = new byte[count];
-            for (int read = 0, n; read < count; read += n)
-            {
-                if ((n = stream.Read(data, read, count - read)) <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-            }
-            return data;
-        }
-
         static void AssertEchoes(NetworkStream stream)
         {
-            Assert.Equal("hello ", Encoding.ASCII.GetString(Read(stream, 6)));
+            Assert.Equal("hello ", Encoding.ASCII.GetString(SocksClient.Read(stream, 6)));
             var ping = Encoding.ASCII.GetBytes("ping");
             stream.Write(ping, 0, ping.Length);
-            Assert.Equal("ping", Encoding.ASCII.GetString(Read(stream, 4)));
+            Assert.Equal("ping", Encoding.ASCII.GetString(SocksClient.Read(stream, 4)));
         }
 
         [Fact]
         public void TunnelReachesTheTargetByNameAndByAddress()
         {
-            using (var stream = Socks("localhost", EchoPort))
+            using (var stream = SocksClient.Connect("localhost", EchoPort))
             {
                 AssertEchoes(stream);
             }
-            using (var stream = Socks("127.0.0.1", EchoPort))
+            using (var stream = SocksClient.Connect("127.0.0.1", EchoPort))
             {
                 AssertEchoes(stream);
             }
@@ -142,14 +97,14 @@ namespace SolvoMex.Tests
                 HostConstants.Hosts_NeedJP.Add("localhost");
                 try
                 {
-                    using (var stream = Socks("localhost", EchoPort))
+                    using (var stream = SocksClient.Connect("localhost", EchoPort))
                     {
                         AssertEchoes(stream);
                     }
                     Assert.Empty(line.Carried);
 
                     app.SetPaid(true);
-                    using (var stream = Socks("localhost", EchoPort))
+                    using (var stream = SocksClient.Connect("localhost", EchoPort))
                     {
                         AssertEchoes(stream);
                     }
@@ -157,7 +112,7 @@ namespace SolvoMex.Tests
 
                     // An address alone is named from the DNS answers the app has seen.
                     DnsCacheMap.Ip2HostMap[BitConverter.ToUInt32(IPAddress.Loopback.GetAddressBytes(), 0)] = "localhost";
-                    using (var stream = Socks("127.0.0.1", EchoPort))
+                    using (var stream = SocksClient.Connect("127.0.0.1", EchoPort))
                     {
                         AssertEchoes(stream);
                     }
@@ -171,13 +126,6 @@ namespace SolvoMex.Tests
             }
         }
 
-        static string HttpGet(NetworkStream stream, string path, string host)
-        {
-            var request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + host + "\r\n\r\n");
-            stream.Write(request, 0, request.Length);
-            return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-        }
-
         [Fact]
         public void PortEightyRequestToARoutedHostIsForwardedAndTheLocalEndpointsAnswer()
         {
@@ -188,23 +136,23 @@ namespace SolvoMex.Tests
                 VpnRouteManager.Init();
                 try
                 {
-                    var reply = HttpGet(Socks("game.example", 80), "/page?x=1", "game.example");
+                    var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/page?x=1", "game.example");
                     Assert.StartsWith("HTTP/1.1 200 OK", reply);
                     Assert.EndsWith("origin saw GET /page?x=1 for game.example", reply);
 
-                    reply = HttpGet(Socks("game.example", 80), "/solvomex-pre-jquery.min.js", "game.example");
+                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/solvomex-pre-jquery.min.js", "game.example");
                     Assert.Contains("Content-Type: text/javascript; charset=UTF-8", reply);
                     Assert.Contains("window.SolvoMex", reply);
 
-                    reply = HttpGet(Socks("game.example", 80), "/SolvoMexLogoImage", "game.example");
+                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/SolvoMexLogoImage", "game.example");
                     Assert.Contains("Content-Type: image/png", reply);
                     Assert.Contains("PNG", reply);
 
-                    reply = HttpGet(Socks("game.example", 80), "/crossdomain.xml", "game.example");
+                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/crossdomain.xml", "game.example");
                     Assert.Contains("<allow-access-from domain=\"*\"", reply);
 
                     app.WaitInitialized(DateTime.MinValue);
-                    reply = HttpGet(Socks("game.example", 80), "/WebAppManifest?" + Uri.EscapeDataString("{\"module\":\"Global\"}"), "game.example");
+                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/WebAppManifest?" + Uri.EscapeDataString("{\"module\":\"Global\"}"), "game.example");
                     Assert.Contains("Access-Control-Allow-Origin: *", reply);
                     Assert.EndsWith("\r\n\r\n{}", reply);
                 }
@@ -226,7 +174,7 @@ namespace SolvoMex.Tests
                 VpnRouteManager.Init();
                 try
                 {
-                    var reply = HttpGet(Socks("game.example", 80), "/gzip", "game.example");
+                    var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/gzip", "game.example");
                     var head = reply.Substring(0, reply.IndexOf("\r\n\r\n"));
                     Assert.Single(head.Split('\n'), l => l.StartsWith("Transfer-Encoding: chunked"));
                     Assert.Single(head.Split('\n'), l => l.StartsWith("Content-Encoding: gzip"));
@@ -258,7 +206,7 @@ namespace SolvoMex.Tests
                 {
                     // The host rule asks for the line's HTTP proxy form; the page gets the footer
                     // script.
-                    var reply = HttpGet(Socks("paid.example", 80), "/page.html", "paid.example");
+                    var reply = SocksClient.HttpGet(SocksClient.Connect("paid.example", 80), "/page.html", "paid.example");
                     Assert.Equal("PROXY http://paid.example:80/page.html", line.Carried.Last());
                     Assert.Contains("<body>page</body><script type=\"text/javascript\">", reply);
                     Assert.Contains("window.SolvoMex.Accelerated=true;", reply);
@@ -268,7 +216,7 @@ namespace SolvoMex.Tests
                     // the body as the origin sent it.
                     HostConstants.Hosts_NeedJP.Remove("paid.example");
                     StaticData.HttpHackFlagHostMap.Clear();
-                    var stream = Socks("paid.example", 80);
+                    var stream = SocksClient.Connect("paid.example", 80);
                     var request = Encoding.ASCII.GetBytes("GET /page.html HTTP/1.1\r\nHost: paid.example\r\nSolvoMex-Need-Socket-Proxy: 1\r\n\r\n");
                     stream.Write(request, 0, request.Length);
                     reply = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
@@ -281,7 +229,7 @@ namespace SolvoMex.Tests
                     app.WaitInitialized(DateTime.MinValue);
                     Android.App.HostPlatform.HostMap["api.game.example"] = origin.Port;
                     line.HostMap["api.game.example"] = origin.Port;
-                    reply = HttpGet(Socks("api.game.example", 80), "/status", "api.game.example");
+                    reply = SocksClient.HttpGet(SocksClient.Connect("api.game.example", 80), "/status", "api.game.example");
                     Assert.Equal("PROXY http://api.game.example:80/status", line.Carried.Last());
                     Assert.EndsWith("origin saw GET /status for api.game.example", reply);
                     Assert.Contains("event ModuleGlobalExampleGame MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);

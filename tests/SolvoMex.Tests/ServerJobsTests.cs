@@ -89,8 +89,8 @@ namespace SolvoMex.Tests
             Assert.True(VpnRouteManager.HostIsNeedRoute("api.game.example"));
             Assert.True(VpnRouteManager.HostIsNotHttp("push.example"));
             Assert.False(VpnRouteManager.HostIsNeedRoute("api.other.example"));
-            var cards = JsonMapper.ToObject(app.Call("Core.GetModulesPageInfo()"));
-            Assert.Equal("ExampleGame", cards[0]["MODULE_INFO"]["MODULE_TAG"].ToString());
+            var cards = JsonMapper.ToObject(app.Call("Core.GetModulesPageInfo()")).Cast<JsonData>();
+            Assert.Equal("ExampleGame", cards.Single(c => c["MODULE_KEY"].ToString() == "Global")["MODULE_INFO"]["MODULE_TAG"].ToString());
 
             HostConstants.Hosts_NeedJP.Clear();
             var before = StaticData.LastInitializeTime;

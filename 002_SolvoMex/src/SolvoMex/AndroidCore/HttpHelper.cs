@@ -33,8 +33,8 @@ namespace SolvoMex.AndroidCore
 
         /// <summary>
         /// Sends the request and returns the connection, whose reply is read on first use. A body
-        /// is read from the client's stream by the Content-Length header, or to its end when the
-        /// headers give no length.
+        /// is read from the client's stream by the Content-Length header; one already in memory is
+        /// sent whole, with its own length.
         /// </summary>
         public static Java.Net.HttpURLConnection HttpSend(HttpRequestMethod method, string url, HttpHeaderMapInfo headers, Stream body, int timeoutMs, Java.Net.Proxy proxy = null)
         {
@@ -72,7 +72,8 @@ namespace SolvoMex.AndroidCore
             if (body != null && method != HttpRequestMethod.GET && method != HttpRequestMethod.HEAD)
             {
                 var data = new MemoryStream();
-                if (content_length >= 0)
+                // A body the proxy has already read (and may have changed) is sent whole.
+                if (content_length >= 0 && !body.CanSeek)
                 {
                     var buffer = new byte[20480];
                     while (data.Length < content_length)

@@ -670,7 +670,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                         {
                             using (var Http = HttpHelper.HttpSend(HttpRequestMethod.GET, checkUrl, time_header, null, 10000))
                             {
-                                var testdata = HttpHelper.ReadAllByResponse(Http, false, 10 * 1000 * 2);
+                                var testdata = HttpHelper.ReadAllByResponse(Http, false, null, 10 * 1000 * 2);
                                 if (
                                     testdata == null ||
                                     testdata.Length < maxSpeed

@@ -75,6 +75,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                 JsonData jsonFake = new JsonData();
                 jsonFake["api_data"] = new JsonData();
                 jsonFake["api_data"]["api_list"] = new JsonData();
+                jsonFake["api_data"]["api_list"].SetJsonType(JsonType.Array);
                 jsonFake["api_result"] = 1;
                 jsonFake["api_result_msg"] = "成功";
                 if(api_type == 1)

@@ -57,7 +57,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                 try
                 {
                     // Only a response with api_result "1" and an object api_data updates the map.
-                    if (_json != null && _json["api_result"] != null && _json["api_result"].ToString() == "1" && _json["api_data"] != null && _json["api_data"].IsObject)
+                    if (_json != null && _json.ContainsKeyPath("api_result") && _json["api_result"].ToString() == "1" && _json.ContainsKeyPath("api_data") && _json["api_data"].IsObject)
                     {
                         // Fields missing from the response stay 0, and FurnitureCoin stays at its
                         // default.
@@ -85,25 +85,25 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                         // api_ship_id.
                         int fleetShipId = 0;
                         //首支舰队中旗舰舰船ID
-                        if (_json["api_data"]["api_deck_port"] != null && _json["api_data"]["api_deck_port"].IsArray && _json["api_data"]["api_deck_port"].Count > 0)
+                        if (_json["api_data"].ContainsKeyPath("api_deck_port") && _json["api_data"]["api_deck_port"].IsArray && _json["api_data"]["api_deck_port"].Count > 0)
                         {
                             JsonData fleet1 = _json["api_data"]["api_deck_port"][0];
-                            if (fleet1["api_ship"] != null && fleet1["api_ship"].IsArray && fleet1["api_ship"].Count > 0 && fleet1["api_ship"][0].IsInt)
+                            if (fleet1.ContainsKeyPath("api_ship") && fleet1["api_ship"].IsArray && fleet1["api_ship"].Count > 0 && fleet1["api_ship"][0].IsInt)
                             {
                                 fleetShipId = (int)fleet1["api_ship"][0];
                             }
                         }
 
-                        if (fleetShipId > 0 && _json["api_data"]["api_ship"] != null && _json["api_data"]["api_ship"].IsArray && _json["api_data"]["api_ship"].Count > 0)
+                        if (fleetShipId > 0 && _json["api_data"].ContainsKeyPath("api_ship") && _json["api_data"]["api_ship"].IsArray && _json["api_data"]["api_ship"].Count > 0)
                         {
                             foreach (JsonData shipdata in _json["api_data"]["api_ship"])
                             {
                                 if (shipdata.IsObject)
                                 {
-                                    if (shipdata["api_id"] != null && shipdata["api_id"].IsInt && (int)shipdata["api_id"] == fleetShipId)
+                                    if (shipdata.ContainsKeyPath("api_id") && shipdata["api_id"].IsInt && (int)shipdata["api_id"] == fleetShipId)
                                     {
                                         //found fleet1 in api_ship list
-                                        if (shipdata["api_ship_id"] != null && shipdata["api_ship_id"].IsInt)
+                                        if (shipdata.ContainsKeyPath("api_ship_id") && shipdata["api_ship_id"].IsInt)
                                         {
                                             nowInfo.FirstFlagship = (int)shipdata["api_ship_id"];
                                             break;

@@ -12,6 +12,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
             UseRemoteCache = true;
             UseNetAccelAndAvoidError = true;
             LocalHack_UseFullBook = false;
+            AutoDownloadCache = true;
             Config.LoadModuleConfig(typeof(ModuleConfig).Namespace);
             UseNetAccelAndAvoidError = true;
         }
@@ -20,5 +21,6 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
         public static bool UseRemoteCache;
         public static bool UseNetAccelAndAvoidError;
         public static bool LocalHack_UseFullBook;
+        public static bool AutoDownloadCache;
     }
 }

@@ -35,6 +35,11 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
             "/kcsapi/api_start2/getData"
         };
 
+        /// <summary>
+        /// Files only the list's own download server serves.
+        /// </summary>
+        public static List<string> InNewServerStaticPathList = new List<string>();
+
         public static List<string> NoCacheStaticPathList = new List<string>() 
         {
             "/kca/version.json",

@@ -32,11 +32,12 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
 
         public override void Start()
         {
-
+            BackgroundResourceCacheService.Start();
         }
 
         public override void Close()
         {
+            BackgroundResourceCacheService.Stop();
         }
 
         /// <summary>
@@ -539,7 +540,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                                         KanColleServerApiCacheInfo ApiCacheInfo = CachelPart[Url.AbsolutePath];
                                         if (((TimeSpan)(DateTime.Now - ApiCacheInfo.Time)).TotalSeconds > ApiMaxAge)
                                         {
-                                            ModuleStaticData.ServerApiCacheMap.Remove(Url.AbsolutePath);
+                                            CachelPart.Remove(Url.AbsolutePath);
                                         }
                                         else
                                         {

@@ -84,7 +84,8 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                                 throw new Exception();
                             }
                         }
-                        string ApiPostId = Headers.RalmetraHeaderMap["API_POST_ID"];
+                        // A ship check sends its post id under its own name.
+                        string ApiPostId = Headers.RalmetraHeaderMap.ContainsKey("API_POST_ID") ? Headers.RalmetraHeaderMap["API_POST_ID"] : Headers.RalmetraHeaderMap["API_CHECK_RETRY_BATTLE_SHIP_INFO_POST_ID"];
                         if (!string.IsNullOrEmpty(ApiPostId))
                         {
                             if (!ResObj.ContainsKeyPath("solvomex_api_post_id") || ResObj["solvomex_api_post_id"].ToString().ToLower() != ApiPostId.ToLower())
@@ -120,6 +121,46 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                 catch { }
             }
             return RetBytes;
+        }
+
+        /// <summary>
+        /// The server's list of the game's static files ({"download_server": host, "list":
+        /// [{"path", "type", "size", "mtime", "crc32"}]}) into ModuleStaticData.
+        /// </summary>
+        public static void LoadKanColleStaticResourceMap()
+        {
+            var headers = new HttpHeaderMapInfo();
+            headers.SetRalmetraHeader("Token", StaticData.ApiServerToken);
+            var reply = JsonMapper.ToObject(Encoding.UTF8.GetString(HttpHelper.HttpSendReadAll(HttpRequestMethod.GET, ServerBaseNodeManager.GetBaseServerUrlBase() + "/KanColle/resourceList", headers, null, 10000, 60000)));
+            var map = new Dictionary<string, DownloadResourceInfo>();
+            foreach (JsonData item in reply["list"])
+            {
+                var info = new DownloadResourceInfo
+                {
+                    Path = item["path"].ToString(),
+                    Type = (int)item["type"],
+                    FileSize = (int)item["size"],
+                    LastModified = (uint)(long)item["mtime"],
+                    Crc32 = (uint)(long)item["crc32"],
+                };
+                map[info.Path] = info;
+            }
+            ModuleStaticData.KanColleStaticResourceDownloadServer = reply["download_server"].ToString();
+            ModuleStaticData.StaticResourceMap = map;
+        }
+
+        /// <summary>
+        /// Tells the server of a file the game asked for that its list lacks.
+        /// </summary>
+        public static void AddKanColleStaticResourceFile(string host, string path)
+        {
+            var body = new JsonData();
+            body["host"] = host;
+            body["path"] = path;
+            var headers = new HttpHeaderMapInfo();
+            headers.SetRalmetraHeader("Token", StaticData.ApiServerToken);
+            headers.Set("Content-Type", "application/json");
+            HttpHelper.HttpSendReadAll(HttpRequestMethod.POST, ServerBaseNodeManager.GetBaseServerUrlBase() + "/KanColle/addResourceFile", headers, new MemoryStream(Encoding.UTF8.GetBytes(body.ToJson())), 10000, 10000);
         }
     }
 }

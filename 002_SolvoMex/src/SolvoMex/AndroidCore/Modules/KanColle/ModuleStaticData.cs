@@ -99,6 +99,26 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
 
         #endregion
 
+        #region 静态资源列表
+
+        /// <summary>
+        /// The server's list of the game's static files, by path; filled by
+        /// ModuleServerApi.LoadKanColleStaticResourceMap.
+        /// </summary>
+        public static Dictionary<string, DownloadResourceInfo> StaticResourceMap = new Dictionary<string, DownloadResourceInfo>();
+
+        /// <summary>
+        /// How many of them are cached and checked; -1 until counted.
+        /// </summary>
+        public static long StaticResourceCachedCount = -1;
+
+        /// <summary>
+        /// The host that serves the files the list names.
+        /// </summary>
+        public static string KanColleStaticResourceDownloadServer = "";
+
+        #endregion
+
         #region 服务器 API 缓存
 
         /// <summary>
