@@ -21,15 +21,14 @@ namespace StandIns
 
         protected override void Handle(NetworkStream stream)
         {
-            var line = ReadLine(stream);
-            if (line == null)
+            string method, target;
+            List<KeyValuePair<string, string>> headers;
+            if (!ReadRequest(stream, out method, out target, out headers))
             {
                 return;
             }
-            var request = line.Split(' ');
-            var headers = ReadHeaders(stream);
             var body = ReadBody(stream, headers);
-            var path = request[1].Split('?')[0];
+            var path = target.Split('?')[0];
             if (path.StartsWith("/kcsapi/"))
             {
                 var reply = new JsonData();

@@ -107,6 +107,26 @@ namespace StandIns
         }
 
         /// <summary>
+        /// The request line's method and target, and the headers; false when the client sent
+        /// no request.
+        /// </summary>
+        public static bool ReadRequest(Stream stream, out string method, out string target, out List<KeyValuePair<string, string>> headers)
+        {
+            var line = ReadLine(stream);
+            method = target = null;
+            headers = null;
+            if (line == null)
+            {
+                return false;
+            }
+            var request = line.Split(' ');
+            method = request[0];
+            target = request[1];
+            headers = ReadHeaders(stream);
+            return true;
+        }
+
+        /// <summary>
         /// The header lines up to the blank line, in order; repeated names keep each value.
         /// </summary>
         public static List<KeyValuePair<string, string>> ReadHeaders(Stream stream)

@@ -53,15 +53,14 @@ namespace StandIns
 
         protected override void Handle(NetworkStream stream)
         {
-            var line = ReadLine(stream);
-            if (line == null)
+            string method, target;
+            List<KeyValuePair<string, string>> headers;
+            if (!ReadRequest(stream, out method, out target, out headers))
             {
                 return;
             }
-            var request = line.Split(' ');
-            var headers = ReadHeaders(stream);
             var body = ReadBody(stream, headers);
-            if (request[0] == "POST" && request[1] == "/SolvoMexRemoteLog")
+            if (method == "POST" && target == "/SolvoMexRemoteLog")
             {
                 lock (Logs)
                 {

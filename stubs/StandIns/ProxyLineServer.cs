@@ -61,28 +61,27 @@ namespace StandIns
 
         protected override void Handle(NetworkStream stream)
         {
-            var line = ReadLine(stream);
-            if (line == null)
+            string method, target;
+            List<KeyValuePair<string, string>> headers;
+            if (!ReadRequest(stream, out method, out target, out headers))
             {
                 return;
             }
-            var request = line.Split(' ');
-            var headers = ReadHeaders(stream);
-            if (request[0] == "CONNECT")
+            if (method == "CONNECT")
             {
-                Tunnel(stream, request[1], headers);
+                Tunnel(stream, target, headers);
             }
-            else if (request[1].StartsWith("/web?"))
+            else if (target.StartsWith("/web?"))
             {
-                Web(stream, request[0], request[1], headers);
+                Web(stream, method, target, headers);
             }
-            else if (request[1].StartsWith("/"))
+            else if (target.StartsWith("/"))
             {
-                HandleRequest(stream, request[0], request[1], headers);
+                HandleRequest(stream, method, target, headers);
             }
             else
             {
-                Forward(stream, request[0], new Uri(request[1]), headers);
+                Forward(stream, method, new Uri(target), headers);
             }
         }
 

@@ -282,10 +282,11 @@ namespace SolvoMex.Tests
 
         protected override void Handle(NetworkStream stream)
         {
-            var request = ReadLine(stream).Split(' ');
-            var headers = ReadHeaders(stream);
+            string method, target;
+            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> headers;
+            ReadRequest(stream, out method, out target, out headers);
             ReadBody(stream, headers);
-            switch (request[1])
+            switch (target)
             {
                 case "/page.html":
                     WriteResponse(stream, 200, "OK", new[] { H("Content-Type", "text/html"), H("Set-Cookie", "a=1; path=/"), H("Set-Cookie", "b=2; path=/") },
@@ -301,7 +302,7 @@ namespace SolvoMex.Tests
                     break;
                 default:
                     WriteResponse(stream, 200, "OK", new[] { H("Content-Type", "text/plain") },
-                        Encoding.UTF8.GetBytes("origin saw " + request[0] + " " + request[1] + " for " + Header(headers, "Host")));
+                        Encoding.UTF8.GetBytes("origin saw " + method + " " + target + " for " + Header(headers, "Host")));
                     break;
             }
         }
