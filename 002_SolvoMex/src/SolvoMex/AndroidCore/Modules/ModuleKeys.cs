@@ -8,8 +8,9 @@ namespace SolvoMex.AndroidCore.Modules
 		KanColle,
 		GranblueFantasy,
 		Global,
+		PrincessConnectReDive,
 		/// <summary>
-		/// Max is one past the last module, 3, and can serve as a count.
+		/// Max is one past the last module, 4, and can serve as a count.
 		/// </summary>
 		Max
 	}

@@ -12,6 +12,12 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 		SplitFromSlash = 1 << 0,
 		AngleBracketsNoSplitFromSlash = 1 << 1,
 		FullWidthParentheseNoSplitFromSlash = 1 << 2,
-		SplitFromSpaceAndPentagram = 1 << 3
+		SplitFromSpaceAndPentagram = 1 << 3,
+
+		// The names the translation code uses, for the same bits.
+		SplitStarSymbol = SplitFromSpaceAndPentagram,
+		SplitSlash = SplitFromSlash,
+		WhenRubytext = AngleBracketsNoSplitFromSlash,
+		WhenNobraces = FullWidthParentheseNoSplitFromSlash
 	}
 }

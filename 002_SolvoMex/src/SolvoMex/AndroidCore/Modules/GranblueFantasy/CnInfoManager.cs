@@ -339,6 +339,12 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
                         return null;
                     }
                     JsonPathNode.RemoveAt(0);
+                    // A path that ends in {array} matches the array itself, whose strings the
+                    // caller translates.
+                    if (JsonPathNode.Count == 0)
+                    {
+                        return new JsonData[] { JsonNode };
+                    }
                     foreach (JsonData v in ((System.Collections.IList)JsonNode))
                     {
                         if (JsonPathNode.Count > 0)
@@ -972,11 +978,11 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
                 }
 
 
-                // Hack CSS is appended whether or not translation happened, and the return value
-                // ignores it.
+                // Hack CSS is appended whether or not translation happened, and counts as a change.
                 if (CnCssHack.ContainsKey("all"))
                 {
                     ReturnCss = ReturnCss + CnCssHack["all"];
+                    IsTranslate = true;
                 }
 
                 string UrlPath = Url.AbsolutePath;
@@ -998,6 +1004,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
                 if (CnCssHack.ContainsKey(UrlPath))
                 {
                     ReturnCss = ReturnCss + CnCssHack[UrlPath];
+                    IsTranslate = true;
                 }
             }
             catch

@@ -102,7 +102,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 					ModuleStaticData.GameCacheProxyServerGroupCN.LoadServersFromJson(RemoteItemList["file_server"]["all"]);
 				}
 				string path = "";
-				if (RemoteItemList["new_info_path"] != null && RemoteItemList["new_info_path"].IsString)
+				if (RemoteItemList.ContainsKeyPath("new_info_path") && RemoteItemList["new_info_path"].IsString)
 				{
 					path = RemoteItemList["new_info_path"].ToString();
 				}
@@ -271,13 +271,10 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 							try
 							{
 								client = HttpHelper.HttpSendByRalvaRoWeb(head_http_info, method, p.http_url, p.httpHeaders, null, 30 * 1000, null);
-								// 状态代码200表示没有问题 直接返回
-								if ((int)client.ResponseCode == 200)
-								{
-									HttpHeaderMapInfo ResponseHeader = HttpHelper.GetCleanedHeaderByResponse(client);
-									byte[] ResponseBody = HttpHelper.ReadAllByResponse(client, is_https, null, 20 * 1000);
-									p.writeClientReturn(client.ResponseCode, ResponseHeader, ResponseBody);
-								}
+								// 状态代码如实返回
+								HttpHeaderMapInfo ResponseHeader = HttpHelper.GetCleanedHeaderByResponse(client);
+								byte[] ResponseBody = HttpHelper.ReadAllByResponse(client, is_https, null, 20 * 1000);
+								p.writeClientReturn((HttpStatusCode)(int)client.ResponseCode, ResponseHeader, ResponseBody);
 							}
 							finally
 							{
@@ -320,6 +317,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 							if (Url.AbsolutePath.StartsWith("/assets/font/scene/") && Path.GetExtension(Url.AbsolutePath) == ".woff")
 							{
 								p.writeClientReturn(HttpStatusCode.NotFound, new HttpHeaderMapInfo(), null);
+								return true;
 							}
 						}
 
@@ -548,7 +546,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 								}
 								string ResponseContent = "";
 								ResponseBody = new byte[] { };
-								if (json["content"] != null && json["content"].IsString)
+								if (json.ContainsKeyPath("content") && json["content"].IsString)
 								{
 									ResponseContent = json["content"].ToString();
 									ResponseBody = Encoding.UTF8.GetBytes(ResponseContent);
@@ -777,7 +775,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 							}
 						}
 						newResponseHeader["Content-Length"] = ResponseBody.Length.ToString();
-						p.writeClientReturn(client.ResponseCode, newResponseHeader, ResponseBody);
+						p.writeClientReturn((HttpStatusCode)(int)client.ResponseCode, newResponseHeader, ResponseBody);
 					}
 				}
 				finally

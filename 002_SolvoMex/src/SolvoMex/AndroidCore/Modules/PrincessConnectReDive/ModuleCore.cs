@@ -100,49 +100,47 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                 File.WriteAllText(saveFilePath, info["TW_INFO"].ToJson());
             }
             JsonData TW_INFO_HashMap = info["TW_INFO"];
-            // Without a file_map there is nothing to translate. This throws plainly rather than
-            // leaving half-built maps.
-            if (!TW_INFO_HashMap.ContainsKeyPath("file_map") || !TW_INFO_HashMap["file_map"].IsString)
+            // Without translation data the file map is left out; the download acceleration stays.
+            if (TW_INFO_HashMap.ContainsKeyPath("file_map") && TW_INFO_HashMap["file_map"].IsString)
             {
-                throw new Exception();
-            }
-            // file_map is Base64 text of gzipped UTF-8 JSON. It holds per-platform arrays of
-            // "path,hash,size" strings.
-            JsonData TW_FILE_MAP = JsonMapper.ToObject(Encoding.UTF8.GetString(Tools.UnGzip(ServerApi.ServerApiBase64.Base64Decode(TW_INFO_HashMap["file_map"].ToString()))));
-            // Both maps are cleared and rebuilt together so they stay in step.
-            ModuleStaticData.JpToTwFileMap.Clear();
-            ModuleStaticData.JpToTwFileHashMap.Clear();
-            foreach (string platform_key in ModuleConstants.GamePlatformList)
-            {
-                if (TW_FILE_MAP.ContainsKeyPath(platform_key) && TW_FILE_MAP[platform_key].IsArray)
+                // file_map is Base64 text of gzipped UTF-8 JSON. It holds per-platform arrays of
+                // "path,hash,size" strings.
+                JsonData TW_FILE_MAP = JsonMapper.ToObject(Encoding.UTF8.GetString(Tools.UnGzip(ServerApi.ServerApiBase64.Base64Decode(TW_INFO_HashMap["file_map"].ToString()))));
+                // Both maps are cleared and rebuilt together so they stay in step.
+                ModuleStaticData.JpToTwFileMap.Clear();
+                ModuleStaticData.JpToTwFileHashMap.Clear();
+                foreach (string platform_key in ModuleConstants.GamePlatformList)
                 {
-                    foreach (JsonData file_info in TW_FILE_MAP[platform_key])
+                    if (TW_FILE_MAP.ContainsKeyPath(platform_key) && TW_FILE_MAP[platform_key].IsArray)
                     {
-                        if (!file_info.IsString)
-                            continue;
-                        // Example: "a/b,3f2e,4096" on android gives the key "android/a/b" with
-                        // hash 3f2e and size 4096. Any entry that does not have exactly three
-                        // fields is skipped. A size that will not parse is also skipped.
-                        string[] file_info_split = file_info.ToString().Split(',', StringSplitOptions.RemoveEmptyEntries);
-                        if (file_info_split.Length == 3)
+                        foreach (JsonData file_info in TW_FILE_MAP[platform_key])
                         {
-                            try
+                            if (!file_info.IsString)
+                                continue;
+                            // Example: "a/b,3f2e,4096" on android gives the key "android/a/b" with
+                            // hash 3f2e and size 4096. Any entry that does not have exactly three
+                            // fields is skipped. A size that will not parse is also skipped.
+                            string[] file_info_split = file_info.ToString().Split(',', StringSplitOptions.RemoveEmptyEntries);
+                            if (file_info_split.Length == 3)
                             {
-                                JpToTwFileInfo tmp_jti = new JpToTwFileInfo()
-                                    {
-                                        FilePath = file_info_split[0],
-                                        FileHash = file_info_split[1],
-                                        FileSize = Convert.ToInt32(file_info_split[2]),
-                                    };
-                                // The path key is lower-cased to match the lower-cased manifest
-                                // names. The hash map keeps the original case, because its value
-                                // becomes the URL path.
-                                ModuleStaticData.JpToTwFileMap[platform_key + "/" + tmp_jti.FilePath.ToLower()] = tmp_jti;
-                                // If two files share a hash, the later entry wins.
-                                ModuleStaticData.JpToTwFileHashMap[tmp_jti.FileHash] = platform_key + "/" + tmp_jti.FilePath;
-                            }
-                            catch
-                            {
+                                try
+                                {
+                                    JpToTwFileInfo tmp_jti = new JpToTwFileInfo()
+                                        {
+                                            FilePath = file_info_split[0],
+                                            FileHash = file_info_split[1],
+                                            FileSize = Convert.ToInt32(file_info_split[2]),
+                                        };
+                                    // The path key is lower-cased to match the lower-cased manifest
+                                    // names. The hash map keeps the original case, because its value
+                                    // becomes the URL path.
+                                    ModuleStaticData.JpToTwFileMap[platform_key + "/" + tmp_jti.FilePath.ToLower()] = tmp_jti;
+                                    // If two files share a hash, the later entry wins.
+                                    ModuleStaticData.JpToTwFileHashMap[tmp_jti.FileHash] = platform_key + "/" + tmp_jti.FilePath;
+                                }
+                                catch
+                                {
+                                }
                             }
                         }
                     }
@@ -368,6 +366,7 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                             {
                                 ResponseMap = HttpHelper.GetCleanedHeaderByResponse(responseConn);
                                 responseBody = HttpHelper.ReadAllByResponse(responseConn);
+                                responseConn.Disconnect();
                                 // The body is rebuilt below, so the upstream length would be
                                 // wrong.
                                 ResponseMap.Remove("Content-Length");
@@ -392,6 +391,7 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                                         HttpURLConnection responseConn2 = null;
                                         responseConn2 = HttpHelper.HttpSend(method, tmp_uri.ToString(), Headers, null, 0, null);
                                         byte[] responseBody2 = HttpHelper.ReadAllByResponse(responseConn2);
+                                        responseConn2.Disconnect();
                                         // Windows line breaks are normalised and blank rows
                                         // dropped. Each row is five CSV fields: 1 = hash, 3 =
                                         // size.
@@ -464,7 +464,7 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                                 }
                                 if (responseBody != null)
                                 {
-                                    p.writeClientReturn(responseConn.ResponseCode, ResponseMap, responseBody);
+                                    p.writeClientReturn((System.Net.HttpStatusCode)(int)responseConn.ResponseCode, ResponseMap, responseBody);
                                     return true;
                                 }
                             }
