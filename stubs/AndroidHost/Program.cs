@@ -110,7 +110,10 @@ and quit to end.";
 
             foreach (var name in settings["game_servers"].Keys)
             {
-                var game = new StandIns.KanColleGameServer(data);
+                var kind = settings["game_servers"][name].ToString();
+                StandIns.LoopbackServer game = kind == "kancolle" ? new StandIns.KanColleGameServer(data)
+                    : kind == "granbluefantasy" ? (StandIns.LoopbackServer)new StandIns.GranblueFantasyGameServer()
+                    : new StandIns.StaticFileServer(Path.Combine(data, kind.Substring("files:".Length)));
                 HostPlatform.HostMap[name] = game.Port;
                 server.HostMap[name] = game.Port;
                 HostPlatform.Print("stand-in: game server " + name + " on 127.0.0.1:" + game.Port);

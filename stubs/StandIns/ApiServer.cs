@@ -110,6 +110,16 @@ namespace StandIns
             var body = ReadBody(stream, headers);
             var path = target.Split('?')[0];
             var query = target.Contains('?') ? target.Substring(target.IndexOf('?') + 1) : "";
+            if (path == "/GranblueFantasy/redirectGameApi")
+            {
+                RedirectGameApi(stream, method, QueryValue(query, "p"), headers, body);
+                return;
+            }
+            if (path == "/GranblueFantasy/cnInfo")
+            {
+                WriteResponse(stream, 200, "OK", new[] { new KeyValuePair<string, string>("Content-Type", "text/plain") }, Encoding.ASCII.GetBytes(Encode(Data("gbf_cn_info.json"))));
+                return;
+            }
 
             JsonData reply;
             try
@@ -162,6 +172,8 @@ namespace StandIns
                     return Data("kancolle_resources.json");
                 case "/KanColle/addResourceFile":
                     return new JsonData(Json(body).ToJson());
+                case "/GranblueFantasy/gameApi5":
+                    return GameApi5(Json(body));
                 case "/KanColle/proxyKanColleApi":
                     return KanColleRelay(method, QueryValue(query, "h"), QueryValue(query, "p"), headers, body);
                 default:
@@ -199,6 +211,71 @@ namespace StandIns
             envelope["next_list"] = new JsonData();
             envelope["next_list"].SetJsonType(JsonType.Object);
             return envelope;
+        }
+
+        /// <summary>
+        /// The alphabet of the GranblueFantasy relay's URL coding.
+        /// </summary>
+        const string RelayUrlAlphabet = "HwVG5hPTnQRElSp3/O7XvxA0dscat26gbo8jCqDI4Wr9NZJU+ufKLeFiyzY1mkMB";
+        const string StandardAlphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+
+        /// <summary>
+        /// The GranblueFantasy relay: the game's call, its URL coded in "p", is sent on and its
+        /// answer handed back as it came.
+        /// </summary>
+        void RedirectGameApi(NetworkStream stream, string method, string coded, List<KeyValuePair<string, string>> headers, byte[] body)
+        {
+            if (!Accepts(Header(headers, "Token")))
+            {
+                WriteResponse(stream, 403, "Forbidden", new KeyValuePair<string, string>[0], new byte[0]);
+                return;
+            }
+            var standard = new string(coded.Select(c => c == '=' ? '=' : StandardAlphabet[RelayUrlAlphabet.IndexOf(c)]).ToArray());
+            var url = Encoding.UTF8.GetString(Convert.FromBase64String(standard));
+            Record("GBF " + url);
+            using (var response = Fetch(method, new Uri(url), headers.Where(h => h.Key != "Token"), body))
+            {
+                var data = new MemoryStream();
+                response.GetResponseStream().CopyTo(data);
+                var reply_headers = new List<KeyValuePair<string, string>>();
+                foreach (string key in response.Headers.AllKeys.Where(k => k != "Content-Length" && k != "Connection" && k != "Transfer-Encoding"))
+                {
+                    reply_headers.AddRange(response.Headers.GetValues(key).Select(v => new KeyValuePair<string, string>(key, v)));
+                }
+                WriteResponse(stream, (int)response.StatusCode, response.StatusDescription, reply_headers, data.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// The GranblueFantasy batch relay: each of API_INFOS is sent on, and answered in LIST with
+        /// its post id, its status line and headers, and its body.
+        /// </summary>
+        JsonData GameApi5(JsonData body)
+        {
+            var list = new JsonData();
+            list.SetJsonType(JsonType.Array);
+            foreach (JsonData call in body["API_INFOS"])
+            {
+                var url = "http://" + call["HOST"] + call["PATH"] + (call["QUERY"].ToString().Length > 0 ? "?" + call["QUERY"] : "");
+                var headers = call["RAW_HEADER"].IsArray ? call["RAW_HEADER"].Cast<JsonData>().Select(h => h.ToString())
+                    .Select(h => new KeyValuePair<string, string>(h.Substring(0, h.IndexOf(':')), h.Substring(h.IndexOf(':') + 1).Trim())) : new KeyValuePair<string, string>[0];
+                var post = call.Keys.Contains("RAW_POST") ? Convert.FromBase64String(call["RAW_POST"].ToString()) : new byte[0];
+                Record("GBF5 " + url);
+                using (var response = Fetch(call["RAW_METHOD"].ToString(), new Uri(url), headers, post))
+                {
+                    var data = new MemoryStream();
+                    response.GetResponseStream().CopyTo(data);
+                    var item = new JsonData();
+                    item["post_id"] = (int)(long)call["POST_ID"];
+                    item["url"] = url;
+                    item["head"] = "HTTP/1.1 " + (int)response.StatusCode + " " + response.StatusDescription + "\r\nContent-Type: " + response.ContentType;
+                    item["content"] = Encoding.UTF8.GetString(data.ToArray());
+                    list.Add(item);
+                }
+            }
+            var reply = new JsonData();
+            reply["LIST"] = list;
+            return reply;
         }
 
         JsonData Login(JsonData body)
@@ -265,6 +342,11 @@ namespace StandIns
                     else
                     {
                         sections[section] = EncodedSections.Contains(section) ? new JsonData(Encode(data[section])) : data[section];
+                        // A file map also comes coded.
+                        if (data[section].IsObject && data[section].Keys.Contains("file_map") && data[section]["file_map"].IsObject)
+                        {
+                            sections[section]["file_map"] = Encode(data[section]["file_map"]);
+                        }
                     }
                 }
                 reply["modules"][module] = sections;

@@ -10,44 +10,25 @@ using LitJson;
 
 namespace StandIns
 {
-    public class KanColleGameServer : LoopbackServer
+    public class KanColleGameServer : StaticFileServer
     {
-        readonly string files;
-
-        public KanColleGameServer(string dataDirectory, int port = 0) : base(port)
+        public KanColleGameServer(string dataDirectory, int port = 0) : base(Path.Combine(dataDirectory, "kancolle_files"), port)
         {
-            files = Path.Combine(dataDirectory, "kancolle_files");
         }
 
-        protected override void Handle(NetworkStream stream)
+        protected override void Handle(NetworkStream stream, string method, string path, List<KeyValuePair<string, string>> headers, byte[] body)
         {
-            string method, target;
-            List<KeyValuePair<string, string>> headers;
-            if (!ReadRequest(stream, out method, out target, out headers))
+            if (!path.StartsWith("/kcsapi/"))
             {
+                base.Handle(stream, method, path, headers, body);
                 return;
             }
-            var body = ReadBody(stream, headers);
-            var path = target.Split('?')[0];
-            if (path.StartsWith("/kcsapi/"))
-            {
-                var reply = new JsonData();
-                reply["api_result"] = 1;
-                reply["api_result_msg"] = "成功";
-                reply["api_data"] = path == "/kcsapi/api_port/port" ? JsonMapper.ToObject(
-                    "{\"api_basic\":{\"api_level\":120,\"api_fcoin\":1000},\"api_deck_port\":[{\"api_ship\":[7]}],\"api_ship\":[{\"api_id\":7,\"api_ship_id\":50}]}") : Echo(path, body);
-                WriteResponse(stream, 200, "OK", new[] { new KeyValuePair<string, string>("Content-Type", "text/plain") }, Encoding.UTF8.GetBytes("svdata=" + reply.ToJson()));
-                return;
-            }
-            var file = Path.Combine(files, path.TrimStart('/'));
-            if (File.Exists(file))
-            {
-                WriteResponse(stream, 200, "OK", new[] { new KeyValuePair<string, string>("Content-Type", "application/octet-stream") }, File.ReadAllBytes(file));
-            }
-            else
-            {
-                WriteResponse(stream, 404, "Not Found", new KeyValuePair<string, string>[0], new byte[0]);
-            }
+            var reply = new JsonData();
+            reply["api_result"] = 1;
+            reply["api_result_msg"] = "成功";
+            reply["api_data"] = path == "/kcsapi/api_port/port" ? JsonMapper.ToObject(
+                "{\"api_basic\":{\"api_level\":120,\"api_fcoin\":1000},\"api_deck_port\":[{\"api_ship\":[7]}],\"api_ship\":[{\"api_id\":7,\"api_ship_id\":50}]}") : Echo(path, body);
+            WriteResponse(stream, 200, "OK", new[] { new KeyValuePair<string, string>("Content-Type", "text/plain") }, Encoding.UTF8.GetBytes("svdata=" + reply.ToJson()));
         }
 
         /// <summary>

@@ -142,6 +142,38 @@ namespace StandIns
         }
 
         /// <summary>
+        /// Fetches the URL, a name of the host map leading to 127.0.0.1, as it came: no redirect
+        /// followed, an error status answered like any other.
+        /// </summary>
+        protected HttpWebResponse Fetch(string method, Uri url, IEnumerable<KeyValuePair<string, string>> headers, byte[] body)
+        {
+            int local;
+            var request = (HttpWebRequest)WebRequest.Create(HostMap.TryGetValue(url.Host, out local) ? new UriBuilder(url) { Host = "127.0.0.1", Port = local }.Uri : url);
+            request.Method = method;
+            request.AllowAutoRedirect = false;
+            request.Proxy = null;
+            foreach (var header in headers.Where(h => !WebHeaderCollection.IsRestricted(h.Key)))
+            {
+                request.Headers.Add(header.Key, header.Value);
+            }
+            if (body.Length > 0)
+            {
+                using (var output = request.GetRequestStream())
+                {
+                    output.Write(body, 0, body.Length);
+                }
+            }
+            try
+            {
+                return (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                return (HttpWebResponse)ex.Response;
+            }
+        }
+
+        /// <summary>
         /// The relay: fetches the "u" URL and answers with the origin's status, headers and body.
         /// Repeated Set-Cookie headers come packed as the "cookie-row" JSON array;
         /// SolvoMex-Static-Redirect says whether the body is as it came ("true", for a request
@@ -157,32 +189,7 @@ namespace StandIns
             var url = Uri.UnescapeDataString(target.Substring(target.IndexOf("u=") + 2).Replace('+', ' '));
             var body = ReadBody(stream, headers);
             Record("WEB " + url);
-            var origin = new Uri(url);
-            int local;
-            var request = (HttpWebRequest)WebRequest.Create(HostMap.TryGetValue(origin.Host, out local) ? new UriBuilder(origin) { Host = "127.0.0.1", Port = local }.Uri : origin);
-            request.Method = method;
-            request.AllowAutoRedirect = false;
-            request.Proxy = null;
-            foreach (var header in headers.Where(h => !WebHeaderCollection.IsRestricted(h.Key) && h.Key != "Token" && !h.Key.StartsWith("SolvoMex-")))
-            {
-                request.Headers.Add(header.Key, header.Value);
-            }
-            if (body.Length > 0)
-            {
-                using (var output = request.GetRequestStream())
-                {
-                    output.Write(body, 0, body.Length);
-                }
-            }
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException ex) when (ex.Response != null)
-            {
-                response = (HttpWebResponse)ex.Response;
-            }
+            var response = Fetch(method, new Uri(url), headers.Where(h => h.Key != "Token" && !h.Key.StartsWith("SolvoMex-")), body);
             using (response)
             {
                 var data = new MemoryStream();

@@ -23,6 +23,13 @@ namespace SolvoMex.Tests
         public readonly StandIns.KanColleGameServer KanColleGame = new StandIns.KanColleGameServer(StandInData);
         public const string KanColleGameHost = "kc-game.example";
 
+        public readonly StandIns.GranblueFantasyGameServer GranblueFantasyGame = new StandIns.GranblueFantasyGameServer();
+        public const string GranblueFantasyGameHost = "game.granbluefantasy.jp";
+        public readonly StandIns.StaticFileServer PrincessConnectFiles = new StandIns.StaticFileServer(Path.Combine(StandInData, "pcr_files"));
+        public const string PrincessConnectFilesHost = "priconne-redive.akamaized.net";
+        public readonly StandIns.StaticFileServer PrincessConnectTranslations = new StandIns.StaticFileServer(Path.Combine(StandInData, "pcr_tw_files"));
+        public const string PrincessConnectTranslationsHost = "pcr-tw.example";
+
         /// <summary>
         /// What the host printed: the web view's loads and calls, notifications, toasts.
         /// </summary>
@@ -41,8 +48,14 @@ namespace SolvoMex.Tests
             HostPlatform.HostMap[ServerHost] = Server.Port;
             HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "com.example.game", Label = "Example Game" });
             HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "com.dmm.dmmlabo.kancolle", Label = "KanColle" });
-            HostPlatform.HostMap[KanColleGameHost] = KanColleGame.Port;
-            Server.HostMap[KanColleGameHost] = KanColleGame.Port;
+            HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "jp.mbga.a12016007.lite", Label = "Granblue Fantasy" });
+            HostPlatform.InstalledApps.Add(new InstalledApp { PackageName = "jp.co.cygames.princessconnectredive", Label = "Princess Connect" });
+            foreach (var game in new[] { Tuple.Create(KanColleGameHost, (StandIns.LoopbackServer)KanColleGame), Tuple.Create(GranblueFantasyGameHost, (StandIns.LoopbackServer)GranblueFantasyGame),
+                Tuple.Create(PrincessConnectFilesHost, (StandIns.LoopbackServer)PrincessConnectFiles), Tuple.Create(PrincessConnectTranslationsHost, (StandIns.LoopbackServer)PrincessConnectTranslations) })
+            {
+                HostPlatform.HostMap[game.Item1] = game.Item2.Port;
+                Server.HostMap[game.Item1] = game.Item2.Port;
+            }
             Android.Runtime.JNIEnv.RegisterClasses(typeof(TalkingDataSdk.Agent).Assembly);
             HostPlatform.AppAssembly = typeof(MainActivity).Assembly;
             HostPlatform.DataDirectory = DataDirectory;
@@ -75,6 +88,24 @@ namespace SolvoMex.Tests
             StaticData.ApiServerToken = paid ? PaidToken : "";
             StaticData.UserExpires = paid ? DateTime.UtcNow.AddDays(1) : new DateTime();
             StaticData.HttpHackFlagHostMap.Clear();
+        }
+
+        /// <summary>
+        /// Signs in with the stand-in's account, made paid by the test's own call, until disposed.
+        /// </summary>
+        public IDisposable PaidAccount()
+        {
+            ServerApi.Login("user@example.com", "secret", "");
+            Server.MarkPaid("user@example.com");
+            var before = StaticData.LastInitializeTime;
+            Call("Core.ReInitialize()");
+            WaitInitialized(before);
+            Assert.True(StaticData.CheckNoExpires);
+            return new Restore(() =>
+            {
+                Server.MarkPaid("user@example.com", false);
+                SetPaid(false);
+            });
         }
 
         /// <summary>
@@ -149,6 +180,9 @@ namespace SolvoMex.Tests
             HostPlatform.StopAllServices();
             Server.Dispose();
             KanColleGame.Dispose();
+            GranblueFantasyGame.Dispose();
+            PrincessConnectFiles.Dispose();
+            PrincessConnectTranslations.Dispose();
         }
     }
 

@@ -97,15 +97,8 @@ namespace SolvoMex.Tests
         [Fact]
         public void PaidGameCallGoesThroughTheRelayAndTheCacheIsChecked()
         {
-            ServerApi.Login("user@example.com", "secret", "");
-            app.Server.MarkPaid("user@example.com");
-            try
+            using (app.PaidAccount())
             {
-                var before = StaticData.LastInitializeTime;
-                app.Call("Core.ReInitialize()");
-                app.WaitInitialized(before);
-                Assert.True(StaticData.CheckNoExpires);
-
                 var reply = GameCall("api_get_member/material", "api_token=def");
                 Assert.StartsWith("svdata={\"api_result\":1", reply);
                 Assert.Equal("/kcsapi/api_get_member/material", JsonMapper.ToObject(reply.Substring(7))["api_data"]["api_path"].ToString());
@@ -120,11 +113,6 @@ namespace SolvoMex.Tests
                 Assert.True(System.Threading.SpinWait.SpinUntil(() => app.Call("Core.GetCheckGameCacheStatus()") == "{\"WORKING\":false}", 10000));
                 Assert.Equal(2, ModuleStaticData.StaticResourceCachedCount);
                 Assert.Contains(files[0].Replace("\\", "\\\\"), File.ReadAllText(ModuleConstants.GameCacheCheckSavePath));
-            }
-            finally
-            {
-                app.Server.MarkPaid("user@example.com", false);
-                app.SetPaid(false);
             }
         }
     }

@@ -65,6 +65,16 @@ namespace SolvoMex.Tests
         }
 
 
+        /// <summary>
+        /// A GET with the headers a browser sends.
+        /// </summary>
+        public static string BrowserGet(NetworkStream stream, string path, string host)
+        {
+            var request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: " + host + "\r\nUser-Agent: Mozilla/5.0\r\nAccept: */*\r\n\r\n");
+            stream.Write(request, 0, request.Length);
+            return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+        }
+
         public static string HttpPost(NetworkStream stream, string path, string host, string form)
         {
             var request = Encoding.ASCII.GetBytes("POST " + path + " HTTP/1.1\r\nHost: " + host + "\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: " + form.Length + "\r\n\r\n" + form);
