@@ -169,7 +169,6 @@ namespace Android.Content
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
-        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ActionScreenOn = "android.intent.action.SCREEN_ON";
         public const string ActionScreenOff = "android.intent.action.SCREEN_OFF";
         public const string ActionUserPresent = "android.intent.action.USER_PRESENT";

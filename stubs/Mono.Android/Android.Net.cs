@@ -66,11 +66,6 @@ namespace Android.Net
                 return this;
             }
 
-            public Builder SetMtu(int mtu)
-            {
-                return this;
-            }
-
             public Builder AddAddress(string address, int prefixLength)
             {
                 return this;

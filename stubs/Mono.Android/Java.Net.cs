@@ -278,12 +278,6 @@ namespace Java.Net
             }
         }
 
-        public string GetHeaderField(string name)
-        {
-            Connect();
-            return response.Headers[name];
-        }
-
         Stream ResponseBody()
         {
             return responseStream ?? (responseStream = response.GetResponseStream());
