@@ -91,6 +91,21 @@ namespace SolvoMex.Tests
         }
 
         /// <summary>
+        /// Sends the host to a server on 127.0.0.1 and routes it through the VPN, until disposed.
+        /// </summary>
+        public IDisposable RouteTo(string host, int port)
+        {
+            HostPlatform.HostMap[host] = port;
+            HostConstants.OtherPacHosts.Add(host);
+            VpnRouteManager.Init();
+            return new Restore(() =>
+            {
+                HostConstants.OtherPacHosts.Remove(host);
+                VpnRouteManager.Init();
+            });
+        }
+
+        /// <summary>
         /// Signs in with the stand-in's account, made paid by the test's own call, until disposed.
         /// </summary>
         public IDisposable PaidAccount()

@@ -130,37 +130,27 @@ namespace SolvoMex.Tests
         public void PortEightyRequestToARoutedHostIsForwardedAndTheLocalEndpointsAnswer()
         {
             using (var origin = new HttpOrigin())
+            using (app.RouteTo("game.example", origin.Port))
             {
-                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
-                HostConstants.OtherPacHosts.Add("game.example");
-                VpnRouteManager.Init();
-                try
-                {
-                    var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/page?x=1", "game.example");
-                    Assert.StartsWith("HTTP/1.1 200 OK", reply);
-                    Assert.EndsWith("origin saw GET /page?x=1 for game.example", reply);
+                var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/page?x=1", "game.example");
+                Assert.StartsWith("HTTP/1.1 200 OK", reply);
+                Assert.EndsWith("origin saw GET /page?x=1 for game.example", reply);
 
-                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/solvomex-pre-jquery.min.js", "game.example");
-                    Assert.Contains("Content-Type: text/javascript; charset=UTF-8", reply);
-                    Assert.Contains("window.SolvoMex", reply);
+                reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/solvomex-pre-jquery.min.js", "game.example");
+                Assert.Contains("Content-Type: text/javascript; charset=UTF-8", reply);
+                Assert.Contains("window.SolvoMex", reply);
 
-                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/SolvoMexLogoImage", "game.example");
-                    Assert.Contains("Content-Type: image/png", reply);
-                    Assert.Contains("PNG", reply);
+                reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/SolvoMexLogoImage", "game.example");
+                Assert.Contains("Content-Type: image/png", reply);
+                Assert.Contains("PNG", reply);
 
-                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/crossdomain.xml", "game.example");
-                    Assert.Contains("<allow-access-from domain=\"*\"", reply);
+                reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/crossdomain.xml", "game.example");
+                Assert.Contains("<allow-access-from domain=\"*\"", reply);
 
-                    app.WaitInitialized(DateTime.MinValue);
-                    reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/WebAppManifest?" + Uri.EscapeDataString("{\"module\":\"Global\"}"), "game.example");
-                    Assert.Contains("Access-Control-Allow-Origin: *", reply);
-                    Assert.EndsWith("\r\n\r\n{}", reply);
-                }
-                finally
-                {
-                    HostConstants.OtherPacHosts.Remove("game.example");
-                    VpnRouteManager.Init();
-                }
+                app.WaitInitialized(DateTime.MinValue);
+                reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/WebAppManifest?" + Uri.EscapeDataString("{\"module\":\"Global\"}"), "game.example");
+                Assert.Contains("Access-Control-Allow-Origin: *", reply);
+                Assert.EndsWith("\r\n\r\n{}", reply);
             }
         }
 
@@ -168,23 +158,13 @@ namespace SolvoMex.Tests
         public void GzipReplyIsPassedOnChunkedWithOneFraming()
         {
             using (var origin = new HttpOrigin())
+            using (app.RouteTo("game.example", origin.Port))
             {
-                Android.App.HostPlatform.HostMap["game.example"] = origin.Port;
-                HostConstants.OtherPacHosts.Add("game.example");
-                VpnRouteManager.Init();
-                try
-                {
-                    var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/gzip", "game.example");
-                    var head = reply.Substring(0, reply.IndexOf("\r\n\r\n"));
-                    Assert.Single(head.Split('\n'), l => l.StartsWith("Transfer-Encoding: chunked"));
-                    Assert.Single(head.Split('\n'), l => l.StartsWith("Content-Encoding: gzip"));
-                    Assert.DoesNotContain("Content-Length", head);
-                }
-                finally
-                {
-                    HostConstants.OtherPacHosts.Remove("game.example");
-                    VpnRouteManager.Init();
-                }
+                var reply = SocksClient.HttpGet(SocksClient.Connect("game.example", 80), "/gzip", "game.example");
+                var head = reply.Substring(0, reply.IndexOf("\r\n\r\n"));
+                Assert.Single(head.Split('\n'), l => l.StartsWith("Transfer-Encoding: chunked"));
+                Assert.Single(head.Split('\n'), l => l.StartsWith("Content-Encoding: gzip"));
+                Assert.DoesNotContain("Content-Length", head);
             }
         }
 
@@ -194,13 +174,11 @@ namespace SolvoMex.Tests
             using (var origin = new HttpOrigin())
             using (var line = new ProxyLineServer())
             using (app.UseProxyLine(line.Port))
+            using (app.RouteTo("paid.example", origin.Port))
             {
                 line.Tokens.Add(AppHostFixture.PaidToken);
                 line.HostMap["paid.example"] = origin.Port;
-                Android.App.HostPlatform.HostMap["paid.example"] = origin.Port;
-                HostConstants.OtherPacHosts.Add("paid.example");
                 HostConstants.Hosts_NeedJP.Add("paid.example");
-                VpnRouteManager.Init();
                 app.SetPaid(true);
                 try
                 {
@@ -236,9 +214,7 @@ namespace SolvoMex.Tests
                 }
                 finally
                 {
-                    HostConstants.OtherPacHosts.Remove("paid.example");
                     HostConstants.Hosts_NeedJP.Remove("paid.example");
-                    VpnRouteManager.Init();
                 }
             }
         }
