@@ -162,7 +162,7 @@ namespace SolvoMex.Tests
 
         public string Printed
         {
-            get { return printed.ToString(); }
+            get { lock (HostPlatform.Output) return printed.ToString(); }
         }
 
         /// <summary>
