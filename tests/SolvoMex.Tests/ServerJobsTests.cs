@@ -40,7 +40,7 @@ namespace SolvoMex.Tests
             Assert.Equal("user@example.com", info["LoginAccount"].ToString());
             Assert.True((bool)info["Expired"]);
             Assert.Equal(StaticData.ApiServerToken, File.ReadAllText(Predefine.ServerLoginTokenFilePath));
-            Assert.Contains("login user@example.com REGISTERED user@example.com", TalkingDataSdk.Recorded.Calls);
+            lock (TalkingDataSdk.Recorded.Calls) Assert.Contains("login user@example.com REGISTERED user@example.com", TalkingDataSdk.Recorded.Calls);
         }
 
         /// <summary>
