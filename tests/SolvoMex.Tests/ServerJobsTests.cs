@@ -50,7 +50,8 @@ namespace SolvoMex.Tests
         public void TokenSurvivesARestart()
         {
             var data = Path.Combine(app.DataDirectory, "restart");
-            Func<string[], string> run = lines =>
+            // Types the line, waits for the first printed line that holds the expected text, then quits.
+            Func<string, string, string> run = (line, expected) =>
             {
                 var host = new ProcessStartInfo("mono", "\"" + new Uri(typeof(AndroidHost.Program).Assembly.CodeBase).LocalPath + "\" --data \"" + data + "\" --host " + AppHostFixture.ServerHost + "=" + app.Server.Port)
                 {
@@ -59,21 +60,22 @@ namespace SolvoMex.Tests
                     RedirectStandardOutput = true,
                 };
                 using (var process = Process.Start(host))
+                using (new System.Threading.Timer(_ => { try { process.Kill(); } catch (Exception) { } }, null, 60000, -1))
                 {
-                    foreach (var line in lines)
+                    process.StandardInput.WriteLine(line);
+                    string printed;
+                    while ((printed = process.StandardOutput.ReadLine()) != null && !printed.Contains(expected))
                     {
-                        process.StandardInput.WriteLine(line);
-                        System.Threading.Thread.Sleep(2000);
                     }
                     process.StandardInput.WriteLine("quit");
-                    var output = process.StandardOutput.ReadToEnd();
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
-                    return output;
+                    return printed;
                 }
             };
 
-            Assert.Contains("javascript:CloseLoginWindow();", run(new[] { "Core.UserLogin(\"user@example.com\", \"secret\")" }));
-            Assert.Contains("\"NoLogin\":false", run(new[] { "Core.GetUserInfo()" }));
+            Assert.NotNull(run("Core.UserLogin(\"user@example.com\", \"secret\")", "javascript:CloseLoginWindow();"));
+            Assert.Contains("\"NoLogin\":false", run("Core.GetUserInfo()", "NoLogin"));
         }
 
         [Fact]
