@@ -2,6 +2,7 @@
 // answers the app's scan on the scan port ("SolvoMex-Scan" gets "SolvoMex:<port>") and takes the
 // logs the app posts to /SolvoMexRemoteLog.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -19,7 +20,7 @@ namespace StandIns
         /// <summary>
         /// The texts the app has posted, oldest first.
         /// </summary>
-        public readonly List<string> Logs = new List<string>();
+        public readonly ConcurrentQueue<string> Logs = new ConcurrentQueue<string>();
 
         public PeerStandIn(int port = 0) : base(port)
         {
@@ -62,10 +63,7 @@ namespace StandIns
             var body = ReadBody(stream, headers);
             if (method == "POST" && target == "/SolvoMexRemoteLog")
             {
-                lock (Logs)
-                {
-                    Logs.Add(Encoding.UTF8.GetString(body));
-                }
+                Logs.Enqueue(Encoding.UTF8.GetString(body));
                 WriteResponse(stream, 200, "OK", new KeyValuePair<string, string>[0], new byte[0]);
             }
             else

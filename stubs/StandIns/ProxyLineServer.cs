@@ -2,6 +2,7 @@
 // opens a CONNECT tunnel or forwards a request in the HTTP proxy form, and the relay that fetches
 // a URL for the app ("/web?u="). Each checks the account's token and relays; nothing more.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,7 +24,7 @@ namespace StandIns
         /// Each tunnel or request carried, as "CONNECT host:port", "PROXY url", "WEB url" or, by a
         /// server's relay, "KANCOLLE host/path".
         /// </summary>
-        public readonly List<string> Carried = new List<string>();
+        public readonly ConcurrentQueue<string> Carried = new ConcurrentQueue<string>();
 
         public ProxyLineServer(int port = 0) : base(port)
         {
@@ -53,10 +54,7 @@ namespace StandIns
 
         protected void Record(string what)
         {
-            lock (Carried)
-            {
-                Carried.Add(what);
-            }
+            Carried.Enqueue(what);
         }
 
         protected override void Handle(NetworkStream stream)

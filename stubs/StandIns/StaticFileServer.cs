@@ -1,5 +1,6 @@
 // Part of the stand-ins for servers that can't be had here: serves the files of a folder, as a
 // game's file or translation server does.
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
@@ -13,7 +14,7 @@ namespace StandIns
         /// <summary>
         /// Each path asked for, oldest first.
         /// </summary>
-        public readonly List<string> Served = new List<string>();
+        public readonly ConcurrentQueue<string> Served = new ConcurrentQueue<string>();
 
         public StaticFileServer(string folder, int port = 0) : base(port)
         {
@@ -33,10 +34,7 @@ namespace StandIns
 
         protected virtual void Handle(NetworkStream stream, string method, string path, List<KeyValuePair<string, string>> headers, byte[] body)
         {
-            lock (Served)
-            {
-                Served.Add(path);
-            }
+            Served.Enqueue(path);
             var file = Path.Combine(folder, path.TrimStart('/'));
             if (File.Exists(file))
             {

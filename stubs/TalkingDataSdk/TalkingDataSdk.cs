@@ -2,6 +2,7 @@
 // the classes and members the binding calls, registered with the JNI stand-in through
 // JNIEnv.RegisterClasses. TCAgent records and prints the calls it gets; nothing is sent anywhere.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;
@@ -121,14 +122,11 @@ namespace TalkingDataSdk
     /// </summary>
     public static class Recorded
     {
-        public static readonly List<string> Calls = new List<string>();
+        public static readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
 
         internal static void Add(string call)
         {
-            lock (Calls)
-            {
-                Calls.Add(call);
-            }
+            Calls.Enqueue(call);
             HostPlatform.Print("analytics: " + call);
         }
     }

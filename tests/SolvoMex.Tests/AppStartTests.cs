@@ -28,7 +28,7 @@ namespace SolvoMex.Tests
         public void ModuleEventReachesTheAnalyticsSdkUnderTheModulesId()
         {
             AppAnalyticsService.onEvent("Global", AppAnalyticsService.Events.MatchHttpRule);
-            lock (TalkingDataSdk.Recorded.Calls) Assert.Contains("event ModuleGlobal MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);
+            Assert.Contains("event ModuleGlobal MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);
         }
     }
 }

@@ -67,7 +67,7 @@ namespace SolvoMex.Tests
         {
             var reply = GbfGet("/rest/party");
             Assert.Contains("\"name\":\"ヴィーラ\"", Body(reply));
-            lock (app.Server.Carried) Assert.DoesNotContain(app.Server.Carried, c => c.Contains(Gbf));
+            Assert.DoesNotContain(app.Server.Carried, c => c.Contains(Gbf));
 
             using (app.PaidAccount())
             {
@@ -114,7 +114,7 @@ namespace SolvoMex.Tests
 
                 var file = Body(SocksClient.BrowserGet(SocksClient.Connect(Files, 80), "/dl/pool/AssetBundles/tw/twhash001", Files));
                 Assert.Equal("tw story 1", file);
-                lock (app.PrincessConnectTranslations.Served) Assert.Contains("/tw/android/a/story_001.unity3d", app.PrincessConnectTranslations.Served);
+                Assert.Contains("/tw/android/a/story_001.unity3d", app.PrincessConnectTranslations.Served);
             }
         }
     }

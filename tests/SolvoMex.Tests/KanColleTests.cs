@@ -86,7 +86,7 @@ namespace SolvoMex.Tests
                 Assert.Equal("/kcsapi/api_req_kousyou/createship", created["api_data"]["api_path"].ToString());
                 Assert.Equal("120", created["api_data"]["api_post"]["api_member_level2"].ToString());
                 Assert.Equal("50", created["api_data"]["api_post"]["api_flagship_id2"].ToString());
-                lock (app.Server.Carried) Assert.DoesNotContain(app.Server.Carried, c => c.Contains("/kcsapi/api_port/port") || c.Contains("/kcsapi/api_req_kousyou/createship"));
+                Assert.DoesNotContain(app.Server.Carried, c => c.Contains("/kcsapi/api_port/port") || c.Contains("/kcsapi/api_req_kousyou/createship"));
             }
             finally
             {
@@ -102,7 +102,7 @@ namespace SolvoMex.Tests
                 var reply = GameCall("api_get_member/material", "api_token=def");
                 Assert.StartsWith("svdata={\"api_result\":1", reply);
                 Assert.Equal("/kcsapi/api_get_member/material", JsonMapper.ToObject(reply.Substring(7))["api_data"]["api_path"].ToString());
-                lock (app.Server.Carried) Assert.Contains("KANCOLLE " + Game + "/kcsapi/api_get_member/material", app.Server.Carried);
+                Assert.Contains("KANCOLLE " + Game + "/kcsapi/api_get_member/material", app.Server.Carried);
 
                 // The paid service loads the resource list and downloads what the cache lacks.
                 BackgroundResourceCacheService.Reset();

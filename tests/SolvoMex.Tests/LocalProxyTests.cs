@@ -210,7 +210,7 @@ namespace SolvoMex.Tests
                     reply = SocksClient.HttpGet(SocksClient.Connect("api.game.example", 80), "/status", "api.game.example");
                     Assert.Equal("PROXY http://api.game.example:80/status", line.Carried.Last());
                     Assert.EndsWith("origin saw GET /status for api.game.example", reply);
-                    lock (TalkingDataSdk.Recorded.Calls) Assert.Contains("event ModuleGlobalExampleGame MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);
+                    Assert.Contains("event ModuleGlobalExampleGame MATCH_HTTP_RULE", TalkingDataSdk.Recorded.Calls);
                 }
                 finally
                 {
