@@ -40,7 +40,7 @@ namespace SolvoMex.Tests
             Assert.Equal("user@example.com", info["LoginAccount"].ToString());
             Assert.True((bool)info["Expired"]);
             Assert.Equal(StaticData.ApiServerToken, File.ReadAllText(Predefine.ServerLoginTokenFilePath));
-            lock (TalkingDataSdk.Recorded.Calls) Assert.Contains("login user@example.com REGISTERED user@example.com", TalkingDataSdk.Recorded.Calls);
+            Assert.Contains("login user@example.com REGISTERED user@example.com", TalkingDataSdk.Recorded.Calls);
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace SolvoMex.Tests
         public void TokenSurvivesARestart()
         {
             var data = Path.Combine(app.DataDirectory, "restart");
-            // Types the line, waits for the first printed line that holds the expected text, then quits.
+            // Types the line, waits up to a minute for the first printed line that holds the expected text, then quits.
             Func<string, string, string> run = (line, expected) =>
             {
                 var host = new ProcessStartInfo("mono", "\"" + new Uri(typeof(AndroidHost.Program).Assembly.CodeBase).LocalPath + "\" --data \"" + data + "\" --host " + AppHostFixture.ServerHost + "=" + app.Server.Port)
@@ -60,17 +60,24 @@ namespace SolvoMex.Tests
                     RedirectStandardOutput = true,
                 };
                 using (var process = Process.Start(host))
-                using (new System.Threading.Timer(_ => { try { process.Kill(); } catch (Exception) { } }, null, 60000, -1))
                 {
                     process.StandardInput.WriteLine(line);
-                    string printed;
-                    while ((printed = process.StandardOutput.ReadLine()) != null && !printed.Contains(expected))
+                    var reading = System.Threading.Tasks.Task.Run(() =>
                     {
-                    }
+                        string printed;
+                        while ((printed = process.StandardOutput.ReadLine()) != null && !printed.Contains(expected))
+                        {
+                        }
+                        return printed;
+                    });
+                    // The host runs the app in a second process that shares these pipes, so it is told
+                    // to quit rather than killed; the rest of its output is read to the end.
+                    reading.Wait(60000);
                     process.StandardInput.WriteLine("quit");
+                    var found = reading.Result;
                     process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
-                    return printed;
+                    return found;
                 }
             };
 
