@@ -1,6 +1,7 @@
 // Stands in for the app maker's server, which can't be had here: the routes ServerApi calls,
 // answered from the data files in data/, on a host that is also a proxy line for paid accounts. Sign-in is a plain stand-in: it accepts the accounts of
-// accounts.json and refuses others with the server's message. The subscription is billing: every
+// accounts.json and refuses others with the server's message; its tokens are checked against
+// accounts.json, so they hold across restarts. The subscription is billing: every
 // account answers unpaid (its expiry in the past) unless a test's own call to MarkPaid says
 // otherwise.
 using System;
@@ -9,6 +10,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using LitJson;
 
@@ -24,7 +26,6 @@ namespace StandIns
         static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         readonly string dataDirectory;
-        readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         readonly Dictionary<string, DateTime> paid = new Dictionary<string, DateTime>();
 
         /// <summary>
@@ -65,11 +66,33 @@ namespace StandIns
         /// </summary>
         protected override bool Accepts(string token)
         {
-            lock (tokens)
+            var email = EmailOf(token);
+            return email != null && Expires(email) > DateTime.UtcNow;
+        }
+
+        /// <summary>
+        /// A sign-in token: a nonce and a hash of it with the account's email and password.
+        /// </summary>
+        static string Token(string nonce, JsonData account)
+        {
+            using (var sha = SHA256.Create())
             {
-                string email;
-                return token != null && tokens.TryGetValue(token, out email) && Expires(email) > DateTime.UtcNow;
+                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(nonce + "\n" + account["email"] + "\n" + account["passwd"]));
+                return nonce + BitConverter.ToString(hash).Replace("-", "").ToLower();
             }
+        }
+
+        /// <summary>
+        /// The email of the account of accounts.json that the token was issued to, or null.
+        /// </summary>
+        string EmailOf(string token)
+        {
+            if (token == null || token.Length < 32)
+            {
+                return null;
+            }
+            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().FirstOrDefault(a => Token(token.Substring(0, 32), a) == token);
+            return account == null ? null : account["email"].ToString();
         }
 
         DateTime Expires(string email)
@@ -288,11 +311,7 @@ namespace StandIns
                 refused["error"] = "The email or the password is wrong.";
                 return refused;
             }
-            var token = Guid.NewGuid().ToString("N");
-            lock (tokens)
-            {
-                tokens[token] = email;
-            }
+            var token = Token(Guid.NewGuid().ToString("N"), account);
             var reply = User(email);
             reply["token"] = token;
             return reply;
@@ -308,14 +327,7 @@ namespace StandIns
             var reply = new JsonData();
             reply["country"] = settings["country"];
             reply["is_china_mobile"] = settings["is_china_mobile"];
-            string email = null;
-            lock (tokens)
-            {
-                if (token != null)
-                {
-                    tokens.TryGetValue(token, out email);
-                }
-            }
+            var email = EmailOf(token);
             reply["user"] = email == null ? null : User(email);
 
             reply["modules"] = new JsonData();
