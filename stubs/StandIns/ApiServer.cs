@@ -43,6 +43,11 @@ namespace StandIns
             return JsonMapper.ToObject(File.ReadAllText(Path.Combine(dataDirectory, name)));
         }
 
+        IEnumerable<JsonData> Accounts()
+        {
+            return ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>();
+        }
+
         /// <summary>
         /// Makes the account paid for a day, or unpaid again; only tests call this.
         /// </summary>
@@ -91,7 +96,7 @@ namespace StandIns
             {
                 return null;
             }
-            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().FirstOrDefault(a => Token(token.Substring(0, 32), a) == token);
+            var account = Accounts().FirstOrDefault(a => Token(token.Substring(0, 32), a) == token);
             return account == null ? null : account["email"].ToString();
         }
 
@@ -105,7 +110,7 @@ namespace StandIns
                     return until;
                 }
             }
-            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().First(a => a["email"].ToString() == email);
+            var account = Accounts().First(a => a["email"].ToString() == email);
             return Epoch.AddSeconds((long)account["expires"]);
         }
 
@@ -304,7 +309,7 @@ namespace StandIns
         JsonData Login(JsonData body)
         {
             var email = body["email"].ToString();
-            var account = ((System.Collections.IEnumerable)Data("accounts.json")).Cast<JsonData>().FirstOrDefault(a => a["email"].ToString() == email);
+            var account = Accounts().FirstOrDefault(a => a["email"].ToString() == email);
             if (account == null || account["passwd"].ToString() != body["passwd"].ToString())
             {
                 var refused = new JsonData();
