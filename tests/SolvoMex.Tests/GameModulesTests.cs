@@ -90,6 +90,11 @@ namespace SolvoMex.Tests
                     reply = GbfGet("/");
                     Assert.Contains(">维拉</div>", reply);
                     Assert.Contains("window.SolvoMex.Accelerated=true;", reply);
+
+                    // Scene fonts are refused, with one answer only.
+                    reply = GbfGet("/assets/font/scene/a.woff");
+                    Assert.StartsWith("HTTP/1.1 404", reply);
+                    Assert.Equal(1, reply.Split(new[] { "HTTP/1.1 " }, StringSplitOptions.None).Length - 1);
                 }
                 finally
                 {

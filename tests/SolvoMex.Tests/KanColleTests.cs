@@ -53,9 +53,13 @@ namespace SolvoMex.Tests
                 var saved = Path.Combine(Predefine.DocumentBaseDirectory, "config", "SolvoMex.AndroidCore.Modules.KanColle.json");
                 Assert.True((bool)JsonMapper.ToObject(File.ReadAllText(saved))["LocalHack_UseFullBook"]);
                 Assert.Equal("[\"UseRemoteCache\",\"LocalHack_UseFullBook\"]", Card(app.Call("Core.GetModulesPageInfo()"))["SELECT_CHECKBOX"].ToJson());
+                // The full book answers a page it has nothing for with no data.
+                StaticData.ApiServerToken = "unpaid-token";
+                Assert.Contains("\"api_data\":null", GameCall("api_get_member/picture_book", "api_token=abc&api_type=3&api_no=1"));
             }
             finally
             {
+                StaticData.ApiServerToken = "";
                 app.Call("Core.ModuleConfigCheckBoxChange(\"KanColle\", \"KanColle\", \"LocalHack_UseFullBook\", false)");
             }
 

@@ -33,6 +33,19 @@ namespace SolvoMex.Tests
             app.WaitPrinted("web view: javascript:ShowLoginError(\"The email or the password is wrong.\");");
             app.WaitPrinted("toast: The email or the password is wrong.");
 
+            // With the app in the background the page is gone; the answer still shows its toast.
+            var activity = (MainActivity)app.Activity;
+            Android.App.HostPlatform.Invoke(activity.CloseMainWebWindow);
+            try
+            {
+                activity.MainWebWindowJSInterface.UserLogin("user@example.com", "wrong");
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => app.Printed.Split('\n').Count(l => l.StartsWith("toast: The email or the password is wrong.")) == 2, 20000));
+            }
+            finally
+            {
+                Android.App.HostPlatform.Invoke(activity.ShowMainWebWindow);
+            }
+
             Assert.Equal("undefined", app.Call("Core.UserLogin(\"user@example.com\", \"secret\")"));
             app.WaitPrinted("web view: javascript:CloseLoginWindow();");
             var info = JsonMapper.ToObject(app.Call("Core.GetUserInfo()"));

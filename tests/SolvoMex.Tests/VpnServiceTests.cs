@@ -85,6 +85,20 @@ namespace SolvoMex.Tests
             Assert.True(Alive(pid));
             Process.GetProcessById(pid).Kill();
             Assert.True(Alive(HelperPid(pid)));
+
+            // A helper that writes more than a pipe holds still exits and is started again.
+            int starts = 0;
+            var loop = new NativeProcessLoop("/bin/sh", "-c \"head -c 200000 /dev/zero\"", "");
+            loop.ProcessStartNewEvent += () => Interlocked.Increment(ref starts);
+            loop.Start();
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => starts > 1, 10000));
+            }
+            finally
+            {
+                loop.Stop();
+            }
         }
 
         [Fact]
@@ -92,7 +106,24 @@ namespace SolvoMex.Tests
         {
             var port = StaticData.LocalSocksPort;
             var pid = HelperPid();
+            IPEndPoint relayed;
+            using (var target = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                // The UDP relay's datagram: ATYP 1, the IPv4 address and the port, then the data.
+                var to = (IPEndPoint)target.Client.LocalEndPoint;
+                var head = new byte[] { 1, 127, 0, 0, 1, (byte)(to.Port >> 8), (byte)to.Port };
+                client.Send(head.Concat(new byte[] { 7 }).ToArray(), head.Length + 1, new IPEndPoint(IPAddress.Loopback, port));
+                target.Client.ReceiveTimeout = client.Client.ReceiveTimeout = 5000;
+                relayed = null;
+                Assert.Equal(new byte[] { 7 }, target.Receive(ref relayed));
+                target.Send(new byte[] { 8 }, 1, relayed);
+                IPEndPoint from = null;
+                Assert.Equal(head.Concat(new byte[] { 8 }), client.Receive(ref from));
+            }
             app.Call("Core.CloseSystemProxy()");
+            // The relay's outbound socket is closed with the service.
+            Assert.DoesNotContain(File.ReadAllLines("/proc/net/udp"), l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1].EndsWith(":" + relayed.Port.ToString("X4")));
 
             Assert.Equal("false", app.Call("Core.SystemProxyActivated()"));
             Assert.Null(StaticData.LocalProxyServer);

@@ -116,9 +116,9 @@ namespace SolvoMex.AndroidCore
 
             IList<IResourceRecord> result = null;
 
-            if (DnsCache.ContainsKey(key))
+            DnsCacheInfo info;
+            if (DnsCache.TryGetValue(key, out info))
             {
-                DnsCacheInfo info = DnsCache[key];
 
                 // Entries older than TIME_OUT stay in the dictionary but are reported as missing;
                 // only ClearCache removes them.

@@ -21,7 +21,8 @@ namespace SolvoMex.AndroidCore
         //获取下载地址
         public string GetDownloadUrl(string path, string query = "")
         {
-            if (Type == DownloadProxyServerType.Normal)
+            // A WebProxy server takes the same URL; the request keeps its Host header for it.
+            if (Type == DownloadProxyServerType.Normal || Type == DownloadProxyServerType.WebProxy)
             {
                 return "http://" + Host + BasePath + AddPath + path + (string.IsNullOrEmpty(query) ? "" : ("?" + query.TrimStart('?')));
             }
@@ -252,31 +253,38 @@ namespace SolvoMex.AndroidCore
                 if (DownloadServerList.Count > 0)
                 {
                     // The index wraps to 0 once it passes the list end, which also covers a list
-                    // that has shrunk since the last call.
-                    if (DownloadProxyIndex >= DownloadServerList.Count)
+                    // that has shrunk since the last call. Check, read and step happen under one
+                    // lock, so threads calling at once cannot pass the end.
+                    lock (VariableThreadLock_DownloadProxyIndex)
                     {
-                        DownloadProxyIndex = 0;
+                        if (DownloadProxyIndex >= DownloadServerList.Count)
+                        {
+                            DownloadProxyIndex = 0;
+                        }
+
+                        DownloadProxyServerInfo Info = DownloadServerList[DownloadProxyIndex];
+
+                        DownloadProxyIndex += 1;
+                        return Info;
                     }
-
-                    DownloadProxyServerInfo Info = DownloadServerList[DownloadProxyIndex];
-
-                    DownloadProxyIndex += 1;
-                    return Info;
                 }
             }
             else if (flag == DownloadProxyServerFlag.AllowDirect)
             {
                 if (DirectServerList.Count > 0)
                 {
-                    if (DirectProxyIndex >= DirectServerList.Count)
+                    lock (VariableThreadLock_DirectProxyIndex)
                     {
-                        DirectProxyIndex = 0;
+                        if (DirectProxyIndex >= DirectServerList.Count)
+                        {
+                            DirectProxyIndex = 0;
+                        }
+
+                        DownloadProxyServerInfo Info = DirectServerList[DirectProxyIndex];
+
+                        DirectProxyIndex += 1;
+                        return Info;
                     }
-
-                    DownloadProxyServerInfo Info = DirectServerList[DirectProxyIndex];
-
-                    DirectProxyIndex += 1;
-                    return Info;
                 }
             }
             return null;

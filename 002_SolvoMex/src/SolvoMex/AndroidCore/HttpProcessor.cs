@@ -150,7 +150,7 @@ namespace SolvoMex.AndroidCore
             }
             catch
             {
-
+                client.Close();
             }
         }
 

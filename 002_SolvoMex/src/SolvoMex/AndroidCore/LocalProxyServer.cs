@@ -354,7 +354,15 @@ namespace SolvoMex.AndroidCore
                 proxy_socket = new Socket(this.ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 proxy_socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
                 bResult = NetworkHookService.ProtectSocket((int)proxy_socket.Handle);
-                proxy_socket.Connect(proxy_addr, proxy_port);
+                try
+                {
+                    proxy_socket.Connect(proxy_addr, proxy_port);
+                }
+                catch
+                {
+                    proxy_socket.Close();
+                    throw;
+                }
                 ProxyStream = new NetworkStream(proxy_socket);
             }
             SocketProxyLogic Relay = new SocketProxyLogic(p.client.Client, proxy_socket, ProxyStream);
@@ -720,12 +728,13 @@ namespace SolvoMex.AndroidCore
                     }
                     catch
                     {
-                        // A send failure or a missing connection counts against the chosen relay
-                        // host, and the client then gets no reply.
+                        // A send failure or a missing connection counts once against the chosen
+                        // relay host, and the client then gets no reply.
                         if (proxyServer != null)
                         {
                             proxyServer.Fail();
                         }
+                        return;
                     }
 
                     if (conn == null)

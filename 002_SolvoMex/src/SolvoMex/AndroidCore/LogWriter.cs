@@ -53,7 +53,7 @@ namespace SolvoMex.AndroidCore
         public static void Init(ContextWrapper conw)
         {
             // GetExternalFilesDir can return null while storage is unavailable. This waits up to
-            // 10 × 200 ms = 2 s. If it is still null, AbsolutePath throws NullReferenceException.
+            // 10 × 200 ms = 2 s. If it is still null, file logging is skipped.
             for (int i = 0; i < 10; i++)
             {
                 if (conw.GetExternalFilesDir(null) != null)
@@ -62,8 +62,12 @@ namespace SolvoMex.AndroidCore
                 }
                 Thread.Sleep(200);
             }
-            // Repeated Init calls keep the first writers. Log calls made before Init throw on the
-            // null fields.
+            if (conw.GetExternalFilesDir(null) == null)
+            {
+                return;
+            }
+            // Repeated Init calls keep the first writers. Log calls made without a writer write
+            // nothing.
             if (ErrorLogFile == null)
             {
                 ErrorLogFile = new LogWriter(Path.Combine(conw.GetExternalFilesDir(null).AbsolutePath, "error.log"));
@@ -76,12 +80,12 @@ namespace SolvoMex.AndroidCore
 
         public static void WriteErrorLog(string text)
         {
-            ErrorLogFile.Writer(text);
+            ErrorLogFile?.Writer(text);
         }
 
         public static void WriteDebugLog(string text)
         {
-            DebugLogFile.Writer(text);
+            DebugLogFile?.Writer(text);
         }
 
         public static void WriteLogToRemoteSolvoMex(string text)

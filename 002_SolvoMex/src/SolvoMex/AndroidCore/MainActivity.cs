@@ -179,6 +179,8 @@ namespace SolvoMex.AndroidCore
         {
             if (vpnService != null)
                 vpnService.MainActivityDisconnected(this);
+            if (vpnServiceConnection != null)
+                UnbindService(vpnServiceConnection);
             if (Thread_RefreshUI != null)
             {
                 try
@@ -674,17 +676,18 @@ namespace SolvoMex.AndroidCore
             {
                 //连接服务器
                 ServerApi.Login(email, passwd, "");
+                // In the background the page is gone; it shows the signed-in user when it loads again.
                 MainActivity.Self.RunOnUiThread(() =>
                 {
-                    MainActivity.Self.MainWebWindow.LoadUrl("javascript:CloseLoginWindow();");
-                    MainActivity.Self.MainWebWindow.LoadUrl("javascript:ResetUserInfo();");
+                    MainActivity.Self.MainWebWindow?.LoadUrl("javascript:CloseLoginWindow();");
+                    MainActivity.Self.MainWebWindow?.LoadUrl("javascript:ResetUserInfo();");
                 });
             }
             catch (Exception ex)
             {
                 MainActivity.Self.RunOnUiThread(() =>
                 {
-                    MainActivity.Self.MainWebWindow.LoadUrl("javascript:ShowLoginError(" + System.Web.HttpUtility.JavaScriptStringEncode(ex.Message ?? "", true) + ");");
+                    MainActivity.Self.MainWebWindow?.LoadUrl("javascript:ShowLoginError(" + System.Web.HttpUtility.JavaScriptStringEncode(ex.Message ?? "", true) + ");");
                     Toast.MakeText(MainActivity.Self, ex.Message, ToastLength.Short).Show();
                 });
             }

@@ -96,6 +96,10 @@ namespace SolvoMex.AndroidCore
             proc.StartInfo.RedirectStandardOutput = true;//将输出重定向
             proc.StartInfo.RedirectStandardError = true;
             proc.Start();
+            // The output is read and dropped, so a helper that writes much never blocks on a full
+            // pipe.
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
 
 
             return proc;
@@ -127,16 +131,16 @@ namespace SolvoMex.AndroidCore
                             }
                         }
                     }
-                    // Output and error are redirected but never read, so the helper can block if
-                    // it writes more than the pipe buffers hold.
                     proc = Exec(_filename, _args);
                     if (proc != null)
                     {
-                        if (ProcessStartNewEvent != null)
+                        // Read once, as Stop may clear the event from another thread meanwhile.
+                        ProcessStartNewDelegate startNew = ProcessStartNewEvent;
+                        if (startNew != null)
                         {
                             // Subscribers run on the loop thread once per start, including every
                             // restart, before the loop waits on the process.
-                            ProcessStartNewEvent();
+                            startNew();
                         }
                     }
                 }
@@ -146,6 +150,7 @@ namespace SolvoMex.AndroidCore
                     // clears proc, so the next pass deletes the pid file and starts a fresh
                     // process; this is the restart path.
                     proc.WaitForExit();
+                    proc.Dispose();
                     proc = null;
                 }
                 else

@@ -65,9 +65,10 @@ namespace SolvoMex.AndroidCore
                     {
                         /*No IP,maybe on wlan or VPN*/
                     }
-                    if (dnsip != null)
+                    if (dnsip != null && !System.Net.IPAddress.Any.Equals(dnsip))
                     {
-                        // A failed parse keeps the previous DNS server rather than clearing it.
+                        // A failed parse, or no server (0), keeps the previous DNS server rather
+                        // than clearing it.
                         NowWifiDnsServer= dnsip;
                     }
                 }

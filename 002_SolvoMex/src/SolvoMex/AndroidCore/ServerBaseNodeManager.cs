@@ -26,7 +26,7 @@ namespace SolvoMex.AndroidCore
 
         public static string GetBaseServerUrlBase()
         {
-            return (retry % 2 == 0 ? "https://" : "http://") + ServerBaseNodeManager.GetBaseServerHost();
+            return "https://" + ServerBaseNodeManager.GetBaseServerHost();
         }
 
         public static void NodeError()

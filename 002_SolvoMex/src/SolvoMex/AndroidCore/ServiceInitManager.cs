@@ -41,7 +41,7 @@ namespace SolvoMex.AndroidCore
                 ServicePointManager.DefaultConnectionLimit = 65534;
                 ServicePointManager.Expect100Continue = false;
                 ServicePointManager.SetTcpKeepAlive(false, 0, 0);
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Ssl3;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(HttpHelper.RemoteCertificateValidationCallback);
                 JavaSystem.SetProperty("http.keepAlive", "false");
                 ThreadPool.SetMaxThreads(10000, 10000);

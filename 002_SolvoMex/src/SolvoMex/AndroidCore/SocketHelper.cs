@@ -13,9 +13,9 @@ namespace SolvoMex.AndroidCore
         /// <returns></returns>
         public static bool SocktIsConnected(Socket socket)
         {
-            // A socket that still reports Connected is trusted as is; only a disconnected one is
-            // probed with a zero-byte send.
-            if (socket.Connected == true) return true;
+            // A socket that already reports disconnected is taken at its word; a connected one is
+            // probed with a zero-byte send, which fails once the connection has dropped.
+            if (socket.Connected == false) return false;
             bool bResult = true;
             bool blockingState = false;
             try

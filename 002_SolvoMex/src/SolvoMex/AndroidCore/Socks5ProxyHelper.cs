@@ -85,10 +85,8 @@ namespace SolvoMex.AndroidCore
                     throw new Exception();
                 }
 
-                // IPv4
-                Request.Add(0x01); // ATYP
-                // The address type is declared as IPv4, so an IPv6 first result would send a
-                // 16-byte address under the wrong type.
+                // IPv4, or IPv6 when that is the first result
+                Request.Add(targetAddresses[0].AddressFamily == AddressFamily.InterNetworkV6 ? (byte)0x04 : (byte)0x01); // ATYP
                 byte[] targetAddressbytes = targetAddresses[0].GetAddressBytes(); // DST.ADDR
 
                 Request.AddRange(targetAddressbytes);

@@ -233,9 +233,9 @@ namespace SolvoMex.AndroidCore
             {
                 string key = string.Empty;
                 string value = string.Empty;
-                // RemoveEmptyEntries means "=x" yields key "x" with an empty value. In "a=b=c" the
-                // value is only "b".
-                string[] pairs = keyValuePair.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                // Only the first "=" splits, so "a=b=c" gives the value "b=c"; "=x" has an empty key
+                // and is skipped.
+                string[] pairs = keyValuePair.Split(new char[] { '=' }, 2);
                 if (pairs.Length > 0)
                 {
                     key = UrlUtility.UrlDecode(pairs[0].Trim());

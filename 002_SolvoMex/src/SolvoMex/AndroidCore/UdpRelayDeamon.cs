@@ -100,7 +100,8 @@ namespace SolvoMex.AndroidCore
 
                 if (!string.IsNullOrEmpty(destAddr) && destPort > 0 && sendBytes != null)
                 {
-                    var dnsHost = Dns.GetHostAddresses(destAddr);
+                    // The outbound socket is IPv4, so only IPv4 addresses are sent to.
+                    var dnsHost = Array.FindAll(Dns.GetHostAddresses(destAddr), a => a.AddressFamily == AddressFamily.InterNetwork);
                     if (dnsHost != null && dnsHost.Length > 0)
                     {
                         // 发送到服务器
@@ -143,6 +144,11 @@ namespace SolvoMex.AndroidCore
                                 this.UdpObj.Send(buff.ToArray(), buff.Count, clientEP);
                             }
                         }
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The relay server stopped and closed this socket.
+                        return;
                     }
                     catch
                     { }

@@ -52,6 +52,15 @@ namespace SolvoMex.AndroidCore
                 ThreadLocker_UdpObj.Close();
                 ThreadLocker_UdpObj = null;
             }
+            // The outbound sockets opened for the clients end with the server.
+            lock (ThreadLocker_UdpClinetMap)
+            {
+                foreach (UdpClient client in UdpClinetMap.Values)
+                {
+                    client.Close();
+                }
+                UdpClinetMap.Clear();
+            }
         }
 
         void ReceiveCallback(IAsyncResult iar)

@@ -37,8 +37,10 @@ namespace SolvoMex.AndroidCore.Lib {
             // 其余链接都放过系统浏览器处理
             Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
             // Any app that accepts ACTION_VIEW for this URL opens it, started from the main
-            // window.
-            StaticData.MainWindow.StartActivity(intent);
+            // window; a link that no app handles does nothing.
+            try {
+                StaticData.MainWindow.StartActivity(intent);
+            } catch { }
             // True keeps the web view from also loading the link.
             return true;
         }

@@ -926,6 +926,8 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
             }
             catch
             {
+                // The document was not written back, so nothing is translated.
+                IsTranslate = false;
             }
             return IsTranslate;
         }

@@ -13,7 +13,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
         /// <summary>
         /// 线程锁词典
         /// </summary>
-        private static Dictionary<string, Mutex> _locker_list = new Dictionary<string, Mutex>();
+        private static Dictionary<string, object> _locker_list = new Dictionary<string, object>();
         //线程读取锁
         private static Mutex _locker_readlockerlist = new Mutex(true);
 
@@ -24,9 +24,9 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
         private static Mutex _locker_post_id = new Mutex(true);
 
         /// <summary>
-        /// 当前等待执行对象
+        /// 当前等待执行对象 (by GameToken)
         /// </summary>
-        private static uint _wait_post_id = 0;
+        private static Dictionary<string, uint> _wait_post_id = new Dictionary<string, uint>();
         private static Mutex _locker_wait_post_id = new Mutex(true);
 
 
@@ -74,23 +74,25 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
             }
 
 
+            object _token_locker;
             lock (GameApiThreadManager._locker_readlockerlist)
             {
                 if (!GameApiThreadManager._locker_list.ContainsKey(GameToken))
                 {
-                    GameApiThreadManager._locker_list.Add(GameToken, new Mutex(true));
+                    GameApiThreadManager._locker_list.Add(GameToken, new object());
                 }
+                _token_locker = GameApiThreadManager._locker_list[GameToken];
             }
 
 
 
             //判断线程锁状态
-            if (Monitor.TryEnter(GameApiThreadManager._locker_list[GameToken]))
+            if (Monitor.TryEnter(_token_locker))
             {
                 //将自己ID写入队列
                 lock (GameApiThreadManager._locker_wait_post_id)
                 {
-                    GameApiThreadManager._wait_post_id = _tmp_post_id;
+                    GameApiThreadManager._wait_post_id[GameToken] = _tmp_post_id;
                 }
 
 
@@ -118,10 +120,10 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 
                 lock (GameApiThreadManager._locker_wait_post_id)
                 {
-                    GameApiThreadManager._wait_post_id = 0;
+                    GameApiThreadManager._wait_post_id[GameToken] = 0;
                 }
 
-                Monitor.Exit(GameApiThreadManager._locker_list[GameToken]);
+                Monitor.Exit(_token_locker);
 
 
                 return _post_info_list;
@@ -129,21 +131,40 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
             }
             else
             {
-                // Waiting threads record which batch they joined, and block until Unlock is called
-                // for that id; if no event is found they return at once.
-                TmpInfo.WaitPostId = GameApiThreadManager._wait_post_id;
+                // Waiting threads record which batch of their token they joined, and block until
+                // Unlock is called for that id; if no event is found they return at once.
+                lock (GameApiThreadManager._locker_wait_post_id)
+                {
+                    uint _leader_post_id;
+                    GameApiThreadManager._wait_post_id.TryGetValue(GameToken, out _leader_post_id);
+                    TmpInfo.WaitPostId = _leader_post_id;
+                }
                 ManualResetEvent _wait_event = null;
                 lock (GameApiThreadManager._locker_wait_post_events)
                 {
-                    if (GameApiThreadManager._wait_post_events.ContainsKey(GameApiThreadManager._wait_post_id))
+                    if (GameApiThreadManager._wait_post_events.ContainsKey(TmpInfo.WaitPostId))
                     {
-                        _wait_event = GameApiThreadManager._wait_post_events[GameApiThreadManager._wait_post_id];
+                        _wait_event = GameApiThreadManager._wait_post_events[TmpInfo.WaitPostId];
                     }
                 }
 
                 if (_wait_event != null)
                 {
-                    _wait_event.WaitOne();
+                    try
+                    {
+                        _wait_event.WaitOne();
+                    }
+                    catch (System.ObjectDisposedException)
+                    {
+                        // Unlock closes the event only after setting it: the batch is done.
+                    }
+                }
+
+                // A request queued after the leader took its batch is still queued: it is taken
+                // out here and sent alone, so no later batch sends it again.
+                lock (GameApiThreadManager._locker_wait_post_list)
+                {
+                    GameApiThreadManager._wait_post_list[GameToken].Remove(_tmp_post_id);
                 }
 
                 return new GameApiPostInfo[] { TmpInfo };

@@ -227,14 +227,17 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
             
             if (WorkThread != null)
             {
+                // The reference is dropped first: when the worker stops itself, the abort ends
+                // this call on its own thread.
+                Thread thread = WorkThread;
+                WorkThread = null;
                 try
                 {
                     // Abort can throw if the thread never started or is already gone; failures are
-                    // ignored and the reference is dropped either way.
-                    WorkThread.Abort();
+                    // ignored.
+                    thread.Abort();
                 }
                 catch { }
-                WorkThread = null;
             }
         }
 
@@ -444,16 +447,15 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                                         {
                                             lock (ThreadLocker_NeedDownloadResource)
                                             {
-                                                // Add throws on a duplicate path; the catch below
-                                                // then skips the rest of the scan and retries after
-                                                // 10 seconds.
-                                                NeedDownloadResource.Add(fileInfo.Path, new DownloadResourceInfo()
+                                                // A path queued meanwhile by DynamicAddRes is
+                                                // replaced by the listed entry.
+                                                NeedDownloadResource[fileInfo.Path] = new DownloadResourceInfo()
                                                 {
                                                     Path = fileInfo.Path,
                                                     Type = fileInfo.Type,
                                                     FileSize = fileInfo.FileSize,
                                                     LastModified = fileInfo.LastModified
-                                                });
+                                                };
                                             }
                                         }
                                     }
@@ -655,7 +657,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                     var time_header = new HttpHeaderMapInfo();
                     // Asks for the first 1024 bytes, enough to time each server without a full
                     // download.
-                    time_header.Set("Range", String.Format("0-{0}", maxSpeed));
+                    time_header.Set("Range", String.Format("bytes=0-{0}", maxSpeed));
 
                     foreach (var server in ModuleStaticData.ServerList)
                     {

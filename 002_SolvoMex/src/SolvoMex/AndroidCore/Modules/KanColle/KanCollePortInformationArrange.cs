@@ -19,9 +19,12 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
         {
             // An unknown token yields a fresh all-zero record, which the crafting requests then
             // send as-is.
-            if (PortInfoMap.ContainsKey(token))
+            lock (ArrangeLocker)
             {
-                return PortInfoMap[token];
+                if (PortInfoMap.ContainsKey(token))
+                {
+                    return PortInfoMap[token];
+                }
             }
             return new KanCollePortInformation { MemberLevel = 0, FirstFlagship = 0, FurnitureCoin = 0 };
         }

@@ -769,7 +769,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                     }
                     else
                     {
-                        _subdata = HttpHelper.HttpSendReadAll(HttpRequestMethod.POST, p.http_url, p.httpHeaders, new MemoryStream(PostData), 30000, 20000);
+                        _subdata = HttpHelper.HttpSendReadAll(HttpRequestMethod.POST, ShipUrl.ToString(), SendHeaders, new MemoryStream(PostData), 30000, 20000);
                     }
                     if (_subdata != null && _subdata.Length > 0)
                     {

@@ -118,7 +118,11 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    // An envelope that fails its checks is no reply.
+                    RetBytes = null;
+                }
             }
             return RetBytes;
         }

@@ -468,6 +468,10 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                                     return true;
                                 }
                             }
+                            else if (responseConn != null)
+                            {
+                                responseConn.Disconnect();
+                            }
                         }
                     }
                 }
