@@ -25,6 +25,8 @@ namespace SolvoMex.Tests
         public VpnServiceTests(AppHostFixture app)
         {
             this.app = app;
+            // The initialisation restarts the helpers it finds running, so it is let finish first.
+            app.WaitInitialized(DateTime.MinValue);
             app.StartSystemProxy();
         }
 
