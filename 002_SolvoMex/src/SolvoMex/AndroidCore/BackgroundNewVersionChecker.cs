@@ -140,13 +140,13 @@ namespace SolvoMex.AndroidCore
                                 Intent notificationIntent = new Intent(StaticData.MainContextWrapper, typeof(MainActivity));
                                 notificationIntent.SetFlags(ActivityFlags.ReorderToFront |
                                     ActivityFlags.NewTask);
-                                notificationIntent.PutExtra("EVENT_TYPE", 1);
+                                notificationIntent.PutExtra("EVENT_TYPE", (int)NotifyIconClickEventType.OpenUrl);
                                 notificationIntent.PutExtra("EVENT_URL", NewVersionUrl);
                                 pendingIntent = PendingIntent.GetActivity(StaticData.MainContextWrapper, 0,
                                     notificationIntent, PendingIntentFlags.CancelCurrent);
                             }
-                            NotifyIconManager.ShowMessage(Lang.get(2130968576),
-                                Lang.Format(2130968587, LastCheckVersionName),
+                            NotifyIconManager.ShowMessage(Lang.get(Resource.String.ApplicationName),
+                                Lang.Format(Resource.String.LANG_Message_Info_HaveNewVersion, LastCheckVersionName),
                                 NotifyMessageType.HaveNewVersion,
                                 NotificationFlags.AutoCancel,
                                 NotificationPriority.Default,

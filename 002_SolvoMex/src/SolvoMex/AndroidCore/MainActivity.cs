@@ -51,7 +51,7 @@ namespace SolvoMex.AndroidCore
         {
             if (Self != null && Self != this)
             {
-                var EventType = (NotifyIconClickEventType)Intent.GetIntExtra("EVENT_TYPE", 0);
+                var EventType = (NotifyIconClickEventType)Intent.GetIntExtra("EVENT_TYPE", (int)NotifyIconClickEventType.None);
                 if (EventType == NotifyIconClickEventType.OpenUrl)
                 {
                     Intent.RemoveExtra("EVENT_TYPE");
