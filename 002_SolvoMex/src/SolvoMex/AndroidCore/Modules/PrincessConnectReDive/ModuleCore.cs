@@ -292,7 +292,7 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                     GamePathType tmpPathType = GamePathType.None;
                     string AssetbundleVersion = "";
                     string GameAppPlatform = "";
-                    string GameAppPlatform_2 = "";
+                    string GameAppPlatformKey = "";
                     string GameAssetFilePath = "";
                     Match match = ModuleConstants.Regex_GameFilePath_manifest.Match(Url.AbsolutePath);
                     if (match != null && match.Success)
@@ -301,11 +301,11 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                         GameAppPlatform = match.Groups[2].Value;
                         if (GameAppPlatform == "Windows" || GameAppPlatform == "PC")
                         {
-                            GameAppPlatform_2 = "pc";
+                            GameAppPlatformKey = "pc";
                         }
                         else if (GameAppPlatform == "Android")
                         {
-                            GameAppPlatform_2 = "android";
+                            GameAppPlatformKey = "android";
                         }
                         GameAssetFilePath = match.Groups[3].Value;
                         if (GameAssetFilePath == "manifest_assetmanifest")
@@ -404,11 +404,11 @@ namespace SolvoMex.AndroidCore.Modules.PrincessConnectReDive
                                                 {
                                                     string[] tmp_Row_CSV = tmp_Row.Split(',');
                                                     // The key uses the lower-case platform name. An
-                                                    // unknown platform leaves GameAppPlatform_2 empty,
+                                                    // unknown platform leaves GameAppPlatformKey empty,
                                                     // so no row matches.
-                                                    if (tmp_Row_CSV.Length == 5 && ModuleStaticData.JpToTwFileMap.ContainsKey(GameAppPlatform_2 + "/" + tmp_Row_CSV[0].ToLower()))
+                                                    if (tmp_Row_CSV.Length == 5 && ModuleStaticData.JpToTwFileMap.ContainsKey(GameAppPlatformKey + "/" + tmp_Row_CSV[0].ToLower()))
                                                     {
-                                                        JpToTwFileInfo tmp_hi = ModuleStaticData.JpToTwFileMap[GameAppPlatform_2 + "/" + tmp_Row_CSV[0].ToLower()];
+                                                        JpToTwFileInfo tmp_hi = ModuleStaticData.JpToTwFileMap[GameAppPlatformKey + "/" + tmp_Row_CSV[0].ToLower()];
                                                         tmp_Row_CSV[1] = tmp_hi.FileHash;
                                                         tmp_Row_CSV[3] = tmp_hi.FileSize.ToString();
                                                         sw.WriteLine(string.Join(",", tmp_Row_CSV));
