@@ -108,8 +108,6 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 
 
                 GameApiPostInfo[] _post_info_list = null;
-
-                _post_info_list = null;
                 lock (GameApiThreadManager._locker_wait_post_list)
                 {
                     _post_info_list = GameApiThreadManager._wait_post_list[GameToken].Values.ToArray();

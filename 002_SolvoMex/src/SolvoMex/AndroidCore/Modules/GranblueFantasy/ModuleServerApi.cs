@@ -37,7 +37,7 @@ namespace SolvoMex.AndroidCore.Modules.GranblueFantasy
 						MainPostId = PostInfo.PostId;
 					}
 					JsonData ApiData = new JsonData();
-					ApiData["POST_ID"] = (long)PostInfo.PostId;
+					ApiData["POST_ID"] = PostInfo.PostId;
 					// 请求方式
 					ApiData["RAW_METHOD"] = PostInfo.Method.ToString();
 					// 请求位置

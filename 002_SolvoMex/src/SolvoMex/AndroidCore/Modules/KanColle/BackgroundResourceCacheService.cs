@@ -421,7 +421,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
 
                                                     crc.Reset();
                                                     crc.Crc(fileBuffer);
-                                                    var unsignedValue = (uint)crc.Value;
+                                                    var unsignedValue = crc.Value;
                                                     if (unsignedValue == fileInfo.Crc32)
                                                     {
                                                         isExists = true;

@@ -51,7 +51,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
             {
                 saved[file.Key] = new JsonData();
                 saved[file.Key]["size"] = file.Value.Key;
-                saved[file.Key]["mtime"] = (long)file.Value.Value;
+                saved[file.Key]["mtime"] = file.Value.Value;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, saved.ToJson());

@@ -538,7 +538,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                                     if (CachelPart.ContainsKey(Url.AbsolutePath))
                                     {
                                         KanColleServerApiCacheInfo ApiCacheInfo = CachelPart[Url.AbsolutePath];
-                                        if (((TimeSpan)(DateTime.Now - ApiCacheInfo.Time)).TotalSeconds > ApiMaxAge)
+                                        if ((DateTime.Now - ApiCacheInfo.Time).TotalSeconds > ApiMaxAge)
                                         {
                                             CachelPart.Remove(Url.AbsolutePath);
                                         }
@@ -583,7 +583,7 @@ namespace SolvoMex.AndroidCore.Modules.KanColle
                                     // so it matches the bytes actually sent.
                                     Crc32 hashProvider = new Crc32();
                                     hashProvider.Crc(PostData);
-                                    uint uiCrcResult = ((uint)hashProvider.Value);
+                                    uint uiCrcResult = hashProvider.Value;
                                     SendHeaders.SetRalmetraHeader("POST_HASH", uiCrcResult.ToString());
                                     _subdata = ModuleServerApi.ProxyKanColleAPI(method, Url.Host, Url.PathAndQuery, KanColleApiProxyServer, KanColleToken, ref ResponseHeadersInfo, SendHeaders, new MemoryStream(PostData));
                                 }
