@@ -49,83 +49,83 @@ namespace Com.Tendcloud.Tenddata {
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TCAgent']/method[@name='init' and count(parameter)=3 and parameter[1][@type='android.content.Context'] and parameter[2][@type='java.lang.String'] and parameter[3][@type='java.lang.String']]"
 		[Register ("init", "(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", "")]
-		public static unsafe void Init (global::Android.Content.Context p0, string p1, string p2)
+		public static unsafe void Init (global::Android.Content.Context context, string appId, string channelId)
 		{
-			IntPtr native_p1 = JNIEnv.NewString (p1);
-			IntPtr native_p2 = JNIEnv.NewString (p2);
+			IntPtr native_appId = JNIEnv.NewString (appId);
+			IntPtr native_channelId = JNIEnv.NewString (channelId);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
-				__args [0] = new JniArgumentValue ((p0 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p0).Handle);
-				__args [1] = new JniArgumentValue (native_p1);
-				__args [2] = new JniArgumentValue (native_p2);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
+				__args [1] = new JniArgumentValue (native_appId);
+				__args [2] = new JniArgumentValue (native_channelId);
 				_members.StaticMethods.InvokeVoidMethod ("init.(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", __args);
 			} finally {
-				JNIEnv.DeleteLocalRef (native_p1);
-				JNIEnv.DeleteLocalRef (native_p2);
-				global::System.GC.KeepAlive (p0);
+				JNIEnv.DeleteLocalRef (native_appId);
+				JNIEnv.DeleteLocalRef (native_channelId);
+				global::System.GC.KeepAlive (context);
 			}
 		}
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TCAgent']/method[@name='setReportUncaughtExceptions' and count(parameter)=1 and parameter[1][@type='boolean']]"
 		[Register ("setReportUncaughtExceptions", "(Z)V", "")]
-		public static unsafe void SetReportUncaughtExceptions (bool p0)
+		public static unsafe void SetReportUncaughtExceptions (bool enabled)
 		{
 			JniArgumentValue* __args = stackalloc JniArgumentValue [1];
-			__args [0] = new JniArgumentValue (p0);
+			__args [0] = new JniArgumentValue (enabled);
 			_members.StaticMethods.InvokeVoidMethod ("setReportUncaughtExceptions.(Z)V", __args);
 		}
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TCAgent']/method[@name='onLogin' and count(parameter)=3 and parameter[1][@type='java.lang.String'] and parameter[2][@type='com.tendcloud.tenddata.TalkingDataProfileType'] and parameter[3][@type='java.lang.String']]"
 		[Register ("onLogin", "(Ljava/lang/String;Lcom/tendcloud/tenddata/TalkingDataProfileType;Ljava/lang/String;)V", "")]
-		public static unsafe void OnLogin (string p0, global::Com.Tendcloud.Tenddata.TalkingDataProfileType p1, string p2)
+		public static unsafe void OnLogin (string accountId, global::Com.Tendcloud.Tenddata.TalkingDataProfileType type, string name)
 		{
-			IntPtr native_p0 = JNIEnv.NewString (p0);
-			IntPtr native_p2 = JNIEnv.NewString (p2);
+			IntPtr native_accountId = JNIEnv.NewString (accountId);
+			IntPtr native_name = JNIEnv.NewString (name);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
-				__args [0] = new JniArgumentValue (native_p0);
-				__args [1] = new JniArgumentValue ((p1 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p1).Handle);
-				__args [2] = new JniArgumentValue (native_p2);
+				__args [0] = new JniArgumentValue (native_accountId);
+				__args [1] = new JniArgumentValue ((type == null) ? IntPtr.Zero : ((global::Java.Lang.Object) type).Handle);
+				__args [2] = new JniArgumentValue (native_name);
 				_members.StaticMethods.InvokeVoidMethod ("onLogin.(Ljava/lang/String;Lcom/tendcloud/tenddata/TalkingDataProfileType;Ljava/lang/String;)V", __args);
 			} finally {
-				JNIEnv.DeleteLocalRef (native_p0);
-				JNIEnv.DeleteLocalRef (native_p2);
-				global::System.GC.KeepAlive (p1);
+				JNIEnv.DeleteLocalRef (native_accountId);
+				JNIEnv.DeleteLocalRef (native_name);
+				global::System.GC.KeepAlive (type);
 			}
 		}
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TCAgent']/method[@name='setGlobalKV' and count(parameter)=2 and parameter[1][@type='java.lang.String'] and parameter[2][@type='java.lang.Object']]"
 		[Register ("setGlobalKV", "(Ljava/lang/String;Ljava/lang/Object;)V", "")]
-		public static unsafe void SetGlobalKV (string p0, global::Java.Lang.Object p1)
+		public static unsafe void SetGlobalKV (string key, global::Java.Lang.Object value)
 		{
-			IntPtr native_p0 = JNIEnv.NewString (p0);
+			IntPtr native_key = JNIEnv.NewString (key);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [2];
-				__args [0] = new JniArgumentValue (native_p0);
-				__args [1] = new JniArgumentValue ((p1 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p1).Handle);
+				__args [0] = new JniArgumentValue (native_key);
+				__args [1] = new JniArgumentValue ((value == null) ? IntPtr.Zero : ((global::Java.Lang.Object) value).Handle);
 				_members.StaticMethods.InvokeVoidMethod ("setGlobalKV.(Ljava/lang/String;Ljava/lang/Object;)V", __args);
 			} finally {
-				JNIEnv.DeleteLocalRef (native_p0);
-				global::System.GC.KeepAlive (p1);
+				JNIEnv.DeleteLocalRef (native_key);
+				global::System.GC.KeepAlive (value);
 			}
 		}
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TCAgent']/method[@name='onEvent' and count(parameter)=3 and parameter[1][@type='android.content.Context'] and parameter[2][@type='java.lang.String'] and parameter[3][@type='java.lang.String']]"
 		[Register ("onEvent", "(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", "")]
-		public static unsafe void OnEvent (global::Android.Content.Context p0, string p1, string p2)
+		public static unsafe void OnEvent (global::Android.Content.Context context, string eventId, string eventLabel)
 		{
-			IntPtr native_p1 = JNIEnv.NewString (p1);
-			IntPtr native_p2 = JNIEnv.NewString (p2);
+			IntPtr native_eventId = JNIEnv.NewString (eventId);
+			IntPtr native_eventLabel = JNIEnv.NewString (eventLabel);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
-				__args [0] = new JniArgumentValue ((p0 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p0).Handle);
-				__args [1] = new JniArgumentValue (native_p1);
-				__args [2] = new JniArgumentValue (native_p2);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
+				__args [1] = new JniArgumentValue (native_eventId);
+				__args [2] = new JniArgumentValue (native_eventLabel);
 				_members.StaticMethods.InvokeVoidMethod ("onEvent.(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", __args);
 			} finally {
-				JNIEnv.DeleteLocalRef (native_p1);
-				JNIEnv.DeleteLocalRef (native_p2);
-				global::System.GC.KeepAlive (p0);
+				JNIEnv.DeleteLocalRef (native_eventId);
+				JNIEnv.DeleteLocalRef (native_eventLabel);
+				global::System.GC.KeepAlive (context);
 			}
 		}
 	}

@@ -65,15 +65,15 @@ namespace Com.Tendcloud.Tenddata {
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TalkingDataProfileType']/method[@name='valueOf' and count(parameter)=1 and parameter[1][@type='java.lang.String']]"
 		[global::Android.Runtime.Register ("valueOf", "(Ljava/lang/String;)Lcom/tendcloud/tenddata/TalkingDataProfileType;", "")]
-		public static unsafe global::Com.Tendcloud.Tenddata.TalkingDataProfileType ValueOf (string p0)
+		public static unsafe global::Com.Tendcloud.Tenddata.TalkingDataProfileType ValueOf (string name)
 		{
 			// Creates a JNI local reference that must be released on every path, including when
 			// valueOf throws for a name that is not a constant.
-			IntPtr native_p0 = JNIEnv.NewString (p0);
+			IntPtr native_name = JNIEnv.NewString (name);
 			try {
 				// One stack slot for the single argument, so the call makes no heap allocation.
 				JniArgumentValue* __args = stackalloc JniArgumentValue [1];
-				__args [0] = new JniArgumentValue (native_p0);
+				__args [0] = new JniArgumentValue (native_name);
 				var __rm = _members.StaticMethods.InvokeObjectMethod ("valueOf.(Ljava/lang/String;)Lcom/tendcloud/tenddata/TalkingDataProfileType;", __args);
 				// TransferLocalRef hands the returned local reference to the wrapper, which
 				// releases it, so it is not deleted here.
@@ -81,7 +81,7 @@ namespace Com.Tendcloud.Tenddata {
 			} finally {
 				// The string is only needed for the duration of the call; leaving it would leak
 				// one local reference per call.
-				JNIEnv.DeleteLocalRef (native_p0);
+				JNIEnv.DeleteLocalRef (native_name);
 			}
 		}
 

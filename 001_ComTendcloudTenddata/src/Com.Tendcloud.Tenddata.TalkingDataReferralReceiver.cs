@@ -70,36 +70,36 @@ namespace Com.Tendcloud.Tenddata {
 			return cb_onReceive_Landroid_content_Context_Landroid_content_Intent_;
 		}
 
-		static void n_OnReceive_Landroid_content_Context_Landroid_content_Intent_ (IntPtr jnienv, IntPtr native__this, IntPtr native_p0, IntPtr native_p1)
+		static void n_OnReceive_Landroid_content_Context_Landroid_content_Intent_ (IntPtr jnienv, IntPtr native__this, IntPtr native_context, IntPtr native_intent)
 		{
 			// DoNotTransfer because these references belong to the calling JNI frame and are
 			// released when it returns.
 			global::Com.Tendcloud.Tenddata.TalkingDataReferralReceiver __this = global::Java.Lang.Object.GetObject<global::Com.Tendcloud.Tenddata.TalkingDataReferralReceiver> (jnienv, native__this, JniHandleOwnership.DoNotTransfer)!;
-			global::Android.Content.Context? p0 = global::Java.Lang.Object.GetObject<global::Android.Content.Context> (native_p0, JniHandleOwnership.DoNotTransfer);
-			global::Android.Content.Intent? p1 = global::Java.Lang.Object.GetObject<global::Android.Content.Intent> (native_p1, JniHandleOwnership.DoNotTransfer);
+			global::Android.Content.Context? context = global::Java.Lang.Object.GetObject<global::Android.Content.Context> (native_context, JniHandleOwnership.DoNotTransfer);
+			global::Android.Content.Intent? intent = global::Java.Lang.Object.GetObject<global::Android.Content.Intent> (native_intent, JniHandleOwnership.DoNotTransfer);
 			// The ! only silences nullable warnings; a null Context or Intent from Java still
 			// arrives as null.
-			__this.OnReceive (p0!, p1!);
+			__this.OnReceive (context!, intent!);
 		}
 #pragma warning restore 0169
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TalkingDataReferralReceiver']/method[@name='onReceive' and count(parameter)=2 and parameter[1][@type='android.content.Context'] and parameter[2][@type='android.content.Intent']]"
 		[global::Android.Runtime.Register ("onReceive", "(Landroid/content/Context;Landroid/content/Intent;)V", "GetOnReceive_Landroid_content_Context_Landroid_content_Intent_Handler")]
-		public override unsafe void OnReceive (global::Android.Content.Context p0, global::Android.Content.Intent p1)
+		public override unsafe void OnReceive (global::Android.Content.Context context, global::Android.Content.Intent intent)
 		{
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [2];
 				// A null argument is passed to Java as a null reference.
-				__args [0] = new JniArgumentValue ((p0 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p0).Handle);
-				__args [1] = new JniArgumentValue ((p1 == null) ? IntPtr.Zero : ((global::Java.Lang.Object) p1).Handle);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
+				__args [1] = new JniArgumentValue ((intent == null) ? IntPtr.Zero : ((global::Java.Lang.Object) intent).Handle);
 				// When this is a managed subclass, this call goes non-virtually to the Java
 				// onReceive, so base.OnReceive does not loop back into the override.
 				_members.InstanceMethods.InvokeVirtualVoidMethod ("onReceive.(Landroid/content/Context;Landroid/content/Intent;)V", this, __args);
 			} finally {
 				// Keeps the wrappers, and with them their Java references, alive until the Java
 				// call has returned.
-				global::System.GC.KeepAlive (p0);
-				global::System.GC.KeepAlive (p1);
+				global::System.GC.KeepAlive (context);
+				global::System.GC.KeepAlive (intent);
 			}
 		}
 

@@ -51,14 +51,14 @@ namespace Com.Tendcloud.Tenddata {
 		/// Runs when Java calls addItem on this object, so a managed override of AddItem takes
 		/// effect from either side.
 		/// </summary>
-		static IntPtr n_AddItem_Ljava_lang_String_Ljava_lang_String_Ljava_lang_String_II (IntPtr jnienv, IntPtr native__this, IntPtr native_p0, IntPtr native_p1, IntPtr native_p2, int p3, int p4)
+		static IntPtr n_AddItem_Ljava_lang_String_Ljava_lang_String_Ljava_lang_String_II (IntPtr jnienv, IntPtr native__this, IntPtr native_itemId, IntPtr native_category, IntPtr native_name, int unitPrice, int amount)
 		{
 			// JNI owns the incoming references, so none of them are released here.
 			global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart __this = global::Java.Lang.Object.GetObject<global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart> (jnienv, native__this, JniHandleOwnership.DoNotTransfer)!;
-			string p0 = JNIEnv.GetString (native_p0, JniHandleOwnership.DoNotTransfer)!;
-			string p1 = JNIEnv.GetString (native_p1, JniHandleOwnership.DoNotTransfer)!;
-			string p2 = JNIEnv.GetString (native_p2, JniHandleOwnership.DoNotTransfer)!;
-			global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart __ret = __this.AddItem (p0, p1, p2, p3, p4);
+			string itemId = JNIEnv.GetString (native_itemId, JniHandleOwnership.DoNotTransfer)!;
+			string category = JNIEnv.GetString (native_category, JniHandleOwnership.DoNotTransfer)!;
+			string name = JNIEnv.GetString (native_name, JniHandleOwnership.DoNotTransfer)!;
+			global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart __ret = __this.AddItem (itemId, category, name, unitPrice, amount);
 			// Hands Java a new local reference to the result; Java frees it when the native frame
 			// returns.
 			return JNIEnv.ToLocalJniHandle (__ret);
@@ -67,19 +67,19 @@ namespace Com.Tendcloud.Tenddata {
 
 		// Metadata.xml XPath method reference: path="/api/package[@name='com.tendcloud.tenddata']/class[@name='TalkingDataShoppingCart']/method[@name='addItem' and count(parameter)=5 and parameter[1][@type='java.lang.String'] and parameter[2][@type='java.lang.String'] and parameter[3][@type='java.lang.String'] and parameter[4][@type='int'] and parameter[5][@type='int']]"
 		[global::Android.Runtime.Register ("addItem", "(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;II)Lcom/tendcloud/tenddata/TalkingDataShoppingCart;", "GetAddItem_Ljava_lang_String_Ljava_lang_String_Ljava_lang_String_IIHandler")]
-		public virtual unsafe global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart AddItem (string p0, string p1, string p2, int p3, int p4)
+		public virtual unsafe global::Com.Tendcloud.Tenddata.TalkingDataShoppingCart AddItem (string itemId, string category, string name, int unitPrice, int amount)
 		{
-			IntPtr native_p0 = JNIEnv.NewString (p0);
-			IntPtr native_p1 = JNIEnv.NewString (p1);
-			IntPtr native_p2 = JNIEnv.NewString (p2);
+			IntPtr native_itemId = JNIEnv.NewString (itemId);
+			IntPtr native_category = JNIEnv.NewString (category);
+			IntPtr native_name = JNIEnv.NewString (name);
 			try {
 				// Slots must follow the JNI signature order: three strings, then two ints.
 				JniArgumentValue* __args = stackalloc JniArgumentValue [5];
-				__args [0] = new JniArgumentValue (native_p0);
-				__args [1] = new JniArgumentValue (native_p1);
-				__args [2] = new JniArgumentValue (native_p2);
-				__args [3] = new JniArgumentValue (p3);
-				__args [4] = new JniArgumentValue (p4);
+				__args [0] = new JniArgumentValue (native_itemId);
+				__args [1] = new JniArgumentValue (native_category);
+				__args [2] = new JniArgumentValue (native_name);
+				__args [3] = new JniArgumentValue (unitPrice);
+				__args [4] = new JniArgumentValue (amount);
 				// This string must match the Register signature exactly or the method lookup fails
 				// at run time.
 				var __rm = _members.InstanceMethods.InvokeVirtualObjectMethod ("addItem.(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;II)Lcom/tendcloud/tenddata/TalkingDataShoppingCart;", this, __args);
@@ -89,9 +89,9 @@ namespace Com.Tendcloud.Tenddata {
 			} finally {
 				// Deleted in finally so the three string references are freed even when the Java
 				// call throws, since JNI local reference slots are limited.
-				JNIEnv.DeleteLocalRef (native_p0);
-				JNIEnv.DeleteLocalRef (native_p1);
-				JNIEnv.DeleteLocalRef (native_p2);
+				JNIEnv.DeleteLocalRef (native_itemId);
+				JNIEnv.DeleteLocalRef (native_category);
+				JNIEnv.DeleteLocalRef (native_name);
 			}
 		}
 
