@@ -55,7 +55,7 @@ namespace Com.Tendcloud.Tenddata {
 			IntPtr native_channelId = JNIEnv.NewString (channelId);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
-				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : context.Handle);
 				__args [1] = new JniArgumentValue (native_appId);
 				__args [2] = new JniArgumentValue (native_channelId);
 				_members.StaticMethods.InvokeVoidMethod ("init.(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", __args);
@@ -84,7 +84,7 @@ namespace Com.Tendcloud.Tenddata {
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
 				__args [0] = new JniArgumentValue (native_accountId);
-				__args [1] = new JniArgumentValue ((type == null) ? IntPtr.Zero : ((global::Java.Lang.Object) type).Handle);
+				__args [1] = new JniArgumentValue ((type == null) ? IntPtr.Zero : type.Handle);
 				__args [2] = new JniArgumentValue (native_name);
 				_members.StaticMethods.InvokeVoidMethod ("onLogin.(Ljava/lang/String;Lcom/tendcloud/tenddata/TalkingDataProfileType;Ljava/lang/String;)V", __args);
 			} finally {
@@ -102,7 +102,7 @@ namespace Com.Tendcloud.Tenddata {
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [2];
 				__args [0] = new JniArgumentValue (native_key);
-				__args [1] = new JniArgumentValue ((value == null) ? IntPtr.Zero : ((global::Java.Lang.Object) value).Handle);
+				__args [1] = new JniArgumentValue ((value == null) ? IntPtr.Zero : value.Handle);
 				_members.StaticMethods.InvokeVoidMethod ("setGlobalKV.(Ljava/lang/String;Ljava/lang/Object;)V", __args);
 			} finally {
 				JNIEnv.DeleteLocalRef (native_key);
@@ -118,7 +118,7 @@ namespace Com.Tendcloud.Tenddata {
 			IntPtr native_eventLabel = JNIEnv.NewString (eventLabel);
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [3];
-				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : context.Handle);
 				__args [1] = new JniArgumentValue (native_eventId);
 				__args [2] = new JniArgumentValue (native_eventLabel);
 				_members.StaticMethods.InvokeVoidMethod ("onEvent.(Landroid/content/Context;Ljava/lang/String;Ljava/lang/String;)V", __args);

@@ -90,8 +90,8 @@ namespace Com.Tendcloud.Tenddata {
 			try {
 				JniArgumentValue* __args = stackalloc JniArgumentValue [2];
 				// A null argument is passed to Java as a null reference.
-				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : ((global::Java.Lang.Object) context).Handle);
-				__args [1] = new JniArgumentValue ((intent == null) ? IntPtr.Zero : ((global::Java.Lang.Object) intent).Handle);
+				__args [0] = new JniArgumentValue ((context == null) ? IntPtr.Zero : context.Handle);
+				__args [1] = new JniArgumentValue ((intent == null) ? IntPtr.Zero : intent.Handle);
 				// When this is a managed subclass, this call goes non-virtually to the Java
 				// onReceive, so base.OnReceive does not loop back into the override.
 				_members.InstanceMethods.InvokeVirtualVoidMethod ("onReceive.(Landroid/content/Context;Landroid/content/Intent;)V", this, __args);
